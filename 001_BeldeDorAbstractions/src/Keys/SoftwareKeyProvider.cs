@@ -1,0 +1,21 @@
+using System.Security.Cryptography;
+
+namespace BeldeDor.Abstractions.Keys;
+
+/// <summary>
+/// A new key is made per instance and kept only in memory. After a restart, earlier signatures no
+/// longer match its public key.
+/// </summary>
+public sealed class SoftwareKeyProvider : IKeyProvider
+{
+    private RSA? _cached;
+
+    public Task<RSA> GetSigningKeyAsync(CancellationToken ct = default)
+    {
+        if (_cached != null) return Task.FromResult(_cached);
+
+        var rsa = RSA.Create(2048);
+        _cached = rsa;
+        return Task.FromResult(_cached);
+    }
+}

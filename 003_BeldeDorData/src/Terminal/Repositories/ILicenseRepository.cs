@@ -1,0 +1,48 @@
+using BeldeDor.Abstractions;
+using BeldeDor.Data.Terminal.Entities;
+
+namespace BeldeDor.Data.Terminal.Repositories;
+
+/// <summary>
+/// Lisans durumu, kullanım log'ları ve senkronizasyon yönetimi için repository sözleşmesi.
+/// </summary>
+public interface ILicenseRepository : IRepositoryMarker
+{
+    LicenseInfoEntity? GetLicenseInfo();
+    void UpsertLicenseInfo(LicenseInfoEntity info);
+    /// <summary>
+    /// Stores a row with hashes and balances computed by the caller. DeductUse is the path that
+    /// also changes the balance, all in one transaction.
+    /// </summary>
+    void AddUsageLog(int? testRecordId, string idempotencyKey, int balanceBefore, int balanceAfter, bool wasOffline, string consumedAt, string prevHash, string ownHash);
+    string GetLastOwnHash();
+
+    /// <summary>
+    /// Atomik + idempotent düşüm — tek SQLite transaction'ı içinde:
+    /// (1) idempotency_key zaten varsa hiçbir şey yapmadan (false, balance, consumed, hash) döner;
+    /// (2) yoksa: consumed/balance/dirty + last_known_good_utc + HMAC güncellenir +
+    /// verilen prev_hash ile usage_log row'u eklenir; (true, balance, consumed, hash) döner.
+    /// Bu metot çağrılırken zincir/HMAC güvenlik kontrolleri zaten app/domain katmanında
+    /// yapılmıştır; burada SADECE atomik güncelleme.
+    /// </summary>
+    (bool insertedNew, int balanceAfter, int consumedAfter, string ownHash) DeductUse(
+        int? testRecordId,
+        string idempotencyKey,
+        bool wasOffline,
+        string consumedAt,
+        int expectedConsumedBefore,
+        string newLastKnownGoodUtc,
+        string deviceSerial,
+        string newHmac);
+
+    /// <summary>
+    /// Rows returned here supply the ids later passed to MarkSynced.
+    /// </summary>
+    List<UsageLogEntity> ListUnsynced();
+    void MarkSynced(IEnumerable<int> ids);
+    /// <summary>
+    /// testRecordId is nullable in both write paths, and this reports whether any stored row lacks
+    /// one.
+    /// </summary>
+    bool HasUsageLogWithNullTestRecordId();
+}
