@@ -30,3 +30,8 @@ public interface IRepositoryFactory
     /// </summary>
     T Get<T>() where T : IRepositoryMarker;
 }
+
+/// <summary>Marks the repository interfaces that IRepositoryFactory may hand out.</summary>
+public interface IRepositoryMarker
+{
+}

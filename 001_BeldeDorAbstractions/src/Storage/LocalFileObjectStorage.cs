@@ -1,5 +1,3 @@
-using BeldeDor.Abstractions.Common;
-
 namespace BeldeDor.Abstractions.Storage;
 
 /// <summary>

@@ -338,13 +338,15 @@ public class MdnsDiscoveryService
     }
 
     /// <summary>
-    /// USB slot 直连地址：网关 `192.168.{42+N}.1`（N=0..7）。
+    /// USB slot 直连地址：网关 `192.168.{42+N}.1`（N=0..7）；前两段可由 OV_USB_GATEWAY_PREFIX 改写。
     /// </summary>
     internal static IEnumerable<string> UsbSlotGatewayIps()
     {
+        var prefix = Environment.GetEnvironmentVariable("OV_USB_GATEWAY_PREFIX");
+        if (string.IsNullOrWhiteSpace(prefix)) prefix = "192.168";
         for (int slot = 0; slot <= 7; slot++)
         {
-            yield return $"192.168.{42 + slot}.1";
+            yield return $"{prefix.Trim()}.{42 + slot}.1";
         }
     }
 

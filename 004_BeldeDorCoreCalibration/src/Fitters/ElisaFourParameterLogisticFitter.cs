@@ -54,7 +54,7 @@ public class ElisaFourParameterLogisticFitter : CurveFitterBase
             // The start vector order A, B, C, D must match the order Evaluate reads.
             double[] result = FourParameterLogisticFitter.NelderMeadOptimize(
                 p => ComputeCost(p, signals, concentrations, allWeights),
-                new[] { bottomObs, initialSlope, midConc, topObs }, maxIter: 5000);
+                new[] { bottomObs, initialSlope, midConc, topObs }, maxIterations: 5000);
 
             double A = result[0]; // bottom
             double B = result[1]; // slope

@@ -42,7 +42,7 @@ public class Exponential1Fitter : CurveFitterBase
         double slopeLin, interceptLin;
         // Weights are built over all signals, then picked by the kept indices so each weight stays
         // aligned with its point.
-        if (WeightMode != FitterWeighting.None)
+        if (WeightMode != FitWeightMode.None)
         {
             var allW = BuildWeights(signals);
             var wArr = validIndices.Select(i => allW[i]).ToArray();

@@ -111,7 +111,7 @@ public class Exponential2Fitter : CurveFitterBase
         double bSlope, ln_a;
         // The index list is rebuilt with the same positivity test as the loop above, so the
         // weights line up one-to-one with xsF.
-        if (WeightMode != FitterWeighting.None)
+        if (WeightMode != FitWeightMode.None)
         {
             var sigAll = BuildWeights(signals);
             // 将权重索引仅限于回归有效点

@@ -84,7 +84,7 @@ public class ExponentialWithOffsetFitter : CurveFitterBase
                             }
                             return sum;
                         },
-                        x0, maxIter: 10000);
+                        x0, maxIterations: 10000);
 
                     // The weighted SSE is recomputed from the optimizer result so that all start
                     // points are compared on the same measure.

@@ -57,7 +57,7 @@ public class FiveParameterLogisticFitter : CurveFitterBase
                 {
                     var result = FourParameterLogisticFitter.NelderMeadOptimize(
                         p => ComputeCost(p, signals, concentrations, allW),
-                        x0, maxIter: 20000);
+                        x0, maxIterations: 20000);
                     // The cost is recomputed with the same weights, so results from different
                     // start points are compared on one measure.
                     double cost = ComputeCost(result, signals, concentrations, allW);

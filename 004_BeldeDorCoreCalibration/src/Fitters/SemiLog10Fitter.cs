@@ -60,11 +60,11 @@ public class SemiLog10Fitter : CurveFitterBase
             Parameters = new[] { intercept, slope };
         }
 
-        // Calculate R² on original scale
-        var predictedSignals = new double[signals.Length];
-        for (int i = 0; i < signals.Length; i++)
-            predictedSignals[i] = Evaluate(concentrations[i]);
-        RSquared = CalculateRSquared(signals, predictedSignals);
+        // Calculate R² on original scale, over the points that entered the regression
+        var predictedSignals = new double[validIndices.Length];
+        for (int i = 0; i < validIndices.Length; i++)
+            predictedSignals[i] = Evaluate(concentrations[validIndices[i]]);
+        RSquared = CalculateRSquared(y, predictedSignals);
 
         return true;
     }

@@ -24,7 +24,7 @@ public class LinearFitter : CurveFitterBase
             double a, b;
             // Any mode other than None takes the weighted path. Both paths regress signal on
             // concentration, so a is the intercept and b the slope.
-            if (WeightMode != WeightingMode.None)
+            if (WeightMode != FitWeightMode.None)
             {
                 double[] w = BuildWeights(signals);
                 (a, b) = WeightedSimpleLinear(concentrations, signals, w);
@@ -113,7 +113,7 @@ public class Logarithmic1Fitter : CurveFitterBase
         }
 
         double a, b;
-        if (WeightMode != WeightingMode.None)
+        if (WeightMode != FitWeightMode.None)
         {
             // Weights are built over all points and then picked by index, so each weight stays
             // with its own point.
@@ -214,7 +214,7 @@ public class Logarithmic2Fitter : CurveFitterBase
                 xShifted[i] = Math.Log(concentrations[i] + c);
 
             double a, b;
-            if (WeightMode != WeightingMode.None)
+            if (WeightMode != FitWeightMode.None)
             {
                 // Weights depend only on the signals, so every candidate is scored with the same
                 // weights.
@@ -361,10 +361,8 @@ public class LogitLogFitter : CurveFitterBase
             if (Math.Abs(opt[1]) < 1e-12 || Math.Abs(opt[2] - opt[3]) < 1e-12) return false;
 
             Parameters = opt;
-            double[] predicted = new double[signals.Length];
-            for (int i = 0; i < signals.Length; i++)
-                predicted[i] = Evaluate(concentrations[i]);
-            RSquared = CalculateRSquared(signals, predicted);
+            double[] predicted = valid.Select(i => Evaluate(concentrations[i])).ToArray();
+            RSquared = CalculateRSquared(valid.Select(i => signals[i]).ToArray(), predicted);
             return true;
         }
         catch
