@@ -10,11 +10,11 @@ namespace BeldeDor.Data.Migrations;
 /// Sema:
 ///   CREATE TABLE device_binding_cache (
 ///     id INTEGER NOT NULL PRIMARY KEY,
-///     physical_device_id INTEGER NOT NULL,
-///     fixie_base_identifier INTEGER NOT NULL,
-///     configured_le_id TEXT NOT NULL,
-///     ip_address TEXT NOT NULL,
-///     last_verified_at TEXT NOT NULL
+///     main_product_id INTEGER NOT NULL,
+///     producer_tenant_id INTEGER NOT NULL,
+///     producer_name TEXT NOT NULL,
+///     main_product_name TEXT NOT NULL,
+///     updated_at TEXT NOT NULL
 ///   );
 /// </summary>
 [DbContext(typeof(TerminalDbContext))]
@@ -32,11 +32,11 @@ public class AddDeviceBindingCache : Migration
             columns: table => new
             {
                 id = table.Column<int>(type: "INTEGER", nullable: false),
-                physical_device_id = table.Column<int>(type: "INTEGER", nullable: false),
-                fixie_base_identifier = table.Column<int>(type: "INTEGER", nullable: false),
-                configured_le_id = table.Column<string>(type: "TEXT", nullable: false),
-                ip_address = table.Column<string>(type: "TEXT", nullable: false),
-                last_verified_at = table.Column<string>(type: "TEXT", nullable: false)
+                main_product_id = table.Column<int>(type: "INTEGER", nullable: false),
+                producer_tenant_id = table.Column<int>(type: "INTEGER", nullable: false),
+                producer_name = table.Column<string>(type: "TEXT", nullable: false),
+                main_product_name = table.Column<string>(type: "TEXT", nullable: false),
+                updated_at = table.Column<string>(type: "TEXT", nullable: false)
             },
             constraints: table => table.PrimaryKey("pk_device_binding_cache", x => x.id));
     }

@@ -17,32 +17,29 @@ namespace BeldeDor.Data.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Defaults apply only when an insert omits the column: a row given only the columns
-            // without defaults gets status "active", sample_count 10, critical_level 7 and
-            // consumed_quantity 0. The two date columns never hold NULL, so a missing date cannot
-            // be found with a NULL check.
+            // Every column is NOT NULL; first_offline_at holds "" rather than NULL while no
+            // offline use is counted, so an unset time cannot be found with a NULL check.
             migrationBuilder.CreateTable(
                 name: "reagent_lot_cache",
                 columns: table => new
                 {
                     id = table.Column<int>(type: "INTEGER", nullable: false),
-                    server_lot_id = table.Column<int>(type: "INTEGER", nullable: false),
+                    product_id = table.Column<int>(type: "INTEGER", nullable: false),
                     product_key = table.Column<string>(type: "TEXT", nullable: false),
-                    product_stable_key = table.Column<string>(type: "TEXT", nullable: false),
                     lot_no = table.Column<string>(type: "TEXT", nullable: false),
-                    quota_sync_status = table.Column<string>(type: "TEXT", nullable: false),
-                    status = table.Column<string>(type: "TEXT", nullable: false, defaultValue: "active"),
-                    sample_count = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 10),
-                    critical_level = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 7),
-                    consumed_quantity = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
-                    expiry_date = table.Column<string>(type: "TEXT", nullable: false, defaultValue: ""),
-                    opened_date = table.Column<string>(type: "TEXT", nullable: false, defaultValue: "")
+                    detection_type = table.Column<string>(type: "TEXT", nullable: false),
+                    envelope_json = table.Column<string>(type: "TEXT", nullable: false),
+                    status = table.Column<string>(type: "TEXT", nullable: false),
+                    max_offline_uses = table.Column<int>(type: "INTEGER", nullable: false),
+                    max_offline_days = table.Column<int>(type: "INTEGER", nullable: false),
+                    offline_uses = table.Column<int>(type: "INTEGER", nullable: false),
+                    first_offline_at = table.Column<string>(type: "TEXT", nullable: false),
+                    synced_at = table.Column<string>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
                 {
-                    // The local id is separate from server_lot_id, which has no unique constraint
-                    // here; a lot is unique only by (product_key, lot_no), so inserting the same
-                    // pair twice fails.
+                    // id is the server's lot id, given by the caller; a lot is also unique by
+                    // (product_key, lot_no), so inserting the same pair twice fails.
                     table.PrimaryKey("pk_reagent_lot_cache", x => x.id);
                 });
 

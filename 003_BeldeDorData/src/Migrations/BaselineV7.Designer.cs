@@ -10,8 +10,6 @@ using BeldeDor.Data.Terminal;
 
 namespace BeldeDor.Data.Migrations
 {
-    [DbContext(typeof(TerminalDbContext))]
-    [Migration("20260702000000_BaselineV7")]
     partial class BaselineV7
     {
         /// <inheritdoc />
@@ -564,7 +562,6 @@ namespace BeldeDor.Data.Migrations
                         .HasColumnName("recipe_id");
 
                     b.Property<string>("Remark")
-                        .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("remark");
 
@@ -574,12 +571,10 @@ namespace BeldeDor.Data.Migrations
                         .HasColumnName("sample_id");
 
                     b.Property<string>("SampleInfo")
-                        .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("sample_info");
 
                     b.Property<string>("Status")
-                        .IsRequired()
                         .HasColumnType("TEXT")
                         .HasColumnName("status");
 

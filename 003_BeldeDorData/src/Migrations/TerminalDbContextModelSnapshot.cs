@@ -879,6 +879,34 @@ namespace BeldeDor.Data.Migrations
                         .HasColumnType("TEXT")
                         .HasColumnName("barcode");
 
+                    b.Property<string>("LotNo")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("lot_no");
+
+                    b.Property<string>("Species")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("species");
+
+                    b.Property<string>("PetName")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("pet_name");
+
+                    b.Property<string>("PetDescription")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("pet_description");
+
+                    b.Property<string>("HospitalName")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("hospital_name");
+
+                    b.Property<string>("DoctorName")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("doctor_name");
+
+                    b.Property<string>("PhoneNumber")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("phone_number");
+
                     b.Property<int?>("UserId")
                         .HasColumnType("INTEGER")
                         .HasColumnName("user_id");

@@ -19,13 +19,14 @@ public interface ILicenseRepository : IRepositoryMarker
 
     /// <summary>
     /// Atomik + idempotent düşüm — tek SQLite transaction'ı içinde:
-    /// (1) idempotency_key zaten varsa hiçbir şey yapmadan (false, balance, consumed, hash) döner;
+    /// (1) test kaydı zaten düşülmüşse, bakiye yoksa ya da consumed beklenenden farklıysa hiçbir şey
+    /// yazmadan (false, 0, 0, hata anahtarı) döner;
     /// (2) yoksa: consumed/balance/dirty + last_known_good_utc + HMAC güncellenir +
-    /// verilen prev_hash ile usage_log row'u eklenir; (true, balance, consumed, hash) döner.
+    /// zincirdeki son hash ile usage_log row'u eklenir; (true, balanceBefore, balanceAfter, null) döner.
     /// Bu metot çağrılırken zincir/HMAC güvenlik kontrolleri zaten app/domain katmanında
     /// yapılmıştır; burada SADECE atomik güncelleme.
     /// </summary>
-    (bool insertedNew, int balanceAfter, int consumedAfter, string ownHash) DeductUse(
+    (bool ok, int balanceBefore, int balanceAfter, string? error) DeductUse(
         int? testRecordId,
         string idempotencyKey,
         bool wasOffline,

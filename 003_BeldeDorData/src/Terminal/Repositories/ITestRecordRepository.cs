@@ -73,10 +73,10 @@ public interface ITestRecordRepository : IRepositoryMarker
     /// </summary>
     List<int> FindCompletedRecordIdsWithoutUsageLog();
     /// <summary>
-    /// Operator-joined form of the repair query above, and LicenseKey follows the lotNo fallback
-    /// described there.
+    /// Operator-joined form of the repair query above; the operator is the user's FullName, else
+    /// Username ("" when the user is gone).
     /// </summary>
-    List<(TestRecord Record, string LicenseKey)> ListCompletedWithoutUsageLogWithOperator();
+    List<(TestRecord Record, string OperatorName)> ListCompletedWithoutUsageLogWithOperator();
 
     /// <summary>
     /// Test kaydı nesnesi FK leaf ilişki blokları için (analysis_results,

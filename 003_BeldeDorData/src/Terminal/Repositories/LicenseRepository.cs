@@ -1,6 +1,7 @@
 using BeldeDor.Abstractions;
 using BeldeDor.Abstractions.Hashing;
 using BeldeDor.Data.Terminal.Entities;
+using Microsoft.EntityFrameworkCore;
 
 namespace BeldeDor.Data.Terminal.Repositories;
 

@@ -50,6 +50,7 @@ public class OperationalRepository : IOperationalRepository, IRepositoryMarker
         => _db.SyncQueue
             .Where(s => s.Status == "pending" || (s.Status == "failed" && s.RetryCount < MaxRetries))
             .OrderBy(s => s.CreatedAt)
+            .AsEnumerable()
             .Select(s => (s.Id, s.RecordId ?? 0, s.Action))
             .ToList();
 

@@ -283,11 +283,41 @@ public class TestRecordRepository : ITestRecordRepository, IRepositoryMarker
                     join u in _db.Users on r.UserId equals (int?)u.Id into users
                     from u in users.DefaultIfEmpty()
                     orderby r.CreatedAt descending
-                    select new { Record = r, OperatorName = u != null ? u.DisplayName : (string?)null })
+                    select new { Record = r, OperatorName = u != null ? u.FullName : (string?)null })
             .Take(limit)
             .ToList();
         // Expression trees cannot hold tuple literals, so the tuple is built after the rows are
         // loaded.
+        return rows.Select(x => (x.Record, x.OperatorName)).ToList();
+    }
+
+    /// <summary>
+    /// Newest first; operator is FullName, else Username, "" when the user is gone.
+    /// </summary>
+    public List<(TestRecord Record, string OperatorName)> ListRecentWithOperator(int limit)
+    {
+        var rows = (from r in _db.TestRecords
+                    join u in _db.Users on r.UserId equals (int?)u.Id into users
+                    from u in users.DefaultIfEmpty()
+                    orderby r.Id descending
+                    select new { Record = r, OperatorName = u != null ? (u.FullName ?? u.Username) : "" })
+            .Take(limit)
+            .ToList();
+        return rows.Select(x => (x.Record, x.OperatorName)).ToList();
+    }
+
+    /// <summary>
+    /// ListRecentWithOperator's join over FindCompletedRecordIdsWithoutUsageLog's rows, oldest first.
+    /// </summary>
+    public List<(TestRecord Record, string OperatorName)> ListCompletedWithoutUsageLogWithOperator()
+    {
+        var rows = (from r in _db.TestRecords
+                    where r.CompletionStatus == "completed" && !_db.UsageLogs.Any(l => l.TestRecordId == r.Id)
+                    join u in _db.Users on r.UserId equals (int?)u.Id into users
+                    from u in users.DefaultIfEmpty()
+                    orderby r.Id
+                    select new { Record = r, OperatorName = u != null ? (u.FullName ?? u.Username) : "" })
+            .ToList();
         return rows.Select(x => (x.Record, x.OperatorName)).ToList();
     }
 
