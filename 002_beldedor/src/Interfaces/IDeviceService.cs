@@ -48,10 +48,9 @@ public interface IDeviceService
     Task<string?> GetDeviceSerialAsync();
 
     /// <summary>
-    /// Counts are int, so progress can't report totals past int.MaxValue bytes; progress may be
-    /// null.
+    /// Progress reports the upload percent (0-100) and speed in KB/s; progress may be null.
     /// </summary>
-    Task<bool> PushFirmwareUpdateAsync(string firmwarePath, IProgress<(int bytesSent, int totalBytes)>? progress = null, CancellationToken ct = default);
+    Task<bool> PushFirmwareUpdateAsync(string firmwarePath, IProgress<(int percent, int speedKBps)>? progress = null, CancellationToken ct = default);
     Task<OtaStatus?> GetOtaStatusAsync();
 
     /// <summary>Sets the state of a light channel.</summary>

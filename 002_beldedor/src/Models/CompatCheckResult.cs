@@ -32,10 +32,10 @@ public class CompatCheckResult
         result.LatestKnown = json.RootElement.TryGetProperty("latest_known", out var lt) ? lt.GetString() ?? "" : "";
         result.Message = json.RootElement.TryGetProperty("message", out var msg) ? msg.GetString() ?? "" : "";
         // Only the exact string "unsupported" maps to Unsupported. Any other status text,
-        // including other casings, counts as Supported.
+        // including other casings, counts as Ok.
         result.Outcome = st.GetString() == "unsupported"
             ? CompatOutcome.Unsupported
-            : CompatOutcome.Supported;
+            : CompatOutcome.Ok;
         return result;
     }
 }

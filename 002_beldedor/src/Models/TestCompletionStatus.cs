@@ -2,3 +2,14 @@ namespace beldedor.Models;
 
 /// <summary>Why a test run ended.</summary>
 public enum TestCompletionStatus { Completed, Cancelled, Failed }
+
+public static class TestCompletionStatusExtensions
+{
+    /// <summary>test_records.completion_status 存储值（"completed" / "cancelled" / "failed"）。</summary>
+    public static string ToDbValue(this TestCompletionStatus status) => status switch
+    {
+        TestCompletionStatus.Completed => "completed",
+        TestCompletionStatus.Cancelled => "cancelled",
+        _ => "failed",
+    };
+}

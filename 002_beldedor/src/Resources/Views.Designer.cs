@@ -1944,5 +1944,14 @@ namespace beldedor.Resources {
                 return L("MainWindow_CopyMenuItem");
             }
         }
+
+        /// <summary>
+        ///   查找类似 刷新状态 的本地化字符串。
+        /// </summary>
+        public static string MainWindow_RefreshStatusButton {
+            get {
+                return L("MainWindow_RefreshStatusButton");
+            }
+        }
     }
 }

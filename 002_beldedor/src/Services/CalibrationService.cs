@@ -315,7 +315,7 @@ public class CalibrationService
             }
 
             var fitter = SelectFitter(cal, gridRow, gridCol);
-            var conc = fitter.Invert(signal, grayMean: 0.0);
+            var conc = fitter.Invert(signal, hint: 0.0);
             // NaN or infinity means the signal can't be inverted on this curve, which is reported
             // as out of range rather than as a number.
             if (double.IsNaN(conc) || double.IsInfinity(conc))

@@ -13,7 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
 using BeldeDor.Abstractions.Versioning;
-using BeldeDor.Data.Terminal.Entities;
+using TelemetryEventEntity = BeldeDor.Data.Terminal.Entities.TelemetryEventEntity;
 using beldedor.Interfaces;
 using beldedor.Models;
 using beldedor.Options;
@@ -446,7 +446,7 @@ public class CloudService : ICloudService
         }
     }
 
-    public async Task<Result<Dictionary<string, (string, string, string)>>> UploadRecordsBatchAsync(
+    public async Task<Result<Dictionary<string, (string CloudId, string Status, string Error)>>> UploadRecordsBatchAsync(
         List<TestRecord> records,
         Dictionary<int, List<ConcentrationResult>> resultsByRecordId)
     {
@@ -550,7 +550,7 @@ public class CloudService : ICloudService
         {
             _log.Error(ex, "UploadRecordsBatchAsync 未预期异常");
             return Result<Dictionary<string, (string, string, string)>>.Fail(
-                string.Format(Errors.Cloud_UploadRecordFailed, Errors.Cloud_Cause_HttpError, 0), "Cloud_UploadRecordFailed", ex);
+                string.Format(Errors.Cloud_UploadRecordFailed, string.Format(Errors.Cloud_Cause_HttpError, 0)), "Cloud_UploadRecordFailed", ex);
         }
     }
 
@@ -628,7 +628,7 @@ public class CloudService : ICloudService
         {
             _log.Error(ex, "UploadTelemetryBatchAsync 未预期异常");
             return Result<Dictionary<string, bool>>.Fail(
-                string.Format(Errors.Cloud_UploadTelemetryFailed, Errors.Cloud_Cause_HttpError, 0), "Cloud_UploadTelemetryFailed", ex);
+                string.Format(Errors.Cloud_UploadTelemetryFailed, string.Format(Errors.Cloud_Cause_HttpError, 0)), "Cloud_UploadTelemetryFailed", ex);
         }
     }
 
@@ -771,7 +771,7 @@ public class CloudService : ICloudService
         {
             _log.Error(ex, "UploadImagesBatchAsync 未预期异常");
             return Result<Dictionary<int, string>>.Fail(
-                string.Format(Errors.Cloud_UploadImageFailed, Errors.Cloud_Cause_HttpError, 0), "Cloud_UploadImageFailed", ex);
+                string.Format(Errors.Cloud_UploadImageFailed, string.Format(Errors.Cloud_Cause_HttpError, 0)), "Cloud_UploadImageFailed", ex);
         }
         finally
         {
@@ -1079,7 +1079,7 @@ public class CloudService : ICloudService
         }
     }
 
-    public async Task<Result<(string, string)>> FetchReaderLeaseAsync(string deviceSerial)
+    public async Task<Result<(string signedPayload, string signature)>> FetchReaderLeaseAsync(string deviceSerial)
     {
         if (!await EnsureLoggedInAsync())
         {

@@ -401,7 +401,10 @@ namespace beldedor.Services
             return WithRepos<TestRecord?>(r =>
             {
                 var e = r.Records.FindTestRecord(recordId);
-                return e is null ? null : MapTestRecord(e);
+                if (e is null) return null;
+                var rec = MapTestRecord(e);
+                rec.HasAnalysis = r.Records.HasAnalysisResult(e.Id);
+                return rec;
             });
         }
 
@@ -418,6 +421,7 @@ namespace beldedor.Services
                 {
                     var rec = MapTestRecord(e);
                     rec.OperatorName = opName;
+                    rec.HasAnalysis = r.Records.HasAnalysisResult(e.Id);
                     list.Add(rec);
                 }
                 return list;
@@ -447,9 +451,9 @@ namespace beldedor.Services
         public bool EnsureSyncEnqueued(int recordId, string action, bool reviveDead) =>
             WithRepos(r => r.Operational.EnsureSyncEnqueued(recordId, action, reviveDead));
 
-        public List<(int Id, int RecordId, string Action)> GetPendingSyncItems()
+        public List<(int QueueId, int Id, string SyncType)> GetPendingSyncItems()
         {
-            // Renames the repository's unnamed tuple elements to Id, RecordId and Action.
+            // Renames the repository's (queue id, record id, action) to QueueId, Id and SyncType.
             return WithRepos(r => r.Operational.ListPendingSync()
                 .Select(x => (x.Item1, x.Item2, x.Item3)).ToList());
         }
@@ -598,7 +602,7 @@ namespace beldedor.Services
         /// Deduction runs as one call under the service lock, so no other operation of this service
         /// can interleave with it.
         /// </summary>
-        public (bool deducted, int balanceBefore, int balanceAfter, string? lastOwnHash) DeductUse(
+        public (bool deducted, int balanceBefore, int balanceAfter, string? errorKey) DeductUse(
             int? testRecordId, string idempotencyKey, bool wasOffline, string consumedAt,
             int expectedConsumedBefore, string newLastKnownGoodUtc, string deviceSerial, string newHmac) =>
             WithRepos(r => r.Licenses.DeductUse(testRecordId, idempotencyKey, wasOffline, consumedAt,

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BeldeDor.Core.Calibration;
-using BeldeDor.Data.Terminal.Entities;
+using ReagentLotCacheEntity = BeldeDor.Data.Terminal.Entities.ReagentLotCacheEntity;
 using beldedor.Interfaces;
 using beldedor.Models;
 using beldedor.Resources;
@@ -70,7 +70,7 @@ public sealed class LotGateService
             Log.Warning("lot 验签:producer {Id} 公钥缺失,fail-closed", payload.ProducerId);
             return false;
         }
-        return EnvelopeSigner.Verify(envelopeJson, producerPublic).Ok;
+        return EnvelopeSigner.Verify(envelopeJson, producerPublic).SignatureValid;
     }
 
     private static bool IsOfflineExceeded(ReagentLotCacheEntity lot)

@@ -3,7 +3,6 @@ using beldedor.Interfaces;
 using beldedor.Models;
 using beldedor.Options;
 using beldedor.Resources;
-using BeldeDor.Data.Terminal.Entities;
 using Serilog;
 
 namespace beldedor.Services

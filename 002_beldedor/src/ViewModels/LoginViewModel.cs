@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using beldedor.Data;
 using beldedor.Interfaces;
 using beldedor.Models;
 using beldedor.Resources;
@@ -161,7 +160,7 @@ public partial class LoginViewModel : ObservableObject
         {
             // Only shown when the reported latest version is strictly newer than the running one;
             // equal or older leaves UpdateNudge null.
-            UpdateNudge = string.Format(Views.Login_UpdateNudge, result.LatestKnown);
+            UpdateNudge = string.Format(Resources.Views.Login_UpdateNudge, result.LatestKnown);
         }
     }
 
