@@ -22,6 +22,8 @@ public abstract class StubHttpServer : IDisposable
             throw new ArgumentException($"stand-ins listen on loopback only, not {url}");
         Url = $"http://{host}:{uri.Port}/";
         _listener.Prefixes.Add(Url);
+        // Requests addressed to localhost (the terminal's default algorithm URL) carry that host name.
+        if (host == "127.0.0.1") _listener.Prefixes.Add($"http://localhost:{uri.Port}/");
     }
 
     public void Start()

@@ -12,12 +12,20 @@ public class ActivationServiceTests
     static Loopback Cloud(string activate, Func<bool> registerOk) => new((ctx, _) => ctx.Request.Url!.AbsolutePath switch
     {
         "/api/v1/auth/login" => Loopback.Json(ctx, 200, "{\"token\":\"tok\",\"role\":\"operator\"}"),
-        "/api/v1/devices/activate" when activate == "abort" => Task.Run(() => ctx.Response.Abort()),
+        "/api/v1/devices/activate" when activate == "abort" => Cut(ctx),
         "/api/v1/devices/activate" when activate == "ok" => Loopback.Json(ctx, 200, "{\"deviceSerial\":\"OV-ACT-1\",\"claimToken\":\"c1\"}"),
         "/api/v1/devices/activate" => Loopback.Json(ctx, 400, "{\"error\":\"" + activate + "\"}"),
         "/api/v1/devices/register" => Loopback.Json(ctx, registerOk() ? 200 : 500, "{}"),
         _ => Loopback.Json(ctx, 404, "{}"),
     });
+
+    /// <summary>Promises 100 bytes, sends 2, drops the connection.</summary>
+    static async Task Cut(HttpListenerContext ctx)
+    {
+        ctx.Response.ContentLength64 = 100;
+        await ctx.Response.OutputStream.WriteAsync(new byte[] { 0x7B, 0x22 });
+        ctx.Response.Abort();
+    }
 
     [Theory]
     [InlineData("ok", true, null, null)]
