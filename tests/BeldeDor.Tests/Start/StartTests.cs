@@ -103,7 +103,7 @@ public class StartTests
         CultureState.Set(new CultureInfo(culture));
         try
         {
-            Assert.All(new[] { Messages.Caption_Info, Common.Status_Connected, Errors.Generic_OperationFailed,
+            Assert.All(new[] { Messages.Caption_Info, Common.Status_Connected, Errors.Login_InvalidCredentials,
                                ExecutionLog.Recipe_StepFailed, Views.App_LoginTitle },
                 text => Assert.False(string.IsNullOrWhiteSpace(text)));
         }
