@@ -70,13 +70,18 @@ public partial class App : Application
 
     private async Task<bool> TryStartWebShellAsync()
     {
+        var frontend = Path.Combine(AppContext.BaseDirectory, "frontend");
+        if (!File.Exists(Path.Combine(frontend, "index.html")))
+        {
+            Log.Warning("前端目錄缺失：{Dir}", frontend);
+            return false;
+        }
         var shell = new WebShellWindow();
         try
         {
             MainWindow = shell;
             shell.Show();
-            await shell.InitializeAsync(Services.GetRequiredService<FenrevelBackend>(),
-                Path.Combine(AppContext.BaseDirectory, "frontend"));
+            await shell.InitializeAsync(Services.GetRequiredService<FenrevelBackend>(), frontend);
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             return true;
         }

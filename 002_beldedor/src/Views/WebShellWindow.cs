@@ -24,11 +24,9 @@ public sealed class WebShellWindow : Window
         Closed += (_, _) => _bridge?.Dispose();
     }
 
-    /// <summary>前端目錄不存在或 WebView2 runtime 缺失時拋出，由 App 回退經典窗口。</summary>
+    /// <summary>WebView2 runtime 缺失時拋出，由 App 回退經典窗口。</summary>
     public async Task InitializeAsync(IFenrevelBackend backend, string frontendDirectory)
     {
-        if (!File.Exists(Path.Combine(frontendDirectory, "index.html")))
-            throw new DirectoryNotFoundException(frontendDirectory);
         _bridge = new FenrevelWebViewBridge(_view, backend);
         backend.EventRaised += _bridge.Publish;
         backend.ImageRootChanged += _bridge.RemapImageRoot;
