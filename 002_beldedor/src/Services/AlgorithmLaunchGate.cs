@@ -66,7 +66,7 @@ public class AlgorithmLaunchGate
         {
             var manifest = IntegrityManifest.ReadFromFile(_manifestPath);
             if (manifest == null) return Refused("manifest_missing");
-            using var pub = LoadOemPublicKey(_oem);
+            using var pub = FirmwareUpdateService.LoadOemPublicKey(_oem?.Current.Security.RsaPublicKeyPath);
             if (pub == null) return Refused("manifest_key_missing");
             if (!manifest.VerifySignature(pub)) return Refused("manifest_signature_invalid");
             if (!manifest.VerifyAgainstExe(File.ReadAllBytes(ExePath))) return Refused("manifest_hash_mismatch");
@@ -84,21 +84,5 @@ public class AlgorithmLaunchGate
     {
         _log.Warning("算法 exe 启动被闸门拒绝: {Reason}（{Exe}）", reason, ExePath);
         return AlgorithmLaunchDecision.Refuse(reason);
-    }
-
-    /// <summary>OEM profile 的 rsa_public_key_path（相对程序目录）；未配/缺失/无效 → null（fail-closed）。</summary>
-    internal static RSA? LoadOemPublicKey(OemProfileService? oem)
-    {
-        var rel = oem?.Current.Security.RsaPublicKeyPath;
-        if (string.IsNullOrEmpty(rel)) return null;
-        var full = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, rel);
-        if (!File.Exists(full)) return null;
-        try
-        {
-            var rsa = RSA.Create();
-            rsa.ImportFromPem(File.ReadAllText(full));
-            return rsa;
-        }
-        catch { return null; }
     }
 }

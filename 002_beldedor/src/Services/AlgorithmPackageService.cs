@@ -47,7 +47,7 @@ public class AlgorithmPackageService
             return null;
         }
         var pkg = dl.Value;
-        using (var pub = AlgorithmLaunchGate.LoadOemPublicKey(_oem))
+        using (var pub = FirmwareUpdateService.LoadOemPublicKey(_oem?.Current.Security.RsaPublicKeyPath))
         {
             if (pub == null || !AlgorithmPackageVerifier.Verify(pkg, pub))
             {

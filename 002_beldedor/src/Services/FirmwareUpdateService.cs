@@ -62,9 +62,11 @@ public class FirmwareUpdateService
     private string? OemPublicKeyPath() => _oem?.Current.Security.RsaPublicKeyPath;
 
     /// <summary>从程序目录加载 OEM 公钥(PEM)。null = 没配/读失败。</summary>
-    private RSA? LoadOemPublicKey()
+    private RSA? LoadOemPublicKey() => LoadOemPublicKey(OemPublicKeyPath());
+
+    /// <summary>同上，按 OEM profile 的相对路径（算法闸门与算法包验签共用）。</summary>
+    internal static RSA? LoadOemPublicKey(string? rel)
     {
-        var rel = OemPublicKeyPath();
         if (string.IsNullOrEmpty(rel)) return null;
         var full = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, rel);
         if (!File.Exists(full)) return null;
