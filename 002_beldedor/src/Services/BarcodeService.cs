@@ -22,31 +22,38 @@ public static partial class BarcodeService
         {
             if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath)) return null;
 
-            using var fs = File.OpenRead(imagePath);
-            // OnLoad decodes all pixels now, so the bitmap stays usable after the file stream is
-            // disposed.
-            var source = BitmapFrame.Create(fs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-
-            // 原图优先
-            var rgb = ToRgb24(source, out var width, out var height);
-            var text = DecodeFromRgb(rgb, width, height);
-            if (text != null) return text;
-
-            // 缩放回退：取上部 35% 行，放大 2 倍后再识别一次
-            int cropHeight = (int)(height * 0.35);
-            var cropped = new byte[rgb.Length / height * cropHeight];
-            // ToRgb24 packs rows without padding, so stride is width×3, e.g. width 800 gives 2400
-            // bytes per row.
-            int stride = rgb.Length / height;
-            // Rows are contiguous, so the first stride×cropHeight bytes are exactly the top band.
-            Array.Copy(rgb, 0, cropped, 0, stride * cropHeight);
-            return DecodeFromRgb(ScaleRgb(cropped, width, cropHeight, 2), width * 2, cropHeight * 2);
+            return DecodeFile(imagePath);
         }
         catch (Exception ex)
         {
             Log.Debug(ex, "条码识别异常（按无条码处理）: {Path}", imagePath);
             return null;
         }
+    }
+
+    /// <summary>WPF 解码单独成方法：缺 WPF 的环境里（JIT 时）异常也落入 Decode 的 catch，按无条码处理。</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static string? DecodeFile(string imagePath)
+    {
+        using var fs = File.OpenRead(imagePath);
+        // OnLoad decodes all pixels now, so the bitmap stays usable after the file stream is
+        // disposed.
+        var source = BitmapFrame.Create(fs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+
+        // 原图优先
+        var rgb = ToRgb24(source, out var width, out var height);
+        var text = DecodeFromRgb(rgb, width, height);
+        if (text != null) return text;
+
+        // 缩放回退：取上部 35% 行，放大 2 倍后再识别一次
+        int cropHeight = (int)(height * 0.35);
+        var cropped = new byte[rgb.Length / height * cropHeight];
+        // ToRgb24 packs rows without padding, so stride is width×3, e.g. width 800 gives 2400
+        // bytes per row.
+        int stride = rgb.Length / height;
+        // Rows are contiguous, so the first stride×cropHeight bytes are exactly the top band.
+        Array.Copy(rgb, 0, cropped, 0, stride * cropHeight);
+        return DecodeFromRgb(ScaleRgb(cropped, width, cropHeight, 2), width * 2, cropHeight * 2);
     }
 
     /// <summary>源格式统一转 Rgb24 像素（下游 R=G=B 灰度时亮度即原像素值）；返回 24bpp 行紧凑缓冲。</summary>
