@@ -1,4 +1,6 @@
+using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using beldedor.Services;
 using beldedor.WebUI;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,11 +16,36 @@ static class TestHost
 {
     public const string AdminPassword = "admin-pass-2";
 
-    public static IServiceProvider Start()
+    /// <summary>
+    /// A test acting as the OEM or producer hands in its public key or key ring folder: they go into
+    /// the profile's security section only while the provider starts (the profile is read then), and
+    /// the profile is put back as it was right after.
+    /// </summary>
+    public static IServiceProvider Start(RSA? oemKey = null, string? producerKeyRing = null)
     {
         Environment.SetEnvironmentVariable("OV_USB_GATEWAY_PREFIX", "127.0");
-        Environment.SetEnvironmentVariable("OV_DATA_DIR", Directory.CreateTempSubdirectory("beldedor-").FullName);
-        return AppStartup.Start();
+        var dataDir = Directory.CreateTempSubdirectory("beldedor-").FullName;
+        Environment.SetEnvironmentVariable("OV_DATA_DIR", dataDir);
+        if (oemKey == null && producerKeyRing == null) return AppStartup.Start();
+
+        var profile = Path.Combine(AppContext.BaseDirectory, "oem_profile.json");
+        var original = File.ReadAllText(profile);
+        var stamp = File.GetLastWriteTimeUtc(profile);
+        var node = JsonNode.Parse(original)!;
+        if (oemKey != null)
+        {
+            var pem = Path.Combine(dataDir, "oem_pub.pem");
+            File.WriteAllText(pem, oemKey.ExportSubjectPublicKeyInfoPem());
+            node["security"]!["rsa_public_key_path"] = pem;
+        }
+        if (producerKeyRing != null) node["security"]!["producer_key_ring_path"] = producerKeyRing;
+        File.WriteAllText(profile, node.ToJsonString());
+        try { return AppStartup.Start(); }
+        finally
+        {
+            File.WriteAllText(profile, original);
+            File.SetLastWriteTimeUtc(profile, stamp);
+        }
     }
 
     public static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);

@@ -40,7 +40,7 @@ public class ActivationServiceTests
         try
         {
             using var cloud = Cloud(activate, () => registerOk);
-            var sp = AlgorithmTestHost.Start();
+            var sp = TestHost.Start();
             sp.GetRequiredService<ICloudService>().ServerUrl = cloud.Url;
             var svc = sp.GetRequiredService<ActivationService>();
 

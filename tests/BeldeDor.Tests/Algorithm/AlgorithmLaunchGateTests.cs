@@ -47,7 +47,7 @@ public class AlgorithmLaunchGateTests
         Environment.SetEnvironmentVariable("OV_DEV", devFlag ? "1" : null);
         try
         {
-            var sp = AlgorithmTestHost.Start(oem);
+            var sp = TestHost.Start(oem);
             var proc = sp.GetRequiredService<AlgorithmProcessService>();
             (bool, string?)? seen = null;
             proc.StatusChanged += (ok, why) => seen = (ok, why);

@@ -30,7 +30,7 @@ public class AlgorithmPackageServiceTests
                 _ => Loopback.Json(ctx, 200, "{}"),
             };
         });
-        var sp = AlgorithmTestHost.Start(oem);
+        var sp = TestHost.Start(oem);
         var cloudService = sp.GetRequiredService<ICloudService>();
         cloudService.ServerUrl = cloud.Url;
         Assert.True((await cloudService.LoginAsync("op", "pw")).IsSuccess);

@@ -25,7 +25,7 @@ public class AnalysisServiceTests
     {
         using var algo = new Loopback((ctx, _) => Loopback.Json(ctx, 200, ctx.Request.Url!.AbsolutePath == "/health" ? "{\"status\":\"ok\"}" :
             "{\"success\":true,\"num_dots_detected\":1,\"dots\":[{\"dot_index\":0,\"grid_row\":1,\"grid_col\":1,\"radius\":30,\"gray_mean\":120.5}]}"));
-        var a = Analysis(AlgorithmTestHost.Start(), algo.Url);
+        var a = Analysis(TestHost.Start(), algo.Url);
 
         Assert.True(await a.CheckHealthAsync());
         var one = await a.AnalyzeWithGracefulDegradationAsync(Frame("a.jpg"), 4, 20, 80, "grid", "", "{\"k\":1}");
@@ -50,7 +50,7 @@ public class AnalysisServiceTests
     public async Task Engine_error_is_returned_as_failure(int status, string body, string error)
     {
         using var algo = new Loopback((ctx, _) => Loopback.Json(ctx, status, body));
-        var a = Analysis(AlgorithmTestHost.Start(), algo.Url);
+        var a = Analysis(TestHost.Start(), algo.Url);
 
         var r = await a.AnalyzeWithGracefulDegradationAsync(Frame("a.jpg"), 4, 20, 80, "grid", null, null);
 
@@ -61,7 +61,7 @@ public class AnalysisServiceTests
     [Fact]
     public async Task Unreachable_service_degrades_and_health_is_false()
     {
-        var a = Analysis(AlgorithmTestHost.Start(), $"http://127.0.0.1:{Loopback.FreePort()}");
+        var a = Analysis(TestHost.Start(), $"http://127.0.0.1:{Loopback.FreePort()}");
 
         var r = await a.AnalyzeWithGracefulDegradationAsync(Frame("a.jpg"), 4, 20, 80, "grid", null, null);
 

@@ -42,16 +42,12 @@ public sealed class Parties : IDisposable
     public AlgorithmServer Algorithm { get; }
 
     readonly string _root = Directory.CreateTempSubdirectory("beldedor-e2e-").FullName;
-    readonly string _profilePath = Path.Combine(AppContext.BaseDirectory, "oem_profile.json");
-    readonly string? _profile;
 
     public Parties()
     {
-        _profile = File.Exists(_profilePath) ? File.ReadAllText(_profilePath) : null;
         CloudDir = Path.Combine(_root, "cloud");
         Jpeg = Path.Combine(_root, "strip.jpg");
         WriteStripJpeg(Jpeg);
-        File.WriteAllText(Path.Combine(_root, "oem_pub.pem"), Oem.ExportSubjectPublicKeyInfoPem());
 
         Write("accounts.json", new[] { new { username = "op", password = "pw", role = "operator" } });
         Write("producers.json", new[] { new { producerTenantId = ProducerId, producerName = Producer } });
@@ -123,13 +119,7 @@ public sealed class Parties : IDisposable
     public async Task<(IServiceProvider Services, FenrevelBackend Backend)> StartAsync(bool cloudLogin = false)
     {
         Ring = Directory.CreateTempSubdirectory("beldedor-ring-").FullName;
-        File.WriteAllText(_profilePath, JsonSerializer.Serialize(new
-        {
-            network_defaults = new { default_device_ip = ReaderIp, usb_device_ip = "127.0.0.5" },
-            service_defaults = new { default_algorithm_url = "http://127.0.0.1:8000", default_cloud_server_url = CloudUrl },
-            security = new { key_provider_mode = "software", rsa_public_key_path = Path.Combine(_root, "oem_pub.pem"), producer_key_ring_path = Ring },
-        }));
-        var services = TestHost.Start();
+        var services = TestHost.Start(Oem, Ring);
         File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("OV_DATA_DIR")!, "device_serial.txt"), Serial);
         var backend = await TestHost.AdminAsync(services);
         if (cloudLogin) await backend.Call("cloud.login", new { server = CloudUrl, username = "op", password = "pw" });
@@ -155,6 +145,5 @@ public sealed class Parties : IDisposable
     public void Dispose()
     {
         Cloud.Dispose(); Reader.Dispose(); Algorithm.Dispose();
-        if (_profile != null) File.WriteAllText(_profilePath, _profile);
     }
 }
