@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json;
 using beldedor.Options;
 using Microsoft.Extensions.Options;
 using Serilog;
@@ -103,21 +102,8 @@ public class AlgorithmProcessService
         return ok;
     }
 
-    private async Task<bool> ProbeAsync()
-    {
-        try
-        {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(_opt.HealthCheckTimeoutSeconds));
-            using var resp = await _http.GetAsync(ServiceUrl.TrimEnd('/') + "/health", cts.Token);
-            if (!resp.IsSuccessStatusCode) return false;
-            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(cts.Token));
-            return doc.RootElement.TryGetProperty("status", out var s) && s.GetString() == "ok";
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    private Task<bool> ProbeAsync() =>
+        AnalysisService.ProbeHealthAsync(_http, ServiceUrl, TimeSpan.FromSeconds(_opt.HealthCheckTimeoutSeconds));
 
     private void Fail(string stage, string? reason, Exception? ex = null)
     {

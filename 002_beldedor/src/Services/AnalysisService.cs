@@ -35,19 +35,22 @@ public class AnalysisService : IAnalysisService
 
     private string Url(string path) => ApiUrl.TrimEnd('/') + path;
 
-    public async Task<bool> CheckHealthAsync()
+    public Task<bool> CheckHealthAsync() => ProbeHealthAsync(_http, ApiUrl, _healthTimeout);
+
+    /// <summary>GET {baseUrl}/health 应答 {"status":"ok"} 即就绪；任何失败为 false（进程管理的探测共用）。</summary>
+    internal static async Task<bool> ProbeHealthAsync(HttpClient http, string baseUrl, TimeSpan timeout)
     {
         try
         {
-            using var cts = new CancellationTokenSource(_healthTimeout);
-            using var resp = await _http.GetAsync(Url("/health"), cts.Token);
+            using var cts = new CancellationTokenSource(timeout);
+            using var resp = await http.GetAsync(baseUrl.TrimEnd('/') + "/health", cts.Token);
             if (!resp.IsSuccessStatusCode) return false;
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(cts.Token));
             return doc.RootElement.TryGetProperty("status", out var s) && s.GetString() == "ok";
         }
         catch (Exception ex)
         {
-            _log.Debug(ex, "算法服务健康探测失败: {Url}", ApiUrl);
+            Log.Debug(ex, "算法服务健康探测失败: {Url}", baseUrl);
             return false;
         }
     }
