@@ -119,6 +119,11 @@ public partial class App : Application
             return;
         }
 
+        // 先建主窗口（設置頁 VM 訂閱算法狀態），再啟會話服務，否則閘門拒絕事件無人收到。
+        var main = new MainWindow();
+        MainWindow = main;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+
         // 與網頁端登錄一致：會話級服務（各自冪等）。
         try
         {
@@ -130,10 +135,6 @@ public partial class App : Application
         {
             Log.Warning(ex, "登錄後服務啟動部分失敗（不阻斷會話）");
         }
-
-        var main = new MainWindow();
-        MainWindow = main;
-        ShutdownMode = ShutdownMode.OnMainWindowClose;
         main.Show();
     }
 

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BeldeDor.Tests;
 
 /// <summary>
-/// The program's own start (AppStartup.Start → AddBeldeDorServices) on a new data folder. The OEM
+/// The program's own start (AppStartup.Start → AddBeldeDorServices) on a data folder not made yet. The OEM
 /// profile beside the tests (oem_profile.json) and OV_USB_GATEWAY_PREFIX=127.0 point every address
 /// the code names at loopback.
 /// </summary>
@@ -24,8 +24,9 @@ static class TestHost
     public static IServiceProvider Start(RSA? oemKey = null, string? producerKeyRing = null)
     {
         Environment.SetEnvironmentVariable("OV_USB_GATEWAY_PREFIX", "127.0");
-        var dataDir = Directory.CreateTempSubdirectory("beldedor-").FullName;
-        Environment.SetEnvironmentVariable("OV_DATA_DIR", dataDir);
+        // A data folder that does not exist yet, as on a new machine.
+        var root = Directory.CreateTempSubdirectory("beldedor-").FullName;
+        Environment.SetEnvironmentVariable("OV_DATA_DIR", Path.Combine(root, "app_data"));
         if (oemKey == null && producerKeyRing == null) return AppStartup.Start();
 
         var profile = Path.Combine(AppContext.BaseDirectory, "oem_profile.json");
@@ -34,7 +35,7 @@ static class TestHost
         var node = JsonNode.Parse(original)!;
         if (oemKey != null)
         {
-            var pem = Path.Combine(dataDir, "oem_pub.pem");
+            var pem = Path.Combine(root, "oem_pub.pem");
             File.WriteAllText(pem, oemKey.ExportSubjectPublicKeyInfoPem());
             node["security"]!["rsa_public_key_path"] = pem;
         }

@@ -18,6 +18,7 @@ namespace beldedor.Services
             // 須在任何服務建立數據目錄之前（AppPaths 建構即建目錄）。
             AppPaths.EnsureMigrated();
             var dataDir = AppPaths.GetBaseDataPath();
+            Directory.CreateDirectory(dataDir); // 新機首啟：數據目錄須在開庫前存在
 
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()

@@ -201,6 +201,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     var fw = await _device.GetFirmwareVersionAsync();
                     if (fw != null) Settings.UpdateDeviceFirmwareVersion(fw);
+                    DeviceSerialProvider.CorrectFromDevice(AppPaths.GetBaseDataPath(), await _device.GetDeviceSerialAsync());
                     Log.Information("经典界面启动自动回连成功：{Host}", _device.Host);
                 }
                 else

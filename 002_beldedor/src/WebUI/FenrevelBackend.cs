@@ -290,6 +290,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             var fw = await _device.GetFirmwareVersionAsync();
             if (fw != null) device["firmware"] = fw;
             _lastFirmware = fw ?? _lastFirmware;
+            DeviceSerialProvider.CorrectFromDevice(_paths.BaseDataPath, await _device.GetDeviceSerialAsync());
         }
         PublishSystem(new Dictionary<string, object?> { ["devices"] = DevicesSnapshot() });
         return device; // 禁止 null
@@ -309,6 +310,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             {
                 var fw = await _device.GetFirmwareVersionAsync();
                 _lastFirmware = fw ?? _lastFirmware;
+                DeviceSerialProvider.CorrectFromDevice(_paths.BaseDataPath, await _device.GetDeviceSerialAsync());
                 _connectingHost = null;
                 PublishSystem(new Dictionary<string, object?> { ["devices"] = DevicesSnapshot() });
                 Serilog.Log.Information("Fenrevel 启动自动回连成功：{Host}", _device.Host);

@@ -52,7 +52,6 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
     public async Task Strip_check_reads_the_reader_gate_and_keeps_the_preference()
     {
         var (_, backend) = await parties.StartAsync();
-        await backend.Call("devices.connect", new { deviceId = Parties.ReaderIp });
         var got = Dict(await backend.Call("devices.stripCheckGet"));
         Assert.Equal((false, (int?)1, true), ((bool)got["pref"]!, (int?)got["device"], (bool)got["supported"]!));
 
@@ -84,9 +83,11 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
     }
 
     [Fact]
-    public async Task Projects_sync_caches_producer_keys_products_lots_and_fits_the_signed_calibration()
+    public async Task Projects_sync_for_the_connected_readers_serial_caches_producer_keys_products_lots_and_fits_the_signed_calibration()
     {
         var (services, backend) = await parties.StartAsync();
+        // devices.connect (in StartAsync) took the serial the reader reports in place of the generated one.
+        Assert.Equal(Parties.Serial, services.GetRequiredService<IDeviceSerialProvider>().Serial);
         // Saved credentials, as cloud.login leaves them: projects.sync signs in with them itself.
         var db = services.GetRequiredService<IDatabaseService>();
         db.SetConfig("cloud_username", "op");
@@ -132,7 +133,6 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
     public async Task Tasks_start_with_a_signed_lot_stops_at_the_licence_check_and_leaves_no_task()
     {
         var (_, backend) = await parties.StartAsync(cloudLogin: true);
-        await backend.Call("devices.connect", new { deviceId = Parties.ReaderIp });
         var refused = await Assert.ThrowsAsync<FrontendException>(() => backend.Call("tasks.start", new
         {
             requestId = "r-1", projectId = Parties.ProductKey, batch = Parties.LotNo, species = "canine",

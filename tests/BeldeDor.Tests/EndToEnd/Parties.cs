@@ -115,13 +115,13 @@ public sealed class Parties : IDisposable
         return file;
     }
 
-    /// <summary>The program's start on a new data folder with this reader's serial, the admin signed in, optionally signed in to the cloud.</summary>
+    /// <summary>The program's start on a new data folder, the admin signed in, the reader connected (its serial taken from it), optionally signed in to the cloud.</summary>
     public async Task<(IServiceProvider Services, FenrevelBackend Backend)> StartAsync(bool cloudLogin = false)
     {
         Ring = Directory.CreateTempSubdirectory("beldedor-ring-").FullName;
         var services = TestHost.Start(Oem, Ring);
-        File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("OV_DATA_DIR")!, "device_serial.txt"), Serial);
         var backend = await TestHost.AdminAsync(services);
+        await backend.Call("devices.connect", new { deviceId = ReaderIp });
         if (cloudLogin) await backend.Call("cloud.login", new { server = CloudUrl, username = "op", password = "pw" });
         return (services, backend);
     }
