@@ -229,6 +229,19 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
         Assert.Contains(parties.Cloud.Telemetry, e => Str(e, "eventType") == "app.startup");
     }
 
+    /// <summary>The product's recipe run past the licence check, as a detection runs it.</summary>
+    static Task<RecipeResult> DetectAsync(IServiceProvider services)
+    {
+        var recipe = new Recipe
+        {
+            RecipeId = "product_1_v1", RecipeName = "A7 canine allergen", ProductKey = Parties.ProductKey, AlgorithmType = "matrix_grid",
+            ProductId = 1, ProducerTenantId = Parties.ProducerId, ProducerName = Parties.Producer, ProductVersionSeq = 1, CalibrationVersion = "1.0",
+            Steps = new(JsonSerializer.Deserialize<List<RecipeStep>>(Parties.RecipeJson)!),
+        };
+        var db = services.GetRequiredService<IDatabaseService>();
+        return services.GetRequiredService<RecipeExecutorService>().ExecuteAsync(recipe, db.GetUsers()[0].Id, "S-REC", Parties.LotNo);
+    }
+
     /// <summary>
     /// The code behind the licence check, called directly (a detection through the backend ends at the
     /// check): lights, capture, analysis by the algorithm stand-in, concentrations, record and image.
@@ -238,15 +251,9 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
     {
         var (services, _) = await parties.StartAsync();
         var db = services.GetRequiredService<IDatabaseService>();
-        var recipe = new Recipe
-        {
-            RecipeId = "product_1_v1", RecipeName = "A7 canine allergen", ProductKey = Parties.ProductKey, AlgorithmType = "matrix_grid",
-            ProductId = 1, ProducerTenantId = Parties.ProducerId, ProducerName = Parties.Producer, ProductVersionSeq = 1, CalibrationVersion = "1.0",
-            Steps = new(JsonSerializer.Deserialize<List<RecipeStep>>(Parties.RecipeJson)!),
-        };
         var shots = parties.Reader.Counter;
 
-        var result = await services.GetRequiredService<RecipeExecutorService>().ExecuteAsync(recipe, db.GetUsers()[0].Id, "S-REC", Parties.LotNo);
+        var result = await DetectAsync(services);
 
         Assert.True(result.IsSuccess, result.Error);
         Assert.Equal((1, "on", shots + 1), (parties.Reader.WhiteLight, (string?)parties.Reader.Lights["white"]["state"], parties.Reader.Counter));
@@ -263,5 +270,31 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
         Assert.Equal(100, concentrations.Count);
         Assert.All(concentrations, c => Assert.Equal(c.Signal * 2, c.Concentration!.Value, 6));
         Assert.Contains(concentrations, c => c.Signal > 20);
+    }
+
+    [Fact]
+    public async Task Reports_preview_shows_the_final_grades_and_advice_and_a_grade_revision_changes_them()
+    {
+        var (services, backend) = await parties.StartAsync();
+        var id = (await DetectAsync(services)).RecordId!.Value.ToString();
+        await backend.Call("records.updateReview", new { recordId = id, clinicalAdvice = "Recheck in two weeks" });
+        static int[] Grades(object? record) => Assert.IsType<int[]>(Dict(Dict(record)["result"])["finalGrades"]);
+        async Task<JsonElement> Report()
+        {
+            var html = (string)Dict(await backend.Call("reports.preview", new { recordId = id }))["html"]!;
+            var data = System.Text.RegularExpressions.Regex.Match(html, "id=\"a7-data\"[^>]*>([A-Za-z0-9+/=]+)<").Groups[1].Value;
+            return JsonDocument.Parse(Convert.FromBase64String(data)).RootElement;
+        }
+
+        var grades = Grades(await backend.Call("records.get", new { recordId = id }));
+        Assert.Contains(grades, g => g > 0);
+        var report = await Report();
+        Assert.Equal(grades, report.GetProperty("final_grades").EnumerateArray().Select(g => g.GetInt32()));
+        Assert.Equal("Recheck in two weeks", report.GetProperty("clinical_advice").GetString());
+
+        var revised = (grades[0] + 1) % 5;
+        await backend.Call("records.updateReview", new { recordId = id, revisions = new[] { new { position = "A1", finalGrade = revised, reason = "visual check" } } });
+        Assert.Equal(revised, Grades(await backend.Call("records.get", new { recordId = id }))[0]);
+        Assert.Equal(revised, (await Report()).GetProperty("final_grades")[0].GetInt32());
     }
 }
