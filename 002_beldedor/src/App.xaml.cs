@@ -14,8 +14,8 @@ using Serilog;
 namespace beldedor;
 
 /// <summary>
-/// 程序入口：AppStartup（非 WPF 步驟）→ 異常處理 → 皮膚 → WebShell（WebView2 SPA）；WebShell 起不來時
-/// 回退經典窗口流程（激活 → 登錄 → 必要時改密 → 主窗口）。任何啟動失敗：提示並以 1 退出。
+/// 程序入口：AppStartup（非 WPF 步骤）→ 异常处理 → 皮肤 → WebShell（WebView2 SPA）；WebShell 起不来时
+/// 回退经典窗口流程（激活 → 登录 → 必要时改密 → 主窗口）。任何启动失败：提示并以 1 退出。
 /// </summary>
 public partial class App : Application
 {
@@ -30,7 +30,7 @@ public partial class App : Application
             var telemetry = Services.GetRequiredService<TelemetryService>();
             DispatcherUnhandledException += (_, args) =>
             {
-                Log.Error(args.Exception, "UI 線程未處理異常");
+                Log.Error(args.Exception, "UI 线程未处理异常");
                 telemetry.CaptureCrash(args.Exception);
                 FenrevelDialog.Show(Messages.UnhandledException_Body, Messages.Caption_Error,
                     MessageBoxButton.OK, MessageBoxImage.Error);
@@ -39,15 +39,10 @@ public partial class App : Application
             AppDomain.CurrentDomain.UnhandledException += (_, args) =>
             {
                 var ex = args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject?.ToString());
-                Log.Fatal(ex, "未處理異常，程序即將退出");
+                Log.Fatal(ex, "未处理异常，程序即将退出");
                 telemetry.CaptureCrash(ex);
                 Log.CloseAndFlush();
                 MessageBox.Show(Messages.FatalException_Body, Messages.Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
-            };
-            TaskScheduler.UnobservedTaskException += (_, args) =>
-            {
-                Log.Warning(args.Exception, "未觀察的任務異常");
-                args.SetObserved();
             };
             FenrevelTheme.Apply(false);
             telemetry.CaptureStartup();
@@ -61,7 +56,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            Log.Fatal(ex, "啟動失敗");
+            Log.Fatal(ex, "启动失败");
             Log.CloseAndFlush();
             MessageBox.Show($"{Messages.StartupFailed_Body}\n{ex.Message}", "BeldeDor", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
@@ -73,7 +68,7 @@ public partial class App : Application
         var frontend = Path.Combine(AppContext.BaseDirectory, "frontend");
         if (!File.Exists(Path.Combine(frontend, "index.html")))
         {
-            Log.Warning("前端目錄缺失：{Dir}", frontend);
+            Log.Warning("前端目录缺失：{Dir}", frontend);
             return false;
         }
         var shell = new WebShellWindow();
@@ -87,14 +82,14 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "WebShell 初始化失敗，回退經典界面");
+            Log.Error(ex, "WebShell 初始化失败，回退经典界面");
             MainWindow = null;
             shell.Close();
             return false;
         }
     }
 
-    /// <summary>經典流程：未激活先激活 → 登錄 → 需改密則改密 → 啟動會話服務 → 主窗口。</summary>
+    /// <summary>经典流程：未激活先激活 → 登录 → 需改密则改密 → 主窗口 → 启动会话服务。</summary>
     private void RunClassicFlow()
     {
         if (!Services.GetRequiredService<ActivationService>().IsActivated)
@@ -119,12 +114,12 @@ public partial class App : Application
             return;
         }
 
-        // 先建主窗口（設置頁 VM 訂閱算法狀態），再啟會話服務，否則閘門拒絕事件無人收到。
+        // 先建主窗口（设置页 VM 订阅算法状态），再启会话服务，否则闸门拒绝事件无人收到。
         var main = new MainWindow();
         MainWindow = main;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
 
-        // 與網頁端登錄一致：會話級服務（各自冪等）。
+        // 与网页端登录一致：会话级服务（各自幂等）。
         try
         {
             Services.GetRequiredService<AlgorithmProcessService>().Start();
@@ -133,7 +128,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            Log.Warning(ex, "登錄後服務啟動部分失敗（不阻斷會話）");
+            Log.Warning(ex, "登录后服务启动部分失败（不阻断会话）");
         }
         main.Show();
     }

@@ -7,17 +7,10 @@ namespace beldedor.Interfaces;
 public interface ICloudService
 {
     string ServerUrl { get; set; }
-    string AuthToken { get; set; }
-    string RefreshToken { get; set; }
     bool IsConfigured { get; }
     bool IsLoggedIn { get; }
-    string CloudApiKey { get; set; }
-
-    event Action<string> LogMessage;
-    event Action SessionExpired;
 
     Task<Result> LoginAsync(string username, string password);
-    void Logout();
     Task<bool> EnsureLoggedInAsync();
     Task<bool> ValidateSessionAsync();
     Task<CompatCheckResult> CheckCompatAsync();
@@ -29,10 +22,8 @@ public interface ICloudService
         List<TestRecord> records,
         Dictionary<int, List<ConcentrationResult>> resultsByRecordId);
     Task<Result<Dictionary<string, bool>>> UploadTelemetryBatchAsync(List<TelemetryEventEntity> events);
-    Task<Result> UploadImageAsync(int imageId, string filePath);
     Task<Result<Dictionary<int, string>>> UploadImagesBatchAsync(List<(int, string)> images, int recordId = 0);
 
-    Task<Result<List<CachedProduct>>> ListProductsAsync();
     Task<Result<DeviceProductsResponse>> ListProductsForDeviceAsync();
     Task<Result<CachedProduct>> GetProductDetailAsync(int productId);
     Task<Result<List<AuthorizedProducer>>> GetProducersAsync();
@@ -41,7 +32,6 @@ public interface ICloudService
 
     Task<Result> PushReaderHeartbeatAsync(string deviceSerial, string heartbeatJson);
     Task<Result<(string signedPayload, string signature)>> FetchReaderLeaseAsync(string deviceSerial);
-    Task PostReaderHeartbeatAsync(string deviceSerial, long counter, long seqNonce, string sig);
 
     Task<Result<LicenseSyncResp>> SyncUsageAsync(List<UsageLogReq> logs);
     Task<bool> RegisterDeviceAsync(string deviceSerial, string publicKeyPem, string? claimToken = null);

@@ -15,15 +15,9 @@ public interface IDatabaseService
     bool ChangePassword(int userId, string oldPassword, string newPassword);
     bool ResetPassword(int userId, string newPassword);
 
-    // ===== Recipes =====
-    List<Recipe> GetRecipes();
-    bool SaveRecipe(Recipe recipe);
-    bool DeleteRecipe(string recipeId);
-
     // ===== Cached products / device binding =====
     void UpsertProduct(CachedProduct product);
     List<CachedProduct> GetCachedProducts();
-    CachedProduct? GetCachedProduct(int productId);
     void UpsertDeviceBinding(DeviceBindingInfo binding);
     DeviceBindingInfo? GetDeviceBinding();
 
@@ -82,7 +76,6 @@ public interface IDatabaseService
     // ===== Analysis / concentration results =====
     void SaveAnalysisResult(int recordId, string imagePath, AnalysisResult result);
     AnalysisResult? GetAnalysisResult(int recordId);
-    bool HasAnalysisResult(int recordId);
     void SaveConcentrationResult(int recordId, ConcentrationResult result);
     List<ConcentrationResult> GetConcentrationResults(int recordId);
     Dictionary<int, List<ConcentrationResult>> ListConcentrationResults(int[] recordIds);
@@ -91,20 +84,15 @@ public interface IDatabaseService
     void SaveCalibrationProfile(string productKey, string ovcalJson, string algorithm,
         string? calibrationId = null, int? versionSeq = null, string? producerName = null, int? producerId = null);
     string? GetCalibrationProfileJson(string productKey);
-    int? GetCalibrationVersionSeq(string productKey);
     int? GetProductVersionSeq(string productKey);
 
     // ===== License =====
     LicenseInfo? GetLicenseInfo();
     void UpsertLicenseInfo(LicenseInfo info);
-    void AddUsageLog(int? testRecordId, string idempotencyKey, int balanceBefore,
-        int balanceAfter, bool wasOffline, string consumedAt, string prevHash, string ownHash);
     List<UsageLogEntry> GetUnsyncedUsageLogs();
     void MarkUsageLogsSynced(IEnumerable<int> ids);
-    string? GetLastOwnHash();
     bool HasUsageLogWithNullTestRecordId();
-    /// <summary>原子扣次；失败时 errorKey 为原因键（"License_AlreadyDeducted" = 该记录已扣过）。</summary>
-    (bool deducted, int balanceBefore, int balanceAfter, string? errorKey) DeductUse(
+    (bool deducted, int balanceBefore, int balanceAfter, string? lastOwnHash) DeductUse(
         int? testRecordId, string idempotencyKey, bool wasOffline, string consumedAt,
         int expectedConsumedBefore, string newLastKnownGoodUtc, string deviceSerial, string newHmac);
 

@@ -5,7 +5,7 @@ public enum TestCompletionStatus { Completed, Cancelled, Failed }
 
 public static class TestCompletionStatusExtensions
 {
-    /// <summary>test_records.completion_status 存储值（"completed" / "cancelled" / "failed"）。</summary>
+    /// <summary>The value stored in test_records.completion_status ("completed", "cancelled" or "failed").</summary>
     public static string ToDbValue(this TestCompletionStatus status) => status switch
     {
         TestCompletionStatus.Completed => "completed",

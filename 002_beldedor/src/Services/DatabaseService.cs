@@ -602,7 +602,7 @@ namespace beldedor.Services
         /// Deduction runs as one call under the service lock, so no other operation of this service
         /// can interleave with it.
         /// </summary>
-        public (bool deducted, int balanceBefore, int balanceAfter, string? errorKey) DeductUse(
+        public (bool deducted, int balanceBefore, int balanceAfter, string? lastOwnHash) DeductUse(
             int? testRecordId, string idempotencyKey, bool wasOffline, string consumedAt,
             int expectedConsumedBefore, string newLastKnownGoodUtc, string deviceSerial, string newHmac) =>
             WithRepos(r => r.Licenses.DeductUse(testRecordId, idempotencyKey, wasOffline, consumedAt,

@@ -36,12 +36,6 @@ internal sealed class ProgressStream : Stream
 
     public override int Read(byte[] buffer, int offset, int count) => Advance(_inner.Read(buffer, offset, count));
 
-    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-        => Advance(await _inner.ReadAsync(buffer, cancellationToken));
-
-    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-        => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
-
     public override bool CanRead => true;
     public override bool CanSeek => false;
     public override bool CanWrite => false;

@@ -24,15 +24,15 @@ public partial class ActivationViewModel : ObservableValidator
     private readonly ICloudService _cloud;
     private readonly ActivationService _activation;
 
-    [ObservableProperty, NotifyDataErrorInfo, Required]
+    [ObservableProperty, Required]
     private string _serverUrl = "";
 
-    [ObservableProperty, NotifyDataErrorInfo, Required]
+    [ObservableProperty, Required]
     private string _username = "";
 
     private string _password = "";
 
-    [ObservableProperty, NotifyDataErrorInfo, Required, MaxLength(32)]
+    [ObservableProperty, Required, MaxLength(32)]
     private string _activationCode = "";
 
     [ObservableProperty]

@@ -40,11 +40,11 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _isLocalImage = true;
 
     // 报告「填写结果单信息」字段（与网页端 settings.profile 同一组配置键）
-    [ObservableProperty] private string _petName = "";
-    [ObservableProperty] private string _petDescription = "";
-    [ObservableProperty] private string _hospitalName = "";
-    [ObservableProperty] private string _doctorName = "";
-    [ObservableProperty] private string _phoneNumber = "";
+    public string PetName { get; set; } = "";
+    public string PetDescription { get; set; } = "";
+    public string HospitalName { get; set; } = "";
+    public string DoctorName { get; set; } = "";
+    public string PhoneNumber { get; set; } = "";
 
     // 首页状态
     [ObservableProperty] private string _deviceStatus = Common.Status_NotConnected;
@@ -116,19 +116,6 @@ public partial class MainViewModel : ObservableObject
         RefreshUsers();
         LoadLatestResult();
         UpdateStatus();
-    }
-
-    // 报告字段随改随存（同网页端 settings.save：去首尾空白，上限 1000 字）
-    partial void OnPetNameChanged(string value) => SaveProfile("pet_name", value);
-    partial void OnPetDescriptionChanged(string value) => SaveProfile("pet_description", value);
-    partial void OnHospitalNameChanged(string value) => SaveProfile("clinic_name", value);
-    partial void OnDoctorNameChanged(string value) => SaveProfile("veterinarian_name", value);
-    partial void OnPhoneNumberChanged(string value) => SaveProfile("clinic_contact", value);
-
-    private void SaveProfile(string key, string value)
-    {
-        var v = (value ?? "").Trim();
-        _db.SetConfig("profile_" + key, v.Length <= 1000 ? v : v[..1000]);
     }
 
     /// <summary>最近一条已完成记录：网格结果且条带有效时进结果区（同网页端 records.get 的 result 条件）。</summary>

@@ -5,8 +5,8 @@ using Microsoft.Web.WebView2.Wpf;
 namespace beldedor.Views;
 
 /// <summary>
-/// WebView2 殼窗口（無 XAML）：承載 Fenrevel SPA（exe 旁 frontend/），經 FenrevelWebViewBridge 接
-/// FenrevelBackend；後端事件 → Publish，影像根變更 → RemapImageRoot。
+/// WebView2 壳窗口（无 XAML）：承载 Fenrevel SPA（exe 旁 frontend/），经 FenrevelWebViewBridge 接
+/// FenrevelBackend；后端事件 → Publish，影像根变更 → RemapImageRoot。
 /// </summary>
 public sealed class WebShellWindow : Window
 {
@@ -24,7 +24,7 @@ public sealed class WebShellWindow : Window
         Closed += (_, _) => _bridge?.Dispose();
     }
 
-    /// <summary>WebView2 runtime 缺失時拋出，由 App 回退經典窗口。</summary>
+    /// <summary>WebView2 runtime 缺失时抛出，由 App 回退经典窗口。</summary>
     public async Task InitializeAsync(IFenrevelBackend backend, string frontendDirectory)
     {
         _bridge = new FenrevelWebViewBridge(_view, backend);

@@ -23,7 +23,6 @@ public class TerminalDbContext : DbContext
     public DbSet<CachedProduct> Products => Set<CachedProduct>();
     public DbSet<ReagentLotCacheEntity> ReagentLotCache => Set<ReagentLotCacheEntity>();
     public DbSet<Recipe> Recipes => Set<Recipe>();
-    public DbSet<Report> Reports => Set<Report>();
     public DbSet<SyncQueueItem> SyncQueue => Set<SyncQueueItem>();
     public DbSet<TelemetryEventEntity> TelemetryEvents => Set<TelemetryEventEntity>();
     public DbSet<TestRecord> TestRecords => Set<TestRecord>();

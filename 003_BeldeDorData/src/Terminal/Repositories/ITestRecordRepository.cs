@@ -73,10 +73,10 @@ public interface ITestRecordRepository : IRepositoryMarker
     /// </summary>
     List<int> FindCompletedRecordIdsWithoutUsageLog();
     /// <summary>
-    /// Operator-joined form of the repair query above; the operator is the user's FullName, else
-    /// Username ("" when the user is gone).
+    /// Operator-joined form of the repair query above, and LicenseKey follows the lotNo fallback
+    /// described there.
     /// </summary>
-    List<(TestRecord Record, string OperatorName)> ListCompletedWithoutUsageLogWithOperator();
+    List<(TestRecord Record, string LicenseKey)> ListCompletedWithoutUsageLogWithOperator();
 
     /// <summary>
     /// Test kaydı nesnesi FK leaf ilişki blokları için (analysis_results,

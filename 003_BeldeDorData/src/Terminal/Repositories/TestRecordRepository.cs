@@ -294,28 +294,21 @@ public class TestRecordRepository : ITestRecordRepository, IRepositoryMarker
     /// <summary>
     /// Newest first; operator is FullName, else Username, "" when the user is gone.
     /// </summary>
-    public List<(TestRecord Record, string OperatorName)> ListRecentWithOperator(int limit)
-    {
-        var rows = (from r in _db.TestRecords
-                    join u in _db.Users on r.UserId equals (int?)u.Id into users
-                    from u in users.DefaultIfEmpty()
-                    orderby r.Id descending
-                    select new { Record = r, OperatorName = u != null ? (u.FullName ?? u.Username) : "" })
-            .Take(limit)
-            .ToList();
-        return rows.Select(x => (x.Record, x.OperatorName)).ToList();
-    }
+    public List<(TestRecord Record, string OperatorName)> ListRecentWithOperator(int limit) =>
+        WithOperator(_db.TestRecords.OrderByDescending(r => r.Id).Take(limit));
 
     /// <summary>
-    /// ListRecentWithOperator's join over FindCompletedRecordIdsWithoutUsageLog's rows, oldest first.
+    /// FindCompletedRecordIdsWithoutUsageLog's rows with their operator (as above), oldest first.
     /// </summary>
-    public List<(TestRecord Record, string OperatorName)> ListCompletedWithoutUsageLogWithOperator()
+    public List<(TestRecord Record, string LicenseKey)> ListCompletedWithoutUsageLogWithOperator() =>
+        WithOperator(_db.TestRecords.Where(r => r.CompletionStatus == "completed" && !_db.UsageLogs.Any(l => l.TestRecordId == r.Id))
+            .OrderBy(r => r.Id));
+
+    private List<(TestRecord, string)> WithOperator(IQueryable<TestRecord> records)
     {
-        var rows = (from r in _db.TestRecords
-                    where r.CompletionStatus == "completed" && !_db.UsageLogs.Any(l => l.TestRecordId == r.Id)
+        var rows = (from r in records
                     join u in _db.Users on r.UserId equals (int?)u.Id into users
                     from u in users.DefaultIfEmpty()
-                    orderby r.Id
                     select new { Record = r, OperatorName = u != null ? (u.FullName ?? u.Username) : "" })
             .ToList();
         return rows.Select(x => (x.Record, x.OperatorName)).ToList();

@@ -10,12 +10,8 @@ public static class PasswordHasher
     /// <summary>
     /// False for a wrong password, an empty stored value or one that is not a BCrypt hash.
     /// </summary>
-    public static bool Verify(string password, string stored)
-    {
-        if (!IsBCrypt(stored)) return false;
-        try { return BCrypt.Net.BCrypt.Verify(password, stored); }
-        catch (BCrypt.Net.SaltParseException) { return false; }
-    }
+    public static bool Verify(string password, string stored) =>
+        IsBCrypt(stored) && BCrypt.Net.BCrypt.Verify(password, stored);
 
     /// <summary>BCrypt hashes start with $2a$, $2b$, $2x$ or $2y$.</summary>
     public static bool IsBCrypt(string? stored) =>
