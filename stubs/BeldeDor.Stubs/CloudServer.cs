@@ -1,9 +1,9 @@
 // Stand-in for the cloud server (the REST API that CloudService, TokenRefreshHandler,
 // AppUpdateService and FirmwareUpdateService call). Plain stand-in for sign-in: the accounts in
 // DIR/accounts.json, bearer tokens it issues itself, refresh. It keeps what the terminal sends
-// (records, images, telemetry, reader heartbeats, device registrations and activations, usage
-// logs) under DIR/received and in the public queues below, and serves only what DIR holds: a
-// missing file is 404 or an empty list. /api/v1/license/sync always refuses (403).
+// (records, images, telemetry, device registrations, usage logs) under DIR/received and in the
+// public queues below, and serves only what DIR holds: a missing file is 404 or an empty list.
+// /api/v1/license/sync always refuses (403).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
@@ -17,9 +17,7 @@ public sealed class CloudServer : StubHttpServer
     // What the terminal sent, in arrival order (also appended to DIR/received/<kind>.jsonl).
     public ConcurrentQueue<JsonElement> Records { get; } = new();
     public ConcurrentQueue<JsonElement> Telemetry { get; } = new();
-    public ConcurrentQueue<JsonElement> Heartbeats { get; } = new();
     public ConcurrentQueue<JsonElement> Registrations { get; } = new();
-    public ConcurrentQueue<JsonElement> Activations { get; } = new();
     public ConcurrentQueue<JsonElement> UsageSyncs { get; } = new();
     /// <summary>Paths of the uploaded image files under DIR/received/images/{recordId}/.</summary>
     public ConcurrentQueue<string> Images { get; } = new();
@@ -35,9 +33,6 @@ public sealed class CloudServer : StubHttpServer
         DataDir = Path.GetFullPath(dataDir);
         Directory.CreateDirectory(Path.Combine(DataDir, "received"));
     }
-
-    /// <summary>Ends every access token it issued (refresh tokens stay valid), as a token lifetime would.</summary>
-    public void ExpireAccessTokens() => _tokens.Clear();
 
     private string Data(params string[] parts) => Path.Combine(new[] { DataDir }.Concat(parts.Select(p => Path.GetFileName(p))).ToArray());
 
@@ -122,7 +117,7 @@ public sealed class CloudServer : StubHttpServer
             }
             await JsonAsync(ctx, 200, new { results });
         }
-        else if (post && (path == "/api/v1/images" || path == "/api/v1/images/batch"))
+        else if (post && (path == "/api/v1/images/batch"))
         {
             var parts = ParseMultipart(req.ContentType, await ReadBodyAsync(req));
             var recordId = parts.FirstOrDefault(p => p.Name == "record_id")?.Text ?? "0";
@@ -136,8 +131,7 @@ public sealed class CloudServer : StubHttpServer
                 Images.Enqueue(file);
                 results.Add(new { url = $"/api/v1/images/{recordId}/{Path.GetFileName(file)}" });
             }
-            if (path == "/api/v1/images") await JsonAsync(ctx, 200, results.FirstOrDefault() ?? new { error = "no_file" });
-            else await JsonAsync(ctx, 200, new { results });
+            await JsonAsync(ctx, 200, new { results });
         }
         else if (post && path == "/api/v1/telemetry/batch")
         {
@@ -149,14 +143,6 @@ public sealed class CloudServer : StubHttpServer
                 results.Add(new { eventId = ev.GetProperty("eventId").GetString(), accepted = true });
             }
             await JsonAsync(ctx, 200, new { results });
-        }
-        else if (get && path == "/api/v1/products")
-        {
-            var dir = Data("products");
-            var list = Directory.Exists(dir)
-                ? Directory.GetFiles(dir, "*.json").OrderBy(f => f).Select(f => ReadData("products", Path.GetFileName(f))!.Value).ToList()
-                : new List<JsonElement>();
-            await JsonAsync(ctx, 200, list);
         }
         else if (get && Route(path, "/api/v1/products/{}", out a))
         {
@@ -207,8 +193,6 @@ public sealed class CloudServer : StubHttpServer
         }
         else if (post && Route(path, "/api/v1/readers/{}/heartbeat", out a))
         {
-            var body = await ReadJsonAsync(req);
-            Keep(Heartbeats, "heartbeats", JsonSerializer.SerializeToElement(new { serial = a[0], heartbeat = body }));
             await JsonAsync(ctx, 200, new { ok = true });
         }
         else if (post && Route(path, "/api/v1/readers/{}/lease", out a))
@@ -275,7 +259,6 @@ public sealed class CloudServer : StubHttpServer
     private async Task ActivateAsync(HttpListenerContext ctx)
     {
         var body = await ReadJsonAsync(ctx.Request);
-        Keep(Activations, "activations", body);
         var code = body.TryGetProperty("activationCode", out var c) ? c.GetString() : null;
         var entry = ReadData("activation_codes.json")?.EnumerateArray()
             .Cast<JsonElement?>().FirstOrDefault(e => e!.Value.GetProperty("code").GetString() == code);

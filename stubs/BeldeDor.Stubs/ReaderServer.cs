@@ -1,8 +1,8 @@
 // Stand-in for the strip reader (the device's HTTP API that DeviceService, HttpTransport,
 // MdnsDiscoveryService and FirmwareUpdateService call): a plain device keeping its state (control
-// values, lights, LED, lens, strip check gate, counters, lease, OTA image) in memory and serving
-// the JPEG file it was given as the captured frame, with the X-* headers the client reads. Paths
-// answer with and without the "v1/" prefix. No MJPEG stream (:81).
+// values, lights, lens, counter, OTA image) in memory and serving the JPEG file it was given as
+// the captured frame, with the X-* headers the client reads. Paths answer with and without the
+// "v1/" prefix. No MJPEG stream (:81).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -22,21 +22,13 @@ public sealed class ReaderServer : StubHttpServer
     public string ImagePath { get; set; }
     public string Serial { get; }
     public string Firmware { get; set; }
-    /// <summary>Whether a strip sits in the reader (status strip_detected; the capture gate).</summary>
-    public bool StripInserted { get; set; } = true;
-    /// <summary>The device's strip check gate: 1 makes capture refuse (409 E_NO_STRIP) without a strip.</summary>
-    public int StripCheck { get; private set; } = 1;
     public long Counter { get; private set; }
     public int WhiteLight { get; private set; }
     public int UvLight { get; private set; }
     public int Filter { get; private set; }
     public Dictionary<string, Dictionary<string, object?>> Lights { get; } = new();
-    public string? Led { get; private set; }
     public int Lens { get; private set; }
-    public (long Seq, int MaxUses, string Sig)? Lease { get; private set; }
     public byte[]? OtaImage { get; private set; }
-    /// <summary>Public key of the reader's capture signature (X-Reader-Sig).</summary>
-    public string PublicKeyPem => _key.ExportSubjectPublicKeyInfoPem();
 
     public ReaderServer(string imagePath, string url = "http://127.0.42.1:80/", string serial = "OV-STUB-0001", string firmware = "0.9.0")
         : base(url)
@@ -44,12 +36,6 @@ public sealed class ReaderServer : StubHttpServer
         ImagePath = imagePath;
         Serial = serial;
         Firmware = firmware;
-    }
-
-    /// <summary>A new strip: the next capture starts a new detection (X-New-Detection: 1).</summary>
-    public void InsertStrip()
-    {
-        lock (_gate) { StripInserted = true; _detectionId = null; }
     }
 
     protected override async Task HandleAsync(HttpListenerContext ctx)
@@ -68,7 +54,7 @@ public sealed class ReaderServer : StubHttpServer
             case ("GET", "status"):
                 await JsonAsync(ctx, 200, new
                 {
-                    state = 0, state_name = "IDLE", strip_detected = StripInserted, error_code = 0,
+                    state = 0, state_name = "IDLE", strip_detected = true, error_code = 0,
                     firmware_version = Firmware, mac_address = "02:00:00:00:00:01",
                     hardware = new { white_light = WhiteLight, uv_light = UvLight, filter = Filter },
                     network = new { ip_address = req.LocalEndPoint.Address.ToString() },
@@ -86,17 +72,16 @@ public sealed class ReaderServer : StubHttpServer
                 await JsonAsync(ctx, 200, new { success = true, message = "ok", error_code = 0 });
                 break;
             case ("GET", "capture"):
-                await CaptureAsync(ctx, q["check"] != "0");
+                await CaptureAsync(ctx);
                 break;
             case ("GET", "state"):
-                await JsonAsync(ctx, 200, new { ok = true, strip_check = StripCheck, calib_ver = 0, white_offset = 0, lights = Lights, lens = Lens, proto = "v1", uv_offset = Array.Empty<int>() });
+                await JsonAsync(ctx, 200, new { ok = true, strip_check = 1, calib_ver = 0, white_offset = 0, lights = Lights, lens = Lens, proto = "v1", uv_offset = Array.Empty<int>() });
                 break;
             case ("GET", "cmd/light"):
                 lock (_gate) Lights[q["ch"] ?? ""] = new() { ["state"] = q["state"], ["pwm"] = q["pwm"] == null ? null : Int("pwm"), ["level"] = Int("level") };
                 await JsonAsync(ctx, 200, new { ok = true });
                 break;
             case ("GET", "cmd/led"):
-                Led = q["mode"] == null ? q["color"] : $"{q["color"]}/{q["mode"]}";
                 await JsonAsync(ctx, 200, new { ok = true });
                 break;
             case ("GET", "cmd/lens"):
@@ -108,24 +93,15 @@ public sealed class ReaderServer : StubHttpServer
                 WhiteLight = UvLight = 0;
                 await JsonAsync(ctx, 200, new { ok = true });
                 break;
-            case ("GET", "cmd/strip_check"):
-                StripCheck = Int("enabled") == 1 ? 1 : 0;
-                await JsonAsync(ctx, 200, new { ok = true, strip_check = StripCheck });
-                break;
             case ("GET", "heartbeat"):
-                await JsonAsync(ctx, 200, new { device_id = Serial, sn = Serial, fw = Firmware, counter = Counter, strip_check = StripCheck, uptime_s = (long)(DateTime.UtcNow - _bootedAt).TotalSeconds });
+                await JsonAsync(ctx, 200, new { device_id = Serial, sn = Serial, fw = Firmware, counter = Counter, strip_check = 1, uptime_s = (long)(DateTime.UtcNow - _bootedAt).TotalSeconds });
                 break;
             case ("POST", "lease"):
-                using (var reader = new StreamReader(req.InputStream))
-                    Lease = (long.TryParse(q["seq"], out var seq) ? seq : 0, Int("maxUses"), await reader.ReadToEndAsync());
                 await JsonAsync(ctx, 200, new { ok = true });
                 break;
             case ("POST", "ota"):
                 OtaImage = await ReadBodyAsync(req);
                 await JsonAsync(ctx, 200, new { ok = true, size = OtaImage.Length });
-                break;
-            case ("GET", "update/status"):
-                await JsonAsync(ctx, 200, new { status = OtaImage == null ? "idle" : "done", progress = OtaImage == null ? 0 : 100, error = (string?)null });
                 break;
             default:
                 await JsonAsync(ctx, 404, new { err = "E_NOT_FOUND" });
@@ -133,13 +109,8 @@ public sealed class ReaderServer : StubHttpServer
         }
     }
 
-    private async Task CaptureAsync(HttpListenerContext ctx, bool gate)
+    private async Task CaptureAsync(HttpListenerContext ctx)
     {
-        if (gate && StripCheck == 1 && !StripInserted)
-        {
-            await JsonAsync(ctx, 409, new { err = "E_NO_STRIP" });
-            return;
-        }
         if (!File.Exists(ImagePath))
         {
             await JsonAsync(ctx, 500, new { err = "E_CAMERA" });
