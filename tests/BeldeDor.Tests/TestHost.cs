@@ -3,7 +3,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using beldedor.Services;
 using beldedor.WebUI;
+using Fenrevel.Frontend;
 using Microsoft.Extensions.DependencyInjection;
+using Xunit;
 
 namespace BeldeDor.Tests;
 
@@ -53,6 +55,12 @@ static class TestHost
 
     public static Task<object?> Call(this FenrevelBackend backend, string method, object? parameters = null)
         => backend.InvokeAsync(method, Json(parameters ?? new { }));
+
+    public static Dictionary<string, object?> Dict(object? o) => Assert.IsType<Dictionary<string, object?>>(o);
+
+    /// <summary>The error code of a backend call that is refused.</summary>
+    public static async Task<string> Refused(FenrevelBackend backend, string method, object parameters)
+        => (await Assert.ThrowsAsync<FrontendException>(() => backend.Call(method, parameters))).Code;
 
     /// <summary>Signs in the seeded admin through the backend and makes the required password change.</summary>
     public static async Task<FenrevelBackend> AdminAsync(IServiceProvider services)

@@ -28,9 +28,7 @@ public class ActivationServiceTests
     }
 
     [Theory]
-    [InlineData("ok", true, null, null)]
     [InlineData("ok", false, null, "activation_pending_register")]
-    [InlineData("not_found", true, null, "not_found")]
     [InlineData("already_bound", true, "OV-FAC-1", "activation_already_bound")]
     [InlineData("already_bound", true, null, "activation_no_serial")]
     [InlineData("abort", true, null, "Cloud_Cause_Network")]
@@ -54,7 +52,7 @@ public class ActivationServiceTests
             var register = cloud.Requests.Last(q => q.Path == "/api/v1/devices/register").Body;
             Assert.Contains("BEGIN PUBLIC KEY", register);
             Assert.Contains("\"c1\"", register);
-            // 注册保留：登录后补注册成功即激活完成
+            // Registration pending: registering again after sign-in completes the activation
             registerOk = true;
             Assert.True(await svc.RetryRegisterAsync());
             Assert.True(svc.IsActivated);

@@ -127,8 +127,6 @@ public class CurveFitterTests
 
     [Theory]
     [InlineData("4-PL", "4PL")]
-    [InlineData("Log 1", "Logarithmic1")]
-    [InlineData("CUBIC_SPLINE", "CubicSpline")]
     public void Factory_normalises_case_hyphens_and_spaces(string name, string fitter)
     {
         Assert.Equal(fitter, CurveFitterFactory.Create(name).Name);

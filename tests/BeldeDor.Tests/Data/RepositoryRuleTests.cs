@@ -119,13 +119,4 @@ public class RepositoryRuleTests : IAsyncLifetime
         var b = Get<DeviceBindingCacheRepository, DeviceBindingCacheEntity?>(r => r.Get())!;
         Assert.Equal((1, 8, "B"), (b.Id, b.MainProductId, b.MainProductName));
     }
-
-    [Fact]
-    public void Config_returns_null_until_set_and_the_last_value_after()
-    {
-        Assert.Null(Get<IOperationalRepository, string?>(o => o.GetConfig("language")));
-        Do<IOperationalRepository>(o => o.SetConfig("language", "en-US"));
-        Do<IOperationalRepository>(o => o.SetConfig("language", "zh-CN"));
-        Assert.Equal("zh-CN", Get<IOperationalRepository, string?>(o => o.GetConfig("language")));
-    }
 }

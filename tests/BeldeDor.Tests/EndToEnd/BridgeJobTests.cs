@@ -10,17 +10,15 @@ using beldedor.WebUI;
 using Fenrevel.Frontend;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static BeldeDor.Tests.TestHost;
 
 namespace BeldeDor.Tests.EndToEnd;
 
 /// <summary>Each bridge job of the backend that the start method builds, against the stand-ins.</summary>
 public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
 {
-    static Dictionary<string, object?> Dict(object? o) => Assert.IsType<Dictionary<string, object?>>(o);
     static IEnumerable<object?> List(object? o) => Assert.IsAssignableFrom<System.Collections.IEnumerable>(o).Cast<object?>();
     static string? Str(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-    static async Task<string> Refused(FenrevelBackend backend, string method, object parameters)
-        => (await Assert.ThrowsAsync<FrontendException>(() => backend.Call(method, parameters))).Code;
 
     /// <summary>A completed record with one image, as the recipe executor leaves it.</summary>
     static int CompletedRecord(IServiceProvider services, string image)

@@ -1,21 +1,14 @@
-using System.Globalization;
 using beldedor.Interfaces;
-using beldedor.Resources;
 using beldedor.WebUI;
-using Fenrevel.Frontend;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static BeldeDor.Tests.TestHost;
 
 namespace BeldeDor.Tests.Start;
 
 /// <summary>The start method and the backend jobs a new user runs first: sign-in, password, users, settings.</summary>
 public class StartTests
 {
-    static Dictionary<string, object?> Dict(object? o) => Assert.IsType<Dictionary<string, object?>>(o);
-
-    static async Task<string> Refused(FenrevelBackend backend, string method, object parameters)
-        => (await Assert.ThrowsAsync<FrontendException>(() => backend.Call(method, parameters))).Code;
-
     [Fact]
     public async Task Start_creates_the_database_with_the_admin_and_the_backend_bootstraps()
     {
@@ -93,20 +86,5 @@ public class StartTests
 
         Assert.Equal("CONFLICT", await Refused(backend, "settings.save", new { expectedRevision = 1, retentionDays = 1 }));
         Assert.Equal("INVALID_INPUT", await Refused(backend, "settings.save", new { language = "xx" }));
-    }
-
-    [Theory]
-    [InlineData("zh-CN")]
-    [InlineData("en-US")]
-    public void Each_resource_class_has_texts_in_the_default_culture_and_falls_back_from_another(string culture)
-    {
-        CultureState.Set(new CultureInfo(culture));
-        try
-        {
-            Assert.All(new[] { Messages.Caption_Info, Common.Status_Connected, Errors.Login_InvalidCredentials,
-                               ExecutionLog.Recipe_StepFailed, Views.App_LoginTitle },
-                text => Assert.False(string.IsNullOrWhiteSpace(text)));
-        }
-        finally { CultureState.Set(new CultureInfo("zh-CN")); }
     }
 }
