@@ -43,7 +43,8 @@ public class ProducerKeyRing
             // Each call rereads the file and returns a new RSA instance. There is no in-memory
             // cache, and the caller owns and disposes the key.
             var rsa = System.Security.Cryptography.RSA.Create();
-            rsa.ImportFromPem(pem);
+            try { rsa.ImportFromPem(pem); }
+            catch { rsa.Dispose(); throw; }
             return rsa;
         }
         catch (Exception ex)

@@ -40,11 +40,19 @@ namespace beldedor.Services
         internal static void MigrateDirectory(string legacyPath, string targetPath)
         {
             if (!System.IO.Directory.Exists(legacyPath)) return;      // 無舊資料
-            // The target existing is taken to mean migration is done, so a copy that failed midway
-            // is never resumed on later starts.
+            // The target existing is taken to mean migration is done, so a copy that fails midway
+            // removes the partial target and the next start copies again.
             if (System.IO.Directory.Exists(targetPath)) return;       // 已遷過（冪等）
-            CopyRecursive(new System.IO.DirectoryInfo(legacyPath),
-                          new System.IO.DirectoryInfo(targetPath));
+            try
+            {
+                CopyRecursive(new System.IO.DirectoryInfo(legacyPath),
+                              new System.IO.DirectoryInfo(targetPath));
+            }
+            catch
+            {
+                if (System.IO.Directory.Exists(targetPath)) System.IO.Directory.Delete(targetPath, recursive: true);
+                throw;
+            }
         }
 
         private static void CopyRecursive(System.IO.DirectoryInfo src, System.IO.DirectoryInfo dst)

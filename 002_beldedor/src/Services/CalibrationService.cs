@@ -83,7 +83,8 @@ public class CalibrationService
         // ImportFromPem throws on a malformed PEM file. In the import methods that exception ends
         // in a logged false.
         var rsa = RSA.Create();
-        rsa.ImportFromPem(File.ReadAllText(pinnedFull));
+        try { rsa.ImportFromPem(File.ReadAllText(pinnedFull)); }
+        catch { rsa.Dispose(); throw; }
         return rsa;
     }
 
@@ -141,7 +142,8 @@ public class CalibrationService
             }
             // Verify returns the parsed file together with the result. The file is used only when
             // valid is true.
-            var (file, valid) = OvcalSigner.Verify(json, verifyKey);
+            using var key = verifyKey;
+            var (file, valid) = OvcalSigner.Verify(json, key);
             if (!valid)
             {
                 _log.Warning("校准文件签名验证失败，拒绝导入: {Path}", filePath);
@@ -200,7 +202,8 @@ public class CalibrationService
                     return false;
                 }
             }
-            var (file, valid) = OvcalSigner.Verify(signedJson, verifyKey);
+            using var key = verifyKey;
+            var (file, valid) = OvcalSigner.Verify(signedJson, key);
             if (!valid)
             {
                 _log.Warning("标定签名验证失败，拒绝导入");
@@ -293,7 +296,10 @@ public class CalibrationService
                     // key. A payload that fails to parse leaves cal null and gives ConfigNotFound.
                     _loadedProfiles.TryGetValue(productKey, out cal);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _log.Error(ex, "数据库中的标定配置无法加载: {Product}", productKey);
+                }
             }
             if (cal == null)
             {

@@ -70,11 +70,11 @@ public class OemProfileService
                     // A file containing only the JSON literal null gives null here and is skipped.
                     if (profile != null)
                     {
-                        IsCustomProfile = true;
                         // If Branding is null, this throws, and the catch treats the file like a
                         // parse failure.
                         _log.Information("OEM 配置加载成功: {AppName} ({Company})",
                             profile.Branding.AppName, profile.Branding.CompanyName);
+                        IsCustomProfile = true;
                         return profile;
                     }
                 }

@@ -191,7 +191,7 @@ public class FenrevelDialog : Window
         caption ??= "";
         try
         {
-            var dlg = new FenrevelDialog(message, caption, buttons, image);
+            var dlg = new FenrevelDialog(message, caption, buttons, image) { Owner = owner };
             dlg.ShowDialog();
             return dlg._clicked ? dlg._result : DefaultResult(buttons);
         }

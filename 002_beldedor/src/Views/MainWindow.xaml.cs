@@ -207,7 +207,17 @@ public partial class MainWindow : Window
         }
         // The true argument writes a UTF-8 byte-order mark, which Excel needs to detect the
         // encoding of non-ASCII text.
-        File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex)
+        {
+            // A file held open by another program or a folder without write access ends here.
+            FenrevelDialog.Show(ex.Message, beldedor.Resources.Views.MainWindow_ExportCsvButton,
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         _vm.Records.LoadRecords();
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
     }

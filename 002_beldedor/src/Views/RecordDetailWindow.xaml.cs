@@ -146,9 +146,9 @@ public partial class RecordDetailWindow : Window
         {
             // エラーを表示し、最新の修正記録を読み直す
             FenrevelDialog.Show(ex.Message, Messages.A7Rev_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            // Reloading puts the stored revision into _review, so the next click sends the current
-            // revision.
-            _review = A7ReviewStore.Load(db, _record.Id);
+            // Rebuilding reloads the stored revision into _review and redraws the grid and legend
+            // from it, so the next click sends the current revision.
+            BuildAllergenView();
         }
     }
     /// <summary>

@@ -68,7 +68,7 @@ public static class ReportExport
 
         // 有有效条带数据走 PDF；否则降级即时 HTML
         if (analysis == null || !analysis.IsGridResult || !AllergenMaps.IsStripValid(analysis))
-            return ExportToFile(record, o); // 降级即时 HTML
+            return ExportToFile(current, o); // 降级即时 HTML
 
         // A7 医嘱（按受检记录分开缓存）：
         //  - 自动导出：沿用已录入的医嘱；没录过就用默认占位，绝不弹窗；
