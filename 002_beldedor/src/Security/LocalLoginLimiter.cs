@@ -64,7 +64,7 @@ public class LocalLoginLimiter
             if (s.LockedUntil > NotLocked && _clock.UtcNow >= s.LockedUntil) s = (0, NotLocked);
 
             var newFailures = s.Failures + 1;
-            var newLocked = NotLocked;
+            var newLocked = s.LockedUntil;   // 锁定期内的失败不解除锁定
             // If LoginMaxFailures is 1 or less, every failure locks. The count is stored as 0
             // alongside the lock time.
             if (newFailures >= _maxFailures)

@@ -230,6 +230,11 @@ public class CloudService : ICloudService
             LogMessage?.Invoke(string.Format(ExecutionLog.Cloud_LoginFailed, Errors.Cloud_Cause_Timeout));
             return Result.Fail(string.Format(Errors.Login_Failed, Errors.Cloud_Cause_Timeout), "Login_Failed", null);
         }
+        catch (JsonException ex)
+        {
+            LogMessage?.Invoke(string.Format(ExecutionLog.Cloud_LoginFailed, Errors.Cloud_Cause_ParseError));
+            return Result.Fail(string.Format(Errors.Login_Failed, Errors.Cloud_Cause_ParseError), "Login_Failed", ex);
+        }
     }
 
     public void Logout()
@@ -681,6 +686,11 @@ public class CloudService : ICloudService
         {
             LogMessage?.Invoke(string.Format(ExecutionLog.Cloud_UploadImageFailed, Errors.Cloud_Cause_ParseError));
             return Result.Fail(string.Format(Errors.Cloud_UploadImageFailed, Errors.Cloud_Cause_ParseError), "Cloud_UploadImageFailed", ex);
+        }
+        catch (IOException ex)
+        {
+            LogMessage?.Invoke(string.Format(ExecutionLog.Cloud_UploadImageFailed, ex.Message));
+            return Result.Fail(string.Format(Errors.Cloud_UploadImageFailed, ex.Message), "Cloud_UploadImageFailed", ex);
         }
     }
 

@@ -50,7 +50,7 @@ public class DeviceAuthService
     /// <summary>
     /// 设备序列号（ESP32S3_MAC）
     /// </summary>
-    public string? DeviceSerial => MacAddress != null ? $"ESP32S3_{MacAddress}" : null;
+    public string? DeviceSerial => !string.IsNullOrEmpty(MacAddress) ? $"ESP32S3_{MacAddress}" : null;
 
     /// <summary>
     /// Token 是否有效（非空即视为有效，过期由设备侧控制）

@@ -63,7 +63,11 @@ namespace beldedor.Services
         {
             var interval = intervalSeconds ?? _intervalSeconds;
             _timer = new System.Threading.Timer(
-                async _ => await ProcessQueueAsync(),
+                async _ =>
+                {
+                    try { await ProcessQueueAsync(); }
+                    catch (Exception ex) { _log.Error(ex, "定时同步轮次异常"); }
+                },
                 null,
                 TimeSpan.FromSeconds(_initialDelaySeconds),
                 TimeSpan.FromSeconds(interval));

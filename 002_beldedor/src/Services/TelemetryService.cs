@@ -35,7 +35,7 @@ namespace beldedor.Services
         private const int MaxMessageLength = 500;
 
         // ScrubMessage 的路径/邮箱/手机号正则（静态编译缓存）
-        private static readonly Regex WindowsPathRegex = new Regex(@"[A-Za-z]:\\[^:\s]*", RegexOptions.Compiled);
+        private static readonly Regex WindowsPathRegex = new Regex(@"[A-Za-z]:\\(?:[^\\:\r\n]*\\)*[^:\s]*", RegexOptions.Compiled);
         private static readonly Regex UnixPathRegex = new Regex(@"(?:/[\w.\-]+)+", RegexOptions.Compiled);
         private static readonly Regex EmailRegex = new Regex(@"[\w.+-]+@[\w.-]+\.\w+", RegexOptions.Compiled);
         private static readonly Regex PhoneRegex = new Regex(@"\b1[3-9]\d{9}\b", RegexOptions.Compiled);

@@ -55,6 +55,7 @@ public class TokenRefreshHandler : DelegatingHandler
 
         var newToken = await RefreshAsync(oldToken, ct);
         if (newToken == null) return resp;
+        resp.Dispose(); // 只把重试的响应交给调用方
 
         // A new message is built for the retry. Of the content headers, only the media type is
         // carried over.

@@ -2,9 +2,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using beldedor.Interfaces;
 using beldedor.Models;
+using beldedor.Options;
 using beldedor.Services;
 using BeldeDor.Tests.Algorithm;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace BeldeDor.Tests.Services;
@@ -41,5 +43,30 @@ public class SyncServiceTests
 
         Assert.All(ids, id => Assert.Equal("90" + db.GetTestRecord(id)!.SampleId, db.GetTestRecord(id)!.CloudId));
         Assert.Empty(db.GetPendingSyncItems());
+    }
+
+    [Fact]
+    public async Task A_timer_round_that_throws_leaves_the_process_and_later_rounds_running()
+    {
+        var sp = TestHost.Start();
+        var db = sp.GetRequiredService<IDatabaseService>();
+        sp.GetRequiredService<IOptions<TerminalOptions>>().Value.Sync.InitialDelaySeconds = 0;
+        using var cloud = new Loopback((ctx, _) => ctx.Request.Url!.AbsolutePath == "/api/v1/auth/login"
+            ? Loopback.Json(ctx, 200, """{"token":"t","role":"operator"}""")
+            : Loopback.Json(ctx, 404, "{}"));
+        // The server typed without "http://": the round's re-login throws.
+        db.SetConfig("cloud_server_url", cloud.Url.Replace("http://", ""));
+        db.SetConfig("cloud_username", "operator");
+        db.SetConfig("cloud_password", "secret");
+        var sync = sp.GetRequiredService<SyncService>();
+        sync.Start(intervalSeconds: 1);
+        try
+        {
+            await Task.Delay(1500);
+            db.SetConfig("cloud_server_url", cloud.Url);
+            for (var i = 0; i < 100 && db.GetConfig("cloud_auth_token") != "t"; i++) await Task.Delay(100);
+            Assert.Equal("t", db.GetConfig("cloud_auth_token"));
+        }
+        finally { sync.Stop(); }
     }
 }

@@ -1,6 +1,7 @@
 using beldedor.Interfaces;
 using beldedor.Models;
 using beldedor.Resources;
+using beldedor.Security;
 using beldedor.Services;
 using beldedor.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -60,6 +61,13 @@ public class LoginViewModelTests
         login.LoginCommand.Execute(null);
         var locked = string.Format(Errors.Login_LockedOut, 5);
         Assert.Equal(locked, login.ErrorMessage);
+        login.Password = "admin";
+        login.LoginCommand.Execute(null);
+        Assert.Equal(locked, login.ErrorMessage);
+        Assert.Null(sp.GetRequiredService<AppSession>().CurrentUser);
+
+        // A wrong attempt that passed the lock check just before the lock fails late: the lock stays.
+        sp.GetRequiredService<LocalLoginLimiter>().RecordFailure("admin");
         login.Password = "admin";
         login.LoginCommand.Execute(null);
         Assert.Equal(locked, login.ErrorMessage);
