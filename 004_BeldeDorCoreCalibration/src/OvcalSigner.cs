@@ -63,7 +63,10 @@ public static class OvcalSigner
             // A signed file cannot be loaded without a key, rather than being returned unverified.
             if (publicKey is null)
                 throw new InvalidOperationException("RSA public key required to verify signed .ovcal file");
-            return Verify(content, publicKey);
+            // A signed file whose signature fails is refused too, not reported as a plain file.
+            var (file, ok) = Verify(content, publicKey);
+            if (!ok) throw new InvalidDataException("Signed .ovcal file failed signature verification");
+            return (file, true);
         }
         // Plain JSON loads with wasSigned = false and no integrity check.
         return (OvcalFile.FromJson(content), false);

@@ -12,15 +12,16 @@ namespace BeldeDor.Abstractions.Keys;
 ///      and writes it as PEM to the key path. The enclosing directory is created if missing
 ///      (Directory.CreateDirectory below), so the write cannot fail just because the folder
 ///      does not exist yet.
-///   2. Upgrade — only the legacy file exists: first call copies it to the key path,
-///      keeping the SAME RSA key, then proceeds as normal. The legacy file is left intact.
+///   2. Upgrade — only the legacy file exists: first call copies it to the key path (PEM) or
+///      writes it there as PEM (older binary PKCS#1 DER file), keeping the SAME RSA key, then
+///      proceeds as normal. The legacy file is left intact.
 ///   3. Normal run — the key file exists and is loaded.
 /// </summary>
 public sealed class FileKeyProvider : IKeyProvider
 {
     private readonly string _keyPath;
 
-    /// <summary>Legacy key file, copied to the PEM path on first call if only this exists.</summary>
+    /// <summary>Legacy key file, written to the PEM path as PEM on first call if only this exists.</summary>
     private readonly string _legacyBinPath;  // pre-change file; migrated, not deleted
 
     private RSA? _cached;
@@ -46,7 +47,17 @@ public sealed class FileKeyProvider : IKeyProvider
         // path so the established RSA identity is preserved instead of being
         // replaced with a fresh key. The legacy file itself is left as-is.
         if (!File.Exists(_keyPath) && !string.IsNullOrEmpty(_legacyBinPath) && File.Exists(_legacyBinPath))
-            File.Copy(_legacyBinPath, _keyPath, overwrite: true);
+        {
+            byte[] legacy = File.ReadAllBytes(_legacyBinPath);
+            if (System.Text.Encoding.ASCII.GetString(legacy).Contains("-----BEGIN"))
+                File.Copy(_legacyBinPath, _keyPath, overwrite: true);
+            else
+            {
+                using var legacyRsa = RSA.Create();
+                legacyRsa.ImportRSAPrivateKey(legacy, out _);
+                File.WriteAllText(_keyPath, legacyRsa.ExportRSAPrivateKeyPem());
+            }
+        }
 
         RSA rsa;
         // The file must hold PEM that ImportFromPem accepts. Otherwise this throws and no new key

@@ -27,6 +27,9 @@ public class ElisaFourParameterLogisticFitter : CurveFitterBase
 
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         try
         {
@@ -58,12 +61,11 @@ public class ElisaFourParameterLogisticFitter : CurveFitterBase
 
             double A = result[0]; // bottom
             double B = result[1]; // slope
-            double C = result[2]; // inflection
+            double C = Math.Abs(result[2]); // inflection
             double D = result[3]; // top
 
-            // The cost uses |C|, so the optimizer can finish at a negative C that scored the same.
-            // Such results are rejected here.
-            if (C <= 0 || Math.Abs(B) < 1e-15) return false;
+            // C is taken as |C| because the cost only ever sees |C|, so a negative C scored the same.
+            if (C < 1e-15 || Math.Abs(B) < 1e-15) return false;
 
             Parameters = new[] { A, B, C, D };
 

@@ -21,6 +21,9 @@ public class Exponential1Fitter : CurveFitterBase
 
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         // 只取 y > 0 的点（对数变换要求）
         var validIndices = new List<int>();

@@ -22,6 +22,9 @@ public class FiveParameterLogisticFitter : CurveFitterBase
 
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         try
         {
@@ -77,7 +80,7 @@ public class FiveParameterLogisticFitter : CurveFitterBase
 
             // These bounds match the clamp in Evaluate5PL. G outside [1e-6, 1000] is rejected
             // rather than clamped, so Evaluate reproduces exactly what the optimizer scored.
-            if (C < 1e-15 || Math.Abs(B) < 1e-15 || Math.Abs(G) < 1e-6 || Math.Abs(G) > 1000)
+            if (C < 1e-15 || Math.Abs(B) < 1e-15 || G < 1e-6 || G > 1000)
                 return false;
 
             Parameters = new[] { A, B, C, D, G };

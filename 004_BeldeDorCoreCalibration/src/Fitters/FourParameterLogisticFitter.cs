@@ -16,6 +16,9 @@ public class FourParameterLogisticFitter : CurveFitterBase
         if (signals == null || concentrations == null || signals.Length != concentrations.Length || signals.Length < 4) return false;
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         try
         {

@@ -25,10 +25,12 @@ public class PowerFitter : CurveFitterBase
             return false;
 
         // Both arrays are kept before any check below, so a call that returns false still replaces
-        // the range Invert clamps to. That range also includes points dropped by the positivity
-        // filter.
+        // the range Invert clamps to, and leaves no parameters from an earlier fit. That range also
+        // includes points dropped by the positivity filter.
         _signals = signals;
         _concentrations = concentrations;
+        Parameters = null;
+        RSquared = double.NaN;
 
         // Log-linear transformation: ln(y) = ln(a) + b·ln(x)
         // Filter valid points: x > 0, y > 0

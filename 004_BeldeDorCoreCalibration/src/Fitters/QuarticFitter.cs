@@ -27,6 +27,9 @@ public class QuarticFitter : CurveFitterBase
 
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         try
         {
@@ -66,8 +69,7 @@ public class QuarticFitter : CurveFitterBase
 
             var p = MultipleRegression.QR(X, y);
 
-            // This returns before assignment, so Parameters and RSquared keep whatever they held
-            // before this call.
+            // This returns before assignment, so Parameters stay null and RSquared NaN.
             if (!p.All(v => double.IsFinite(v)))
                 return false;
 

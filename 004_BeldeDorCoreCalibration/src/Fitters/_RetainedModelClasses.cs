@@ -94,6 +94,9 @@ public class Logarithmic1Fitter : CurveFitterBase
         if (signals == null || concentrations == null || signals.Length != concentrations.Length || signals.Length < 2) return false;
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         // Filter out non-positive concentrations
         var valid = new List<int>();
@@ -456,6 +459,9 @@ public class MichaelisMentenFitter : CurveFitterBase
         if (validIdx.Length < 2) return false;
         _signals = signals;
         _concentrations = concentrations;
+        // A call that returns false below leaves no parameters from an earlier fit.
+        Parameters = null;
+        RSquared = double.NaN;
 
         try
         {

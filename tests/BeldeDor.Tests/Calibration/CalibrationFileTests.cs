@@ -48,7 +48,7 @@ public class CalibrationFileTests
     }
 
     [Fact]
-    public void OvcalSigner_Load_tells_signed_from_plain_and_needs_a_key_for_signed()
+    public void OvcalSigner_Load_tells_signed_from_plain_and_needs_a_key_and_a_valid_signature_for_signed()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         string plain = Path.Combine(dir, "a.ovcal"), signed = Path.Combine(dir, "b.ovcal");
@@ -58,6 +58,8 @@ public class CalibrationFileTests
         Assert.False(OvcalSigner.Load(plain).wasSigned);
         Assert.True(OvcalSigner.Load(signed, Key).wasSigned);
         Assert.Throws<InvalidOperationException>(() => OvcalSigner.Load(signed));
+        File.WriteAllText(signed, OvcalSigner.Sign(Sample(), Key).Replace("\\u0022P1\\u0022", "\\u0022P2\\u0022"));
+        Assert.Throws<InvalidDataException>(() => OvcalSigner.Load(signed, Key));
     }
 
     [Fact]

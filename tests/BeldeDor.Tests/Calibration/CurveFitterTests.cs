@@ -97,6 +97,32 @@ public class CurveFitterTests
             Assert.False(f.Fit(Knots[..min], Conc[..min]));
     }
 
+    // A refit that fails keeps nothing of the earlier curve: no parameters for the new range, no R².
+    [Theory]
+    [InlineData("power", new[] { 0.1, 0.12 }, new[] { 0.0, 1 })]
+    [InlineData("log1", new[] { 0.1, 0.12 }, new[] { 0.0, 1 })]
+    [InlineData("exp1", new[] { 0.0, 0.12 }, new[] { 0.0, 1 })]
+    [InlineData("michaelis_menten", new[] { 0.0, 0.02, 0.05, 0.1, 0.2 }, new[] { 0.0, 1, 2.5, 5, 10 })]
+    [InlineData("quartic", new[] { 0.1, 0.12, 0.15, 0.2, 0.3 }, new[] { 5.0, 5, 5, 5, 5 })]
+    // Noise around one level: the optimizer ends at a negative G, which the cost only saw clamped.
+    [InlineData("5pl", new[] { 1.077, 1.027, 1.075, 1.012, 1.09, 1.053, 1.043, 1.063 }, new[] { 0.0, 1, 2.5, 5, 10, 25, 50, 100 })]
+    public void Failed_refit_leaves_no_parameters(string key, double[] s, double[] c)
+    {
+        var f = CurveFitterFactory.Create(key);
+        Assert.True(f.Fit(Knots, Conc));
+        Assert.False(f.Fit(s, c));
+        Assert.Null(f.Parameters);
+        Assert.Equal(double.NaN, f.RSquared);
+    }
+
+    // A steep curve with a low inflection: the optimizer may end at a negative C, which the cost scores as |C|.
+    [Fact]
+    public void Elisa_4pl_takes_the_inflection_as_the_cost_scored_it()
+    {
+        var f = Fitted("elisa_4pl", new[] { 0.1, -1.5, 0.1, 2.0 }, FitWeightMode.InvY);
+        Assert.Equal(0.1, f.Parameters![2], 5);
+    }
+
     [Fact]
     public void Weighting_favours_low_signals_in_order_none_invY_invY2()
     {
