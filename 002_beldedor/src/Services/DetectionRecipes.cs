@@ -41,7 +41,13 @@ internal static class DetectionRecipes
                             JsonSerializer.Deserialize<List<ParamSlot>>(slotsEl) ?? new());
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // 坏配方不半用：步骤与槽位一并清空，设备检测由调用方以 NO_RECIPE_STEPS 拒绝
+                Serilog.Log.Warning(ex, "商品 {ProductKey} 配方 JSON 解析失败", p.ProductKey);
+                steps = new ObservableCollection<RecipeStep>();
+                paramSlots = new ObservableCollection<ParamSlot>();
+            }
         }
 
         return new Recipe

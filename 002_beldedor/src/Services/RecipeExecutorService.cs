@@ -50,6 +50,9 @@ public class RecipeExecutorService
     /// <summary>本次执行拍下的全部检测图（按时间序），供多帧融合分析使用。</summary>
     private readonly List<string> _capturedFramePaths = new();
 
+    /// <summary>本次执行的临时帧（keep=false，不入库），执行结束即删除。</summary>
+    private readonly List<string> _tempFramePaths = new();
+
     public int CurrentStep { get; private set; }
     public int TotalSteps { get; private set; }
     public bool IsRunning { get; private set; }
@@ -100,6 +103,7 @@ public class RecipeExecutorService
         CurrentStep = 0;
         _lastCapturedPath = null;
         _capturedFramePaths.Clear();
+        _tempFramePaths.Clear();
         _currentRecordId = null;
         _firstCaptureProcessed = false;
         _firstNewDetection = null;
@@ -250,7 +254,7 @@ public class RecipeExecutorService
                         // The rename happens before AddImage, so the database stores the renamed
                         // path. On collision or IO error the original path is kept.
                         var renamed = RenameWithBarcode(stepResult.CapturedFilePath, sampleId, step.StepId);
-                        if (renamed != null) stepResult.CapturedFilePath = renamed;
+                        if (renamed != null) stepResult.CapturedFilePath = _capturedFramePaths[^1] = renamed;  // 融合帧列表同步新路径
                     }
                 }
 
@@ -338,6 +342,11 @@ public class RecipeExecutorService
         finally
         {
             IsRunning = false;
+            // 临时帧只供本次分析：无论是否融合、成功或取消，收尾一律清理
+            foreach (var tmpFrame in _tempFramePaths)
+            {
+                try { if (File.Exists(tmpFrame)) File.Delete(tmpFrame); } catch (Exception ex) { _log.Warning(ex, "临时帧清理失败: {File}", tmpFrame); }
+            }
             // A cancelled run gets no result light. A duplicate-settled run returns through here
             // with IsSuccess true, so it gets green. The call is not awaited, so the result
             // returns without waiting for the device.
@@ -596,7 +605,10 @@ public class RecipeExecutorService
                     // Only the exact text "false" marks a temporary frame, because the comparison
                     // is ordinal and case-sensitive.
                     if (GetStr(step, "keep", "true") == "false")
+                    {
                         result.CapturedFilePath += "|temp";  // 临时帧标记：融合后清理，不入库
+                        _tempFramePaths.Add(filePath);
+                    }
                     break;
                 }
                 case "delay":
@@ -639,7 +651,7 @@ public class RecipeExecutorService
                         _log.Information("条码重复检测：跳过算法分析（record={RecordId}，结果以当天首记录为准）", _currentRecordId);
                         foreach (var tmpFrame in _capturedFramePaths)
                         {
-                            if (tmpFrame == _lastCapturedPath) continue;  // lastCapturedPath 是本次真实图，不动
+                            if (!_tempFramePaths.Contains(tmpFrame)) continue;  // 保留帧已作为记录图入库，不动
                             try { if (File.Exists(tmpFrame)) File.Delete(tmpFrame); } catch (Exception ex) { _log.Warning(ex, "临时帧清理失败: {File}", tmpFrame); }
                         }
                         return new StepResult { StepId = step.StepId, StepName = step.StepName, IsSuccess = true };
@@ -683,15 +695,15 @@ public class RecipeExecutorService
                             LotDetectionType, LotDetectionParamsJson);
                     }
 
-                    // 融合分析完成即清理临时帧（保留末帧）
+                    // 融合分析完成即清理临时帧（保留帧已作为记录图入库）
                     if (framesToAnalyze.Count > 1)
                     {
                         foreach (var tmpFrame in framesToAnalyze)
                         {
-                            if (tmpFrame == _lastCapturedPath) continue;
+                            if (!_tempFramePaths.Contains(tmpFrame)) continue;
                             try { if (File.Exists(tmpFrame)) File.Delete(tmpFrame); } catch (Exception ex) { _log.Warning(ex, "临时帧清理失败: {File}", tmpFrame); }
                         }
-                        LogMessage?.Invoke($"已融合 {framesToAnalyze.Count} 帧,临时帧已清理(保留 1 张)");
+                        LogMessage?.Invoke($"已融合 {framesToAnalyze.Count} 帧,临时帧已清理");
                     }
 
                     // 选型校验：标记数不符（空卡托/试纸型号不符）→ 不出结果不计费

@@ -143,7 +143,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         ["device"] = deviceValue,
         ["connected"] = _device.IsConnected,
         ["supported"] = deviceValue.HasValue,
-        ["fwSupported"] = !(System.Version.TryParse(_lastFirmware, out var sv) && sv >= new System.Version(0, 8)),
+        ["fwSupported"] = System.Version.TryParse(_lastFirmware, out var sv) && sv >= new System.Version(0, 8),
     };
 
     private async Task<object?> StripCheckGet()

@@ -786,7 +786,9 @@ public sealed class FenrevelTaskRunner
 
   private void PublishSystemCleared()
   {
-    EventRaised?.Invoke("system.updated", new Dictionary<string, object?> { ["currentTask"] = null });
+    // A task that ends after a newer one started must not clear that one, so the current task is
+    // sent as it is now (null when none runs).
+    EventRaised?.Invoke("system.updated", new Dictionary<string, object?> { ["currentTask"] = CurrentSnapshot() });
   }
 
   private static string GetString(JsonElement p, string name)

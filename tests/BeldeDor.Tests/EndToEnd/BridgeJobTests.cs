@@ -51,7 +51,7 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
     {
         var (_, backend) = await parties.StartAsync();
         var got = Dict(await backend.Call("devices.stripCheckGet"));
-        Assert.Equal((false, (int?)1, true), ((bool)got["pref"]!, (int?)got["device"], (bool)got["supported"]!));
+        Assert.Equal((false, (int?)1, true, true), ((bool)got["pref"]!, (int?)got["device"], (bool)got["supported"]!, (bool)got["fwSupported"]!));
 
         Assert.Equal(true, Dict(await backend.Call("devices.stripCheckSet", new { enabled = true }))["pref"]);
         Assert.Equal(true, Dict(await backend.Call("devices.stripCheckGet"))["pref"]);
@@ -228,13 +228,13 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
     }
 
     /// <summary>The product's recipe run past the licence check, as a detection runs it.</summary>
-    static Task<RecipeResult> DetectAsync(IServiceProvider services)
+    static Task<RecipeResult> DetectAsync(IServiceProvider services, string recipeJson = Parties.RecipeJson)
     {
         var recipe = new Recipe
         {
             RecipeId = "product_1_v1", RecipeName = "A7 canine allergen", ProductKey = Parties.ProductKey, AlgorithmType = "matrix_grid",
             ProductId = 1, ProducerTenantId = Parties.ProducerId, ProducerName = Parties.Producer, ProductVersionSeq = 1, CalibrationVersion = "1.0",
-            Steps = new(JsonSerializer.Deserialize<List<RecipeStep>>(Parties.RecipeJson)!),
+            Steps = new(JsonSerializer.Deserialize<List<RecipeStep>>(recipeJson)!),
         };
         var db = services.GetRequiredService<IDatabaseService>();
         return services.GetRequiredService<RecipeExecutorService>().ExecuteAsync(recipe, db.GetUsers()[0].Id, "S-REC", Parties.LotNo);
@@ -268,6 +268,25 @@ public class BridgeJobTests(Parties parties) : IClassFixture<Parties>
         Assert.Equal(100, concentrations.Count);
         Assert.All(concentrations, c => Assert.Equal(c.Signal * 2, c.Concentration!.Value, 6));
         Assert.Contains(concentrations, c => c.Signal > 20);
+    }
+
+    /// <summary>A temporary frame, then two kept captures, analysed fused or from the last capture.</summary>
+    [Theory]
+    [InlineData("true")]
+    [InlineData("false")]
+    public async Task Recipe_execution_removes_the_temporary_frame_and_keeps_every_record_image(string fuse)
+    {
+        var (services, _) = await parties.StartAsync();
+        var result = await DetectAsync(services, $$$"""
+            [{"step_id":1,"action":"capture","params":{"keep":"false"}},{"step_id":2,"action":"capture"},{"step_id":3,"action":"capture"},
+             {"step_id":4,"action":"analyze","params":{"num_dots":121,"use_captured_frames":"{{{fuse}}}"}}]
+            """);
+
+        Assert.True(result.IsSuccess, result.Error);
+        var images = services.GetRequiredService<IDatabaseService>().GetImagesForRecord(result.RecordId!.Value);
+        Assert.Equal(2, images.Count);
+        Assert.All(images, i => Assert.True(File.Exists(i.FilePath), i.FilePath));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(images[0].FilePath)!, "S-REC_step1.jpg")));
     }
 
     [Fact]

@@ -24,4 +24,15 @@ public class DetectionRecipesTests
         Assert.Equal("100", recipe.Steps[1].Params["num_dots"]!.ToString());
         Assert.Equal("20", recipe.Steps[1].Params["min_radius"]!.ToString());
     }
+
+    [Fact]
+    public void A_recipe_with_a_slot_that_fails_to_read_gives_no_steps_to_run()
+    {
+        var product = new CachedProduct { Id = 12, VersionSeq = 3, RecipeJson = "{\"steps\":" + Steps + ",\"param_slots\":[{\"slot_id\":9}]}" };
+
+        var recipe = DetectionRecipes.BuildFromProduct(product);
+
+        Assert.Empty(recipe.Steps);   // a device run then stops with NO_RECIPE_STEPS
+        Assert.Empty(recipe.ParamSlots);
+    }
 }
