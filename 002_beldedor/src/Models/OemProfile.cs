@@ -129,4 +129,8 @@ public class OemSecurity
     [JsonPropertyName("key_provider_mode")]       public string  KeyProviderMode       { get; set; } = "tpm";
     [JsonPropertyName("rsa_public_key_path")]    public string? RsaPublicKeyPath      { get; set; } // 相对路径，相对于 data/customer/
     [JsonPropertyName("producer_key_ring_path")] public string? ProducerKeyRingPath   { get; set; } // 相对路径，producer-ca 公钥 keyring
+    /// <summary>
+    /// Token the reader expects on its OTA upload and strip_check calls; the default is the reader's own.
+    /// </summary>
+    [JsonPropertyName("device_ota_token")]       public string  DeviceOtaToken        { get; set; } = "esp32ota";
 }

@@ -70,6 +70,9 @@ public class DeviceService : IDeviceService
         _transport = new HttpTransport(_host, readerHttpHandler, 5);
     }
 
+    /// <summary>设备 OTA / strip_check 口令（OEM profile security.device_ota_token）。</summary>
+    private string OtaToken => (_oemProfile?.Current ?? OemProfile.CreateDefault()).Security.DeviceOtaToken;
+
     private string GetApiPrefix()
     {
         // 1.3.13b: 直接读取缓存的 ApiVersion，不再重复探测
@@ -267,7 +270,7 @@ public class DeviceService : IDeviceService
     {
         _log.Debug("拍照保存到 {FilePath}", filePath);
         var result = await CaptureAsync();
-        if (result == null) return false;
+        if (result == null || result.ErrorKey != null) return false;
 
         var dir = Path.GetDirectoryName(filePath);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -333,7 +336,7 @@ public class DeviceService : IDeviceService
             content.Headers.ContentLength = firmwareLen;
 
             // OTA 传输耗时长，使用单独放宽超时（3 分钟）的客户端
-            var otaPath = $"{_apiPrefix}ota?token=esp32ota";
+            var otaPath = $"{_apiPrefix}ota?token={OtaToken}";
             using var otaClient = _transport.CreateOtaClient(TimeSpan.FromMinutes(3));
             using var otaResp = await otaClient.PostAsync(otaPath, content, ct);
             _log.Information("OTA 推送响应: HTTP {Status}", (int)otaResp.StatusCode);
@@ -419,7 +422,7 @@ public class DeviceService : IDeviceService
     /// </summary>
     public async Task<int?> SetStripCheckAsync(bool enabled)
     {
-        var path = $"{_apiPrefix}cmd/strip_check?enabled={(enabled ? 1 : 0)}&token=esp32ota";
+        var path = $"{_apiPrefix}cmd/strip_check?enabled={(enabled ? 1 : 0)}&token={OtaToken}";
         try
         {
             var json = await _transport.GetStringAsync(path);

@@ -157,11 +157,11 @@ public class FirmwareUpdateService
             resp.EnsureSuccessStatusCode();
 
             var total = resp.Content.Headers.ContentLength ?? FirmwareSize;
+            long downloaded = 0;
             await using (var stream = await resp.Content.ReadAsStreamAsync(ct))
             await using (var fs = File.Create(localPath))
             {
                 var buf = new byte[81920];
-                long downloaded = 0;
                 int read;
                 while ((read = await stream.ReadAsync(buf.AsMemory(), ct)) > 0)
                 {
@@ -172,7 +172,7 @@ public class FirmwareUpdateService
                 }
                 await fs.FlushAsync(ct);
             }
-            _log.Information("固件下载完成: {Downloaded} bytes → {File}", total, localPath);
+            _log.Information("固件下载完成: {Downloaded} bytes → {File}", downloaded, localPath);
 
             if (!string.IsNullOrEmpty(FirmwareMd5))
             {
@@ -192,7 +192,7 @@ public class FirmwareUpdateService
                 _log.Information("固件 md5 校验通过: {Md5}", hex);
             }
 
-            // 有签名时用本机 OEM 公钥验签;缺公钥或验签失败都取消升级。
+            // 用本机 OEM 公钥验签(签名覆盖下载文件的 sha256);缺签名、缺公钥或验签失败都取消升级。
             if (!string.IsNullOrEmpty(FirmwareSignature))
             {
                 string hexSig;
@@ -220,6 +220,13 @@ public class FirmwareUpdateService
                 }
                 _logOta.Information("固件 OTA 签名验签通过: ver={Ver} sha={Sha}", LatestFirmwareVersion, hexSig);
                 LogMessage?.Invoke("固件签名校验通过");
+            }
+            else
+            {
+                _logOta.Warning("固件无签名,fail-closed 取消升级: ver={Ver}", LatestFirmwareVersion);
+                LogMessage?.Invoke("固件签名校验失败：固件未签名，已取消升级");
+                try { File.Delete(localPath); } catch { }
+                return false;
             }
 
             LogMessage?.Invoke(beldedor.Resources.ExecutionLog.Firmware_DownloadDone);
@@ -257,6 +264,7 @@ public class FirmwareUpdateService
         catch (OperationCanceledException)
         {
             LogMessage?.Invoke(beldedor.Resources.ExecutionLog.Firmware_Cancelled);
+            try { File.Delete(localPath); } catch { }
             return false;
         }
         catch (Exception e)

@@ -193,7 +193,7 @@ public class MdnsDiscoveryService
         {
             // 探测 `/info` 端点
             string url = $"http://{ip}:{port}/info";
-            var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
             if (response.IsSuccessStatusCode)
             {
                 // The check below is a case-sensitive substring test on the raw body, so a
@@ -277,11 +277,14 @@ public class MdnsDiscoveryService
 
             // The listening window is capped at 3 s, e.g. timeoutMs 5000 gives 3000 ms.
             var deadline = DateTime.UtcNow.AddMilliseconds(Math.Min(timeoutMs, 3000));
+            // ReceiveAsync ignores ReceiveTimeout: the window's token ends a wait that nothing answers.
+            using var window = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            window.CancelAfter(Math.Min(timeoutMs, 3000));
             while (DateTime.UtcNow < deadline)
             {
                 try
                 {
-                    var result = await udp.ReceiveAsync();
+                    var result = await udp.ReceiveAsync(window.Token);
                     string responseStr = Encoding.ASCII.GetString(result.Buffer);
                     // Any packet containing "beldedor" in any case counts. The port is assumed to
                     // be 80.

@@ -57,6 +57,7 @@ public partial class SettingsViewModel : ObservableObject
     // 云端站点标签;查不到则提示连不上/未命名
     [ObservableProperty]
     private string _cloudSiteTag = Resources.Common.Settings_CloudSiteChecking;
+    private int _siteTagSeq;
 
     [ObservableProperty]
     private string _cloudUsername = "";
@@ -181,7 +182,10 @@ public partial class SettingsViewModel : ObservableObject
 
     private async Task RefreshCloudSiteTagAsync()
     {
+        // 查询可重叠（地址变更后重探）：只有最后一次查询写入标签
+        var seq = ++_siteTagSeq;
         var tag = await _cloud.GetSiteTagAsync();
+        if (seq != _siteTagSeq) return;
         CloudSiteTag = tag == null
             ? Resources.Common.Settings_CloudSiteUnreachable
             : (tag.Length == 0 ? Resources.Common.Settings_CloudSiteUnnamed
@@ -349,19 +353,24 @@ public partial class SettingsViewModel : ObservableObject
         FirmwareUpdateProgress = 0;
         FirmwareUpdateStatus = Resources.Common.FirmwareUpdate_Updating;
 
-        _firmwareUpdate.ProgressChanged += (progress) =>
+        // 服务是单例：本次升级结束即退订，重复升级不累积处理器
+        Action<int> onProgress = (progress) =>
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 FirmwareUpdateProgress = progress);
         };
+        _firmwareUpdate.ProgressChanged += onProgress;
 
-        _firmwareUpdate.LogMessage += (msg) =>
+        Action<string> onLog = (msg) =>
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 FirmwareUpdateStatus = msg);
         };
+        _firmwareUpdate.LogMessage += onLog;
 
-        var success = await _firmwareUpdate.PerformUpdateAsync();
+        bool success;
+        try { success = await _firmwareUpdate.PerformUpdateAsync(); }
+        finally { _firmwareUpdate.ProgressChanged -= onProgress; _firmwareUpdate.LogMessage -= onLog; }
 
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
