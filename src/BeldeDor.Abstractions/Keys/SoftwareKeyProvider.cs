@@ -14,8 +14,7 @@ public sealed class SoftwareKeyProvider : IKeyProvider
     {
         if (_cached != null) return Task.FromResult(_cached);
 
-        var rsa = RSA.Create(2048);
-        _cached = rsa;
+        _cached = RSA.Create(2048);
         return Task.FromResult(_cached);
     }
 }
