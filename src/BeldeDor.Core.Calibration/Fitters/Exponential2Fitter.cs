@@ -98,13 +98,13 @@ public class Exponential2Fitter : CurveFitterBase
 
         // 用最优 c 精确回归，得 a、b
         var xsF = new List<double>();
-        var ys2 = new List<double>();
+        var logYs = new List<double>();
         for (int i = 0; i < signals.Length; i++)
         {
             double shifted = signals[i] - cBest;
             if (shifted <= 0) return false;
             xsF.Add(concentrations[i]);
-            ys2.Add(Math.Log(shifted));
+            logYs.Add(Math.Log(shifted));
         }
         if (xsF.Count < 2) return false;
 
@@ -113,29 +113,29 @@ public class Exponential2Fitter : CurveFitterBase
         // weights line up one-to-one with xsF.
         if (WeightMode != FitWeightMode.None)
         {
-            var sigAll = BuildWeights(signals);
+            var wAll = BuildWeights(signals);
             // 将权重索引仅限于回归有效点
             var validIdxs = new List<int>();
             for (int i = 0; i < signals.Length; i++)
                 if (signals[i] - cBest > 0) validIdxs.Add(i);
-            var ws = validIdxs.Select(i => sigAll[i]).ToArray();
-            (ln_a, bSlope) = CurveFitterBase.WeightedSimpleLinear(xsF.ToArray(), ys2.ToArray(), ws);
+            var ws = validIdxs.Select(i => wAll[i]).ToArray();
+            (ln_a, bSlope) = CurveFitterBase.WeightedSimpleLinear(xsF.ToArray(), logYs.ToArray(), ws);
         }
         else
         {
-            (ln_a, bSlope) = SimpleRegression.Fit(xsF.ToArray(), ys2.ToArray());
+            (ln_a, bSlope) = SimpleRegression.Fit(xsF.ToArray(), logYs.ToArray());
         }
         // a is always positive, so the fitted curve always lies above the offset c.
-        double aSlope = Math.Exp(ln_a);
+        double aScale = Math.Exp(ln_a);
         double bExp = bSlope;
         double cOffset = cBest;
 
         // Parameter order is [a, b, c]. ExponentialWithOffsetFitter stores [c, a, b].
-        Parameters = [aSlope, bExp, cOffset];
+        Parameters = [aScale, bExp, cOffset];
 
         var preds = new double[signals.Length];
         for (int i = 0; i < signals.Length; i++)
-            preds[i] = aSlope * Math.Exp(bExp * concentrations[i]) + cOffset;
+            preds[i] = aScale * Math.Exp(bExp * concentrations[i]) + cOffset;
         RSquared = CalculateRSquared(signals, preds);
         return true;
     }

@@ -212,9 +212,9 @@ public class Logarithmic2Fitter : CurveFitterBase
                 if (concentrations[i] + c <= 0) { valid = false; break; }
             if (!valid) continue;
 
-            double[] xShifted = new double[concentrations.Length];
+            double[] lnXShifted = new double[concentrations.Length];
             for (int i = 0; i < concentrations.Length; i++)
-                xShifted[i] = Math.Log(concentrations[i] + c);
+                lnXShifted[i] = Math.Log(concentrations[i] + c);
 
             double a, b;
             if (WeightMode != FitWeightMode.None)
@@ -222,11 +222,11 @@ public class Logarithmic2Fitter : CurveFitterBase
                 // Weights depend only on the signals, so every candidate is scored with the same
                 // weights.
                 var w = BuildWeights(signals);
-                (a, b) = WeightedSimpleLinear(xShifted, signals, w);
+                (a, b) = WeightedSimpleLinear(lnXShifted, signals, w);
             }
             else
             {
-                (a, b) = SimpleRegression.Fit(xShifted, signals);
+                (a, b) = SimpleRegression.Fit(lnXShifted, signals);
             }
 
             double[] predicted = new double[signals.Length];
@@ -352,12 +352,12 @@ public class LogitLogFitter : CurveFitterBase
             double[] initial = { initA, initB, A, D };
             // Weights span all points. The cost skips non-positive concentrations by index, so
             // weights and points stay aligned.
-            double[] wTmp = BuildWeights(signals);
+            double[] weights = BuildWeights(signals);
             double[] opt = FourParameterLogisticFitter.NelderMeadOptimize(
-                p => ComputeCost(p, signals, concentrations, wTmp), initial, 20000);
+                p => ComputeCost(p, signals, concentrations, weights), initial, 20000);
 
             // Accept improved result
-            if (ComputeCost(opt, signals, concentrations, wTmp) > ComputeCost(initial, signals, concentrations, wTmp)) opt = initial;
+            if (ComputeCost(opt, signals, concentrations, weights) > ComputeCost(initial, signals, concentrations, weights)) opt = initial;
 
             // A zero slope or A equal to D would make Invert divide by zero, so such fits are
             // rejected.
@@ -466,16 +466,16 @@ public class MichaelisMentenFitter : CurveFitterBase
         try
         {
             // Hanes-Woolf: x/y = Km/Vmax + (1/Vmax)*x
-            double[] invX = new double[validIdx.Length];
-            double[] invY = new double[validIdx.Length];
+            double[] xs = new double[validIdx.Length];
+            double[] xOverY = new double[validIdx.Length];
             // The slope is 1/Vmax and the intercept is Km/Vmax. Example: Vmax = 10 and Km = 2 give
             // points (2, 0.4) and (4, 0.6), slope 0.1 and intercept 0.2, which recover 10 and 2.
             for (int i = 0; i < validIdx.Length; i++)
             {
-                invX[i] = concentrations[validIdx[i]];
-                invY[i] = concentrations[validIdx[i]] / signals[validIdx[i]];
+                xs[i] = concentrations[validIdx[i]];
+                xOverY[i] = concentrations[validIdx[i]] / signals[validIdx[i]];
             }
-            var (intercept, slope) = SimpleRegression.Fit(invX, invY);
+            var (intercept, slope) = SimpleRegression.Fit(xs, xOverY);
 
             if (Math.Abs(slope) < 1e-15) return false;
             double initialVmax = 1 / slope;

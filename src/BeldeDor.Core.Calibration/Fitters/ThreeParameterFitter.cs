@@ -35,13 +35,13 @@ public class ThreeParameterFitter : CurveFitterBase
             // give a worse starting point.
             double yMax = signals.First();
             // The middle point is taken by index, not by value.
-            var amid = concentrations[concentrations.Length / 2];
+            var xmid = concentrations[concentrations.Length / 2];
             var ymid = signals[signals.Length / 2];
 
             double c0 = 1;
             if (Math.Abs(ymid - yMin) > 1e-12 && Math.Abs(yMax - yMin) > 1e-12)
             {
-                var x0 = amid;
+                var x0 = xmid;
                 if (Math.Abs(x0) > 1e-12)
                     c0 = ((yMax - yMin) / (ymid - yMin) - 1) / x0;
             }
