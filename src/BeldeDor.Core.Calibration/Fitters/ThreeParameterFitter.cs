@@ -41,9 +41,8 @@ public class ThreeParameterFitter : CurveFitterBase
             double c0 = 1;
             if (Math.Abs(ymid - yMin) > 1e-12 && Math.Abs(yMax - yMin) > 1e-12)
             {
-                var x0 = xmid;
-                if (Math.Abs(x0) > 1e-12)
-                    c0 = ((yMax - yMin) / (ymid - yMin) - 1) / x0;
+                if (Math.Abs(xmid) > 1e-12)
+                    c0 = ((yMax - yMin) / (ymid - yMin) - 1) / xmid;
             }
             // A positive start for C keeps 1 + C·x above 1 for positive concentrations.
             if (c0 <= 0) c0 = 0.01; // sane fallback
@@ -70,7 +69,6 @@ public class ThreeParameterFitter : CurveFitterBase
                 int n = signals.Length;
                 var jacobian = new double[n, 3];
                 var residuals = new double[n];
-                var sw = sqrtW;
 
                 for (int i = 0; i < n; i++)
                 {
@@ -91,7 +89,7 @@ public class ThreeParameterFitter : CurveFitterBase
                     jacobian[i, 2] = -p[1] * x / (denom * denom);
 
                     // Weight row and residual
-                    var swi = sw[i];
+                    var swi = sqrtW[i];
                     residuals[i] *= swi;
                     jacobian[i, 0] *= swi;
                     jacobian[i, 1] *= swi;
