@@ -32,18 +32,18 @@ public abstract class CurveFitterBase : ICurveFitter
         var w = new double[n];
         if (WeightMode == FitWeightMode.None)
         {
-            System.Array.Fill(w, 1.0);
+            Array.Fill(w, 1.0);
             return w;
         }
         // 信号极小时权重会爆炸 → 以 max|sig|×1e-3 为相对地板（至少 1e-12，防除零）。
         double maxAbs = 0.0;
-        for (int i = 0; i < n; i++) maxAbs = System.Math.Max(maxAbs, System.Math.Abs(signals[i]));
+        for (int i = 0; i < n; i++) maxAbs = Math.Max(maxAbs, Math.Abs(signals[i]));
         // Example: signals {0.0005, 2.0} give maxAbs 2 and floor 0.002, so the first point is
         // weighted as s = 0.002 (InvY 500 instead of 2000).
-        double floor = System.Math.Max(maxAbs * 0.001, 1e-12);
+        double floor = Math.Max(maxAbs * 0.001, 1e-12);
         for (int i = 0; i < n; i++)
         {
-            double s = System.Math.Max(System.Math.Abs(signals[i]), floor);
+            double s = Math.Max(Math.Abs(signals[i]), floor);
             w[i] = WeightMode == FitWeightMode.InvY ? 1.0 / s : 1.0 / (s * s);
         }
         return w;
@@ -54,7 +54,7 @@ public abstract class CurveFitterBase : ICurveFitter
     {
         var w = BuildWeights(signals);
         var sw = new double[w.Length];
-        for (int i = 0; i < w.Length; i++) sw[i] = System.Math.Sqrt(w[i]);
+        for (int i = 0; i < w.Length; i++) sw[i] = Math.Sqrt(w[i]);
         return sw;
     }
 
@@ -80,7 +80,7 @@ public abstract class CurveFitterBase : ICurveFitter
         // det is 0 when all the weight sits on a single x value, for example when every standard
         // has the same concentration.
         double det = Sw * Swx2 - Swx * Swx;
-        if (System.Math.Abs(det) < 1e-300) throw new System.InvalidOperationException("加权线性回归奇异（点退化）");
+        if (Math.Abs(det) < 1e-300) throw new InvalidOperationException("加权线性回归奇异（点退化）");
         double a = (Swy * Swx2 - Swx * Swxy) / det;
         double b = (Sw * Swxy - Swx * Swy) / det;
         return (a, b);
@@ -93,15 +93,15 @@ public abstract class CurveFitterBase : ICurveFitter
 
         // The tolerance scales with the signal: 500 gives 5e-5, while signals below 1 use an
         // absolute 1e-7.
-        double tol = 1e-7 * System.Math.Max(1.0, System.Math.Abs(signal));
+        double tol = 1e-7 * Math.Max(1.0, Math.Abs(signal));
 
         // Only [0, 2 × largest standard] is searched, so negative concentrations are never
         // returned. With no stored standards the upper bound is 1000.
         double maxConc = _concentrations != null && _concentrations.Length > 0
-            ? System.Linq.Enumerable.Max(_concentrations) * 2.0
+            ? Enumerable.Max(_concentrations) * 2.0
             : 1000.0;
 
-        if (System.Math.Abs(Evaluate(0.0) - signal) <= tol)
+        if (Math.Abs(Evaluate(0.0) - signal) <= tol)
             return 0.0;
 
         const int coarseSegments = 200;
@@ -114,7 +114,7 @@ public abstract class CurveFitterBase : ICurveFitter
         {
             double hi = i * step;
             double hiVal = Evaluate(hi);
-            if (System.Math.Abs(hiVal - signal) <= tol)
+            if (Math.Abs(hiVal - signal) <= tol)
                 return hi;
             if ((lastLoVal - signal) * (hiVal - signal) <= 0)
             {
@@ -127,7 +127,7 @@ public abstract class CurveFitterBase : ICurveFitter
                 {
                     double mid = (lo + hi) / 2;
                     double midVal = Evaluate(mid);
-                    if (System.Math.Abs(midVal - signal) < 1e-10)
+                    if (Math.Abs(midVal - signal) < 1e-10)
                         return mid;
                     if ((loVal - signal) * (midVal - signal) <= 0)
                     {
@@ -147,13 +147,13 @@ public abstract class CurveFitterBase : ICurveFitter
 
         // The looser 1e-3 relative tolerance is tried only at the end points 0 and the largest
         // standard. A signal outside the curve's reach otherwise gives NaN.
-        double relaxedTol = 1e-3 * System.Math.Max(1.0, System.Math.Abs(signal));
-        if (System.Math.Abs(Evaluate(0.0) - signal) <= relaxedTol)
+        double relaxedTol = 1e-3 * Math.Max(1.0, Math.Abs(signal));
+        if (Math.Abs(Evaluate(0.0) - signal) <= relaxedTol)
             return 0.0;
         if (_concentrations != null && _concentrations.Length > 0)
         {
-            double concMax = System.Linq.Enumerable.Max(_concentrations);
-            if (System.Math.Abs(Evaluate(concMax) - signal) <= relaxedTol)
+            double concMax = Enumerable.Max(_concentrations);
+            if (Math.Abs(Evaluate(concMax) - signal) <= relaxedTol)
                 return concMax;
         }
 

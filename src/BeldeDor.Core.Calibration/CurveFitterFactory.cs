@@ -6,7 +6,7 @@ namespace BeldeDor.Core.Calibration;
 /// </summary>
 public static class CurveFitterFactory
 {
-    private static readonly System.Collections.Generic.Dictionary<string, System.Func<ICurveFitter>> _factories = new()
+    private static readonly Dictionary<string, Func<ICurveFitter>> _factories = new()
     {
         ["linear"] = () => new Fitters.LinearFitter(),
         ["4pl"] = () => new Fitters.FourParameterLogisticFitter(),
@@ -38,15 +38,15 @@ public static class CurveFitterFactory
         if (_factories.TryGetValue(key, out var factory))
             return factory();
         // The message lists every registered key so the caller can see the accepted spellings.
-        throw new System.ArgumentException($"Unknown curve fitting algorithm: {algorithmName}. Available: {string.Join(", ", _factories.Keys)}");
+        throw new ArgumentException($"Unknown curve fitting algorithm: {algorithmName}. Available: {string.Join(", ", _factories.Keys)}");
     }
 
-    public static System.Collections.Generic.IEnumerable<string> AvailableAlgorithms => _factories.Keys;
+    public static IEnumerable<string> AvailableAlgorithms => _factories.Keys;
 
     /// <summary>
     /// Lazy: each enumeration creates one new instance per registered key.
     /// </summary>
-    public static System.Collections.Generic.IEnumerable<ICurveFitter> CreateAll()
+    public static IEnumerable<ICurveFitter> CreateAll()
     {
         foreach (var factory in _factories.Values)
             yield return factory();

@@ -48,7 +48,7 @@ public class OvcalFile
         => JsonSerializer.Deserialize<OvcalFile>(json, new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true,
-        }) ?? throw new System.IO.InvalidDataException("Invalid .ovcal file format");
+        }) ?? throw new InvalidDataException("Invalid .ovcal file format");
 }
 
 public class OvcalHeader

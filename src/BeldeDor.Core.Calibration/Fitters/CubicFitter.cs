@@ -1,4 +1,3 @@
-using BeldeDor.Core.Calibration;
 namespace BeldeDor.Core.Calibration.Fitters;
 
 public class CubicFitter : CurveFitterBase

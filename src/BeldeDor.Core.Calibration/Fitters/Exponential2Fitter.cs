@@ -119,7 +119,7 @@ public class Exponential2Fitter : CurveFitterBase
             for (int i = 0; i < signals.Length; i++)
                 if (signals[i] - cBest > 0) validIdxs.Add(i);
             var ws = validIdxs.Select(i => wAll[i]).ToArray();
-            (ln_a, bSlope) = CurveFitterBase.WeightedSimpleLinear(xsF.ToArray(), logYs.ToArray(), ws);
+            (ln_a, bSlope) = WeightedSimpleLinear(xsF.ToArray(), logYs.ToArray(), ws);
         }
         else
         {
