@@ -30,7 +30,7 @@ public static class TerminalDataExtensions
         }, ServiceLifetime.Scoped);
 
         services.AddScoped<TerminalDataInitializer>();
-        services.AddScoped<Repositories.DeviceBindingCacheRepository>();
+        services.AddScoped<DeviceBindingCacheRepository>();
         services.AddScoped<ReagentLotCacheRepository>();
 
         return services;
