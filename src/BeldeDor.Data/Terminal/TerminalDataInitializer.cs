@@ -84,14 +84,14 @@ public class TerminalDataInitializer
         }
 
         // 将 BaselineV7 记为已应用
-        await using (var ensureHist = conn.CreateCommand())
+        await using (var markBaseline = conn.CreateCommand())
         {
             // OR IGNORE keeps reruns from failing on the primary key.
-            ensureHist.CommandText = """
+            markBaseline.CommandText = """
                                  INSERT OR IGNORE INTO "__EFMigrationsHistory" ("MigrationId", "ProductVersion")
                                  VALUES ('20260702000000_BaselineV7', '8.0.8')
                                  """;
-            await ensureHist.ExecuteNonQueryAsync();
+            await markBaseline.ExecuteNonQueryAsync();
         }
 
         // ---- V4 补偿：确保 calibration_profiles 及所有 Terminal 表存在
@@ -228,9 +228,9 @@ public class TerminalDataInitializer
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name=$t";
         cmd.Parameters.AddWithValue("$t", table);
-        var c = await cmd.ExecuteScalarAsync();
+        var name = await cmd.ExecuteScalarAsync();
         // ExecuteScalar yields null when no row matches.
-        return c is not null and not DBNull;
+        return name is not null and not DBNull;
     }
 
     private static async Task EnsureTableAsync(SqliteConnection conn, string table, string ddl)
