@@ -274,7 +274,7 @@ public class TestRecordRepository : ITestRecordRepository, IRepositoryMarker
     /// Covers failed records, plus pending or null-status records not yet synced. The left join
     /// keeps records whose user is gone, with a null operator name.
     /// </summary>
-    public List<(TestRecord Record, string? OperatorName)> ListIncompleteWithMetrics(int limit)
+    public List<(TestRecord Record, string? OperatorName)> ListIncompleteWithOperator(int limit)
     {
         var rows = (from r in _db.TestRecords
                     where r.CompletionStatus == TestRecord.Statuses.Failed
