@@ -18,7 +18,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
 {
     private readonly IDatabaseService _db;
     private readonly AppSession _session;
-    private readonly Security.LocalLoginLimiter _limiter;
+    private readonly LocalLoginLimiter _limiter;
     private readonly ICloudService _cloud;
     private readonly LicenseService _license;
     private readonly IDeviceService _device;
@@ -37,7 +37,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     private string? _connectingHost;
     /// <summary>最近一次读到的设备固件版本（内存）。</summary>
     private string? _lastFirmware;
-    private System.Threading.Timer? _deviceHeartbeat;
+    private Timer? _deviceHeartbeat;
     private int _devicePollFlying; // 1 = 上一轮心跳仍在飞，本轮跳过（防堆积）
     /// <summary>上次 mDNS 槽位探测时间。</summary>
     private DateTime _lastSlotProbe = DateTime.MinValue;
@@ -46,7 +46,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     /// 订阅任务事件、设备连接变化与算法状态变化，统一转成 system.updated 推送；
     /// 启动仪器在线心跳（首轮 3s 后）。
     /// </summary>
-    public FenrevelBackend(IDatabaseService db, AppSession session, Security.LocalLoginLimiter limiter,
+    public FenrevelBackend(IDatabaseService db, AppSession session, LocalLoginLimiter limiter,
         ICloudService cloud, LicenseService license, IDeviceService device, AlgorithmProcessService algorithm,
         SyncService sync, ActivationService activation, AppPaths paths, OemProfileService oem,
         MdnsDiscoveryService mdns, FenrevelTaskRunner tasks, CalibrationService calibration,
@@ -74,7 +74,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             PublishSystem(new Dictionary<string, object?> { ["algorithm"] = AlgorithmStatus() });
         // The first tick is 3 s after construction. Later ticks are scheduled by
         // DeviceHeartbeatTickAsync itself, never by the timer's own period.
-        _deviceHeartbeat = new System.Threading.Timer(
+        _deviceHeartbeat = new Timer(
             _ => { _ = DeviceHeartbeatTickAsync(); }, null, 3000, Timeout.Infinite);
     }
 
@@ -87,7 +87,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // The timer is one-shot and only re-armed in the finally block below, so a tick that loses
         // this exchange returns without re-arming. The run that holds the flag still re-arms it,
         // and the 15s/3s cadence carries on from that run.
-        if (System.Threading.Interlocked.CompareExchange(ref _devicePollFlying, 1, 0) != 0) return; // 上一轮未完，跳过
+        if (Interlocked.CompareExchange(ref _devicePollFlying, 1, 0) != 0) return; // 上一轮未完，跳过
         bool probeOk = false;
         try
         {
@@ -121,7 +121,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         {
             // The flag is cleared before the timer is re-armed, so the next tick can always enter,
             // even if Change were to fire it at once.
-            System.Threading.Interlocked.Exchange(ref _devicePollFlying, 0);
+            Interlocked.Exchange(ref _devicePollFlying, 0);
             // The timer is re-armed with period Infinite each time, which gives a one-shot chain.
             // A reachable device is polled every 15 s and an unreachable one every 3 s. A skipped
             // tick during detection counts as reachable, so polling backs off to 15 s while a task
@@ -143,7 +143,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         ["device"] = deviceValue,
         ["connected"] = _device.IsConnected,
         ["supported"] = deviceValue.HasValue,
-        ["fwSupported"] = System.Version.TryParse(_lastFirmware, out var sv) && sv >= new System.Version(0, 8),
+        ["fwSupported"] = Version.TryParse(_lastFirmware, out var sv) && sv >= new Version(0, 8),
     };
 
     private async Task<object?> StripCheckGet()
@@ -618,11 +618,11 @@ public sealed class FenrevelBackend : IFenrevelBackend
                 string full;
                 // A relative path is resolved against the process's current directory before it is
                 // stored.
-                try { full = System.IO.Path.GetFullPath(raw); }
+                try { full = Path.GetFullPath(raw); }
                 catch (Exception ex) { throw Fail("INVALID_INPUT", $"Invalid image directory: {raw} ({ex.Message})"); }
                 // The directory is created before it is persisted, so a path that cannot be
                 // created never reaches image_dir.
-                try { System.IO.Directory.CreateDirectory(full); }
+                try { Directory.CreateDirectory(full); }
                 catch (Exception ex) { throw Fail("INVALID_INPUT", $"Cannot create image directory: {full} ({ex.Message})"); }
                 _db.SetConfig("image_dir", full);
                 ImageRootChanged?.Invoke(ImageRootDirectory);
@@ -1143,14 +1143,14 @@ public sealed class FenrevelBackend : IFenrevelBackend
                 if (exportPath != null) RememberExportDir(exportPath);
                 if (exportPath == null) return ExportCancelled();
                 // The generic report is written as UTF-8 without a BOM.
-                System.IO.File.WriteAllText(exportPath, legacyHtml, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(exportPath, legacyHtml, new System.Text.UTF8Encoding(false));
                 OpenExported(exportPath);
                 return new Dictionary<string, object?> { ["path"] = exportPath };
             }
             return mode == "print" ? new Dictionary<string, object?> { ["html"] = legacyHtml, ["action"] = "print" } : new Dictionary<string, object?> { ["html"] = legacyHtml };
         }
         catch (A7ReportData.A7ReportException ex) { throw Fail("REPORT_FAILED", ex.Message); }
-        catch (System.IO.FileNotFoundException ex) { throw Fail("REPORT_FAILED", ex.Message); }
+        catch (FileNotFoundException ex) { throw Fail("REPORT_FAILED", ex.Message); }
     }
 
     /// <summary>
@@ -1167,7 +1167,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             Filter = pdf ? beldedor.Resources.Common.SaveDialog_PdfFilter : beldedor.Resources.Common.SaveDialog_HtmlFilter,
             FileName = "report-" + SafeFileName(sampleId) + (pdf ? ".pdf" : ".html"),
             // 上次导出所在目录优先，无则默认 Reports 目录
-            InitialDirectory = !string.IsNullOrEmpty(initialDir) && System.IO.Directory.Exists(initialDir)
+            InitialDirectory = !string.IsNullOrEmpty(initialDir) && Directory.Exists(initialDir)
                 ? initialDir : ReportsDir()
         };
         // Null means the dialog was cancelled.
@@ -1178,7 +1178,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath));
+            var dir = Path.GetDirectoryName(Path.GetFullPath(filePath));
             if (!string.IsNullOrEmpty(dir)) _db.SetConfig("export_last_dir", dir);
         }
         catch { /* 记忆目录为增量体验，写失败不阻断导出 */ }
@@ -1200,8 +1200,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
     }
     private static string ReportsDir()
     {
-        var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BeldeDor Reports");
-        System.IO.Directory.CreateDirectory(dir);
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BeldeDor Reports");
+        Directory.CreateDirectory(dir);
         return dir;
     }
     private static string SafeFileName(string name)
@@ -1210,7 +1210,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // A null sample id yields "record", as does a name made only of invalid characters.
         // "A/B:1" becomes "AB1".
         foreach (var c in name ?? "record")
-            if (!System.IO.Path.GetInvalidFileNameChars().Contains(c)) sb.Append(c);
+            if (!Path.GetInvalidFileNameChars().Contains(c)) sb.Append(c);
         return sb.Length > 0 ? sb.ToString() : "record";
     }
 
@@ -1289,8 +1289,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
         catch (FormatException) { throw Fail("INVALID_INPUT", "base64 malformed"); }
         // The GUID keeps temp names unique; the supplied name is sanitised, and an empty name
         // becomes "record".
-        var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"ovcal-{Guid.NewGuid():N}-{SafeFileName(name)}");
-        System.IO.File.WriteAllBytes(tmp, bytes);
+        var tmp = Path.Combine(Path.GetTempPath(), $"ovcal-{Guid.NewGuid():N}-{SafeFileName(name)}");
+        File.WriteAllBytes(tmp, bytes);
         try
         {
             if (!_calibration.ImportOvcal(tmp)) throw Fail("CALIBRATION_FAILED", "Calibration import rejected (signature/format)");
@@ -1299,7 +1299,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         finally
         {
             // The temp file is removed whether the import succeeds, is rejected or throws.
-            try { System.IO.File.Delete(tmp); } catch { /* 临时文件删除 best-effort */ }
+            try { File.Delete(tmp); } catch { /* 临时文件删除 best-effort */ }
         }
     }
 
@@ -1375,14 +1375,14 @@ public sealed class FenrevelBackend : IFenrevelBackend
     }
 
     /// <summary>"v1.2.3" 形式版本号（缺位补 0）是否新于当前版本。</summary>
-    private static bool IsNewerVersion(string latest, System.Version current)
+    private static bool IsNewerVersion(string latest, Version current)
     {
         if (string.IsNullOrWhiteSpace(latest)) return false;
         var parts = latest.Trim().TrimStart('v', 'V').Split('.');
         if (parts.Length < 1 || !int.TryParse(parts[0], out var major)) return false;
         var minor = parts.Length > 1 && int.TryParse(parts[1], out var mi) ? mi : 0;
         var build = parts.Length > 2 && int.TryParse(parts[2], out var bu) ? bu : 0;
-        return new System.Version(major, minor, build) > current;
+        return new Version(major, minor, build) > current;
     }
 
     // ---------- 云端产品同步 ----------
