@@ -38,7 +38,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     /// <summary>最近一次读到的设备固件版本（内存）。</summary>
     private string? _lastFirmware;
     private Timer? _deviceHeartbeat;
-    private int _devicePollFlying; // 1 = 上一轮心跳仍在飞，本轮跳过（防堆积）
+    private int _devicePollInFlight; // 1 = 上一轮心跳仍在飞，本轮跳过（防堆积）
     /// <summary>上次 mDNS 槽位探测时间。</summary>
     private DateTime _lastSlotProbe = DateTime.MinValue;
 
@@ -87,17 +87,17 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // The timer is one-shot and only re-armed in the finally block below, so a tick that loses
         // this exchange returns without re-arming. The run that holds the flag still re-arms it,
         // and the 15s/3s cadence carries on from that run.
-        if (Interlocked.CompareExchange(ref _devicePollFlying, 1, 0) != 0) return; // 上一轮未完，跳过
+        if (Interlocked.CompareExchange(ref _devicePollInFlight, 1, 0) != 0) return; // 上一轮未完，跳过
         bool probeOk = false;
         try
         {
             // Returning here still runs finally with probeOk = true. While a detection task is
             // active, the reader gets no status polls from this heartbeat.
             if (_tasks.CurrentSnapshot() != null) { probeOk = true; return; } // 检测中：心跳让位
-            var st = await _device.GetStatusAsync();
-            probeOk = st != null;
+            var status = await _device.GetStatusAsync();
+            probeOk = status != null;
             // 槽位改派探测（USB IP 漂移/换设备）
-            if (st == null && (DateTime.UtcNow - _lastSlotProbe).TotalSeconds > 10)
+            if (status == null && (DateTime.UtcNow - _lastSlotProbe).TotalSeconds > 10)
             {
                 // The timestamp is taken before the scan, so a slow or throwing scan still counts
                 // toward the 10 s window and is not retried on the next 3 s tick.
@@ -111,8 +111,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
                     // This is the same device_host key that Bootstrap, DevicesSelect and
                     // SettingsSave use, so the new address survives a restart.
                     _db.SetConfig("device_host", found.IpAddress);
-                    var st2 = await _device.GetStatusAsync();
-                    probeOk = st2 != null;
+                    var newHostStatus = await _device.GetStatusAsync();
+                    probeOk = newHostStatus != null;
                 }
             }
         }
@@ -121,7 +121,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         {
             // The flag is cleared before the timer is re-armed, so the next tick can always enter,
             // even if Change were to fire it at once.
-            Interlocked.Exchange(ref _devicePollFlying, 0);
+            Interlocked.Exchange(ref _devicePollInFlight, 0);
             // The timer is re-armed with period Infinite each time, which gives a one-shot chain.
             // A reachable device is polled every 15 s and an unreachable one every 3 s. A skipped
             // tick during detection counts as reachable, so polling backs off to 15 s while a task
@@ -634,10 +634,10 @@ public sealed class FenrevelBackend : IFenrevelBackend
             foreach (var key in new[] { "pet_name", "clinic_contact", "clinic_name", "veterinarian_name", "pet_description" })
             {
                 if (!prof.TryGetProperty(key, out var v) || v.ValueKind != System.Text.Json.JsonValueKind.String) continue;
-                var vv = (v.GetString() ?? "").Trim();
+                var value = (v.GetString() ?? "").Trim();
                 // Values are trimmed and then cut to 1000 UTF-16 characters. A 1200-character
                 // entry keeps its first 1000.
-                _db.SetConfig("profile_" + key, vv.Length <= 1000 ? vv : vv[..1000]);
+                _db.SetConfig("profile_" + key, value.Length <= 1000 ? value : value[..1000]);
             }
         }
         // The revision is bumped on every successful save, even when no field changed. If an
@@ -992,11 +992,11 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // 报告页「填写结果单信息」档案字段：写入记录快照
         if (p.TryGetProperty("profile", out var prof) && prof.ValueKind == System.Text.Json.JsonValueKind.Object)
         {
-            string Sc(string k) => prof.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
+            string ProfileText(string k) => prof.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
             // All five profile fields are written; any field that is absent or not a string
             // becomes "". This differs from settings.save, which keeps unsent fields.
-            _db.UpdateReportSnapshot(recordId, r.Species, Sc("pet_name"), Sc("pet_description"),
-                Sc("clinic_name"), Sc("veterinarian_name"), Sc("clinic_contact"));
+            _db.UpdateReportSnapshot(recordId, r.Species, ProfileText("pet_name"), ProfileText("pet_description"),
+                ProfileText("clinic_name"), ProfileText("veterinarian_name"), ProfileText("clinic_contact"));
         }
         if (p.TryGetProperty("clinicalAdvice", out var adv) && adv.ValueKind == System.Text.Json.JsonValueKind.String)
         {
@@ -1012,9 +1012,9 @@ public sealed class FenrevelBackend : IFenrevelBackend
         List<(string Position, int OriginalGrade, int FinalGrade, string Reason)>? changes = null;
         // When both arrays are present and non-empty, revisions wins and finalGrades is ignored.
         // An empty array counts as absent.
-        bool hasGradesArr = p.TryGetProperty("revisions", out var rev) && rev.ValueKind == System.Text.Json.JsonValueKind.Array && rev.GetArrayLength() > 0;
-        bool hasFinalGrades = p.TryGetProperty("finalGrades", out var fgl) && fgl.ValueKind == System.Text.Json.JsonValueKind.Array && fgl.GetArrayLength() > 0;
-        if (hasGradesArr || hasFinalGrades)
+        bool hasRevisions = p.TryGetProperty("revisions", out var revisions) && revisions.ValueKind == System.Text.Json.JsonValueKind.Array && revisions.GetArrayLength() > 0;
+        bool hasFinalGrades = p.TryGetProperty("finalGrades", out var finalGrades) && finalGrades.ValueKind == System.Text.Json.JsonValueKind.Array && finalGrades.GetArrayLength() > 0;
+        if (hasRevisions || hasFinalGrades)
         {
             var analysis = _db.GetAnalysisResult(recordId)
                 ?? throw Fail("NOT_FOUND", "Analysis result not found");
@@ -1024,9 +1024,9 @@ public sealed class FenrevelBackend : IFenrevelBackend
             for (int i = 0; i < positions.Count; i++)
                 originalByPosition[positions[i]!["position"]!.GetValue<string>()] = original[i];
             changes = new List<(string, int, int, string)>();
-            if (hasGradesArr)
+            if (hasRevisions)
             {
-                foreach (var g in rev.EnumerateArray())
+                foreach (var g in revisions.EnumerateArray())
                 {
                     string StrOf(string k) => g.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
                     int IntOf(string k) => g.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out var n) ? n : -1;
@@ -1044,14 +1044,14 @@ public sealed class FenrevelBackend : IFenrevelBackend
             else
             {
                 // 核心主键作用域：报告页逐项修正最终值 → 与当前有效值不同才记复核条目
-                var review0 = A7ReviewStore.Load(_db, recordId);
-                var effective = A7ReviewStore.EffectiveGrades(positions, analysis, review0);
+                var currentReview = A7ReviewStore.Load(_db, recordId);
+                var effective = A7ReviewStore.EffectiveGrades(positions, analysis, currentReview);
                 // The loop stops at the shorter of the terminology list and the finalGrades array.
                 // Entries that are not 32-bit integers are skipped, so their positions keep their
                 // current value.
-                for (int i = 0; i < positions.Count && i < fgl.GetArrayLength(); i++)
+                for (int i = 0; i < positions.Count && i < finalGrades.GetArrayLength(); i++)
                 {
-                    var fEl = fgl[i];
+                    var fEl = finalGrades[i];
                     if (fEl.ValueKind != System.Text.Json.JsonValueKind.Number || !fEl.TryGetInt32(out var f)) continue;
                     var pos = positions[i]!["position"]!.GetValue<string>();
                     // The comparison is against the effective grade, which already includes
@@ -1219,11 +1219,11 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         System.Text.Json.JsonElement? filters = p.ValueKind == System.Text.Json.JsonValueKind.Object
             && p.TryGetProperty("filters", out var f) && f.ValueKind == System.Text.Json.JsonValueKind.Object ? f : null;
-        string F(string k) => filters.HasValue && filters.Value.TryGetProperty(k, out var v)
+        string Filter(string k) => filters.HasValue && filters.Value.TryGetProperty(k, out var v)
             && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
         // Every field is quoted and inner quotes are doubled: He said "x" becomes "He said ""x""".
-        static string Sf(object? v) => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
-        var status = F("status"); var species = F("species");
+        static string CsvField(object? v) => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
+        var status = Filter("status"); var species = Filter("species");
         // Only the 50 most recent records are exported. Status is compared with the mapped
         // contract status, while species is compared with the stored value ("cat" or "dog"), not
         // "feline" or "canine".
@@ -1234,7 +1234,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         var csv = new System.Text.StringBuilder("\uFEFF"); // BOM：Excel 正确识别 UTF-8 中文
         csv.AppendLine("Sample ID,Project,Species,Batch,Operator,Created,Completed,Status");
         foreach (var r in rows)
-            csv.AppendLine(string.Join(",", Sf(r.SampleId), Sf(r.ProductKey), Sf(r.Species), Sf(r.LotNo), Sf(r.OperatorName), Sf(r.CreatedAt), Sf(r.CompletedAt), Sf(MapStatus(r.CompletionStatus))));
+            csv.AppendLine(string.Join(",", CsvField(r.SampleId), CsvField(r.ProductKey), CsvField(r.Species), CsvField(r.LotNo), CsvField(r.OperatorName), CsvField(r.CreatedAt), CsvField(r.CompletedAt), CsvField(MapStatus(r.CompletionStatus))));
         var file = new Dictionary<string, object?>
         {
             ["name"] = $"records-{DateTime.Now:yyyyMMdd-HHmmss}.csv",
@@ -1320,26 +1320,26 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         if (GetString(p, "target") == "firmware")
         {
-            var fst = await _firmware.CheckFirmwareUpdateAsync();
+            var firmwareStatus = await _firmware.CheckFirmwareUpdateAsync();
             // The version reported by the firmware service is preferred, then the cached one; a
             // non-empty result refreshes the cache.
             var cur = _firmware.DeviceVersion ?? _lastFirmware;
             var latest = _firmware.LatestFirmwareVersion;
             if (!string.IsNullOrEmpty(cur)) _lastFirmware = cur; // 回填设备列表展示用版本
             // "reason" carries the FirmwareCheckStatus name.
-            if (fst != FirmwareCheckStatus.HasUpdate)
+            if (firmwareStatus != FirmwareCheckStatus.HasUpdate)
                 return new Dictionary<string, object?>
                 {
                     ["available"] = false,
-                    ["reason"] = fst.ToString(),
+                    ["reason"] = firmwareStatus.ToString(),
                     ["version"] = latest,
                     ["current"] = cur
                 };
             return new Dictionary<string, object?> { ["available"] = true, ["id"] = "firmware", ["version"] = latest, ["current"] = cur };
         }
         var info = await _cloud.GetLatestVersionAsync();
-        var cv = typeof(FenrevelBackend).Assembly.GetName().Version;
-        if (info == null || cv == null || !IsNewerVersion(info.Version, cv))
+        var currentVersion = typeof(FenrevelBackend).Assembly.GetName().Version;
+        if (info == null || currentVersion == null || !IsNewerVersion(info.Version, currentVersion))
             return new Dictionary<string, object?> { ["available"] = false };
         return new Dictionary<string, object?>
         {
