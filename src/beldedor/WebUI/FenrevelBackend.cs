@@ -504,7 +504,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             user == null ? 0 : _db.GetCachedProducts().Count, string.IsNullOrWhiteSpace(_device.Host) ? "(none)" : _device.Host);
         // Before sign-in, the list fields are empty arrays. Settings, lastUsername, stripCheck,
         // algorithm, cloud, quota, binding and network are still returned.
-        var result = new Dictionary<string, object?>
+        return new Dictionary<string, object?>
         {
             ["user"] = user == null ? null : ToContractUser(user),
             ["lastUsername"] = _db.GetConfig("last_username"),
@@ -522,7 +522,6 @@ public sealed class FenrevelBackend : IFenrevelBackend
             ["network"] = NetworkSnapshot(),
             ["appVersion"] = AppVersion.Current
         };
-        return result;
     }
 
     private Dictionary<string, object?> NetworkSnapshot()
@@ -921,8 +920,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
 
     private object? RecordGet(System.Text.Json.JsonElement p)
     {
-        var r = RecordOrThrow(GetRecordId(p));
-        return RecordDetailSnapshot(r);
+        return RecordDetailSnapshot(RecordOrThrow(GetRecordId(p)));
     }
 
     /// <summary>records.get 响应（= 列表项 ∪ revision/advice/revisions/result）。</summary>
