@@ -542,7 +542,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         // The language is reported without its region and in lower case: "zh-CN" becomes "zh", and
         // "en-US" becomes "en".
-        var lang = _db.GetConfig("language") ?? "zh-CN";
+        var lang = _db.GetConfig("language") ?? CultureResolver.DefaultLanguage;
         return new Dictionary<string, object?>
         {
             ["revision"] = int.TryParse(_db.GetConfig("settings_revision"), out var rv) && rv > 0 ? rv : 1,
