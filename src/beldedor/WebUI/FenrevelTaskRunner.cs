@@ -519,11 +519,11 @@ public sealed class FenrevelTaskRunner
       }
     }
 
-    string lostStatusCode;
-    lock (_gate) lostStatusCode = state.Status;
+    string statusAfterAnalysis;
+    lock (_gate) statusAfterAnalysis = state.Status;
     // The cancel is only seen after the analysis (and any replay delay) returns. It comes before
     // any record is created, so nothing is stored or deducted.
-    if (lostStatusCode == "cancelling")
+    if (statusAfterAnalysis == "cancelling")
     {
       lock (_gate)
       {
@@ -558,14 +558,14 @@ public sealed class FenrevelTaskRunner
     // it.
     if (!AllergenMaps.IsStripValid(analysis))
     {
-      int markBad = AllergenMaps.MarkCount(analysis);
-      Log.Warning("Fenrevel 本地图片选型校验失败: mark={Mark}（应为 20/21），本次不建档", markBad);
+      int markCount = AllergenMaps.MarkCount(analysis);
+      Log.Warning("Fenrevel 本地图片选型校验失败: mark={Mark}（应为 20/21），本次不建档", markCount);
       lock (_gate)
       {
         state.Status = "failed";
         state.CanRetry = true;
         state.FailureStage = "analysis";
-        state.ErrorMessage = string.Format(Resources.Messages.Detection_StripMismatch, markBad);
+        state.ErrorMessage = string.Format(Resources.Messages.Detection_StripMismatch, markCount);
         state.CompletedAt = DateTime.Now;
         _current = null;
       }
