@@ -450,7 +450,7 @@ public sealed class FenrevelTaskRunner
           var wait = dupElapsed - (DateTime.UtcNow - localDecodeStart);
           if (wait > TimeSpan.Zero)
           {
-            AppendLog(string.Format(Resources.ExecutionLog.Local_Analyzing));
+            AppendLog(Resources.ExecutionLog.Local_Analyzing);
             await Task.Delay(wait);
           }
         }
