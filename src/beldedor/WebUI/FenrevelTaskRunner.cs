@@ -653,9 +653,9 @@ public sealed class FenrevelTaskRunner
       var overrides = recordId is int rid
         ? A7ReviewStore.Load(_db, rid).Overrides
         : new Dictionary<string, int>();
-      var values = new List<double>(100);
-      var originalGrades = new List<int>(100);
-      var finalGrades = new List<int>(100);
+      var values = new List<double>(A7ReportData.GradeCount);
+      var originalGrades = new List<int>(A7ReportData.GradeCount);
+      var finalGrades = new List<int>(A7ReportData.GradeCount);
       for (int row = 1; row <= 10; row++)
         for (int col = 1; col <= 10; col++)
         {
@@ -677,7 +677,7 @@ public sealed class FenrevelTaskRunner
         ["finalGrades"] = finalGrades,
         ["durationMs"] = analysis.ProcessingTimeMs,
         ["detectedPointCount"] = analysis.NumDotsDetected,
-        ["itemCount"] = 100,
+        ["itemCount"] = A7ReportData.GradeCount,
       };
     }
     var items = concentrations.Select((c, i) =>
