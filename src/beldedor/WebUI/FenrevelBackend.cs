@@ -1069,7 +1069,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             // expectedRevision 容差一档（当前版本或 +1）；任务 id 作用域不校验
             if (p.TryGetProperty("expectedRevision", out var erv) && erv.ValueKind == System.Text.Json.JsonValueKind.Number
                 && erv.TryGetInt32(out var exp) && !taskScope && exp != review.Revision && exp != review.Revision + 1)
-                throw Fail("REVISION_CONFLICT", beldedor.Resources.Messages.A7Rev_Conflict);
+                throw Fail("REVISION_CONFLICT", Resources.Messages.A7Rev_Conflict);
             var ident = _session.CurrentUser?.Username ?? "";
             foreach (var c in changes)
             {
@@ -1162,7 +1162,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         if (!string.IsNullOrEmpty(auto)) return auto;
         var dlg = new Microsoft.Win32.SaveFileDialog
         {
-            Filter = pdf ? beldedor.Resources.Common.SaveDialog_PdfFilter : beldedor.Resources.Common.SaveDialog_HtmlFilter,
+            Filter = pdf ? Resources.Common.SaveDialog_PdfFilter : Resources.Common.SaveDialog_HtmlFilter,
             FileName = "report-" + SafeFileName(sampleId) + (pdf ? ".pdf" : ".html"),
             // 上次导出所在目录优先，无则默认 Reports 目录
             InitialDirectory = !string.IsNullOrEmpty(initialDir) && Directory.Exists(initialDir)
@@ -1396,7 +1396,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             throw new FrontendException("CLOUD_CONNECT_FAILED", "Cloud is not connected");
         var error = await SyncProductsCoreAsync();
         if (error != null)
-            throw new FrontendException("SYNC_FAILED", beldedor.ViewModels.MainViewModel.MapDeviceBindingErrorToMessage(error));
+            throw new FrontendException("SYNC_FAILED", ViewModels.MainViewModel.MapDeviceBindingErrorToMessage(error));
         PublishSystem(new Dictionary<string, object?>
         {
             ["cloud"] = CloudSnapshot(),
