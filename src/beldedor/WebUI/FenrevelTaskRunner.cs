@@ -581,8 +581,7 @@ public sealed class FenrevelTaskRunner
     }
     AppendLog(string.Format(Resources.ExecutionLog.Local_AnalysisDone, analysis.NumDotsDetected, analysis.ProcessingTimeMs));
 
-    int recordId;
-    recordId = _db.CreateTestRecord(userId, state.SampleId, recipe.ProductId,
+    int recordId = _db.CreateTestRecord(userId, state.SampleId, recipe.ProductId,
       recipe.ProductKey, recipe.ProducerTenantId, recipe.ProducerName,
       recipe.ProductVersionSeq, recipe.CalibrationVersion, recipe.RecipeId, state.Batch);
     if (!string.IsNullOrEmpty(barcode)) _db.SetRecordBarcode(recordId, barcode);
