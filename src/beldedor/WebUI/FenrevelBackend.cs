@@ -18,7 +18,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
 {
     private readonly IDatabaseService _db;
     private readonly AppSession _session;
-    private readonly Security.LocalLoginLimiter _limiter;
+    private readonly LocalLoginLimiter _limiter;
     private readonly ICloudService _cloud;
     private readonly LicenseService _license;
     private readonly IDeviceService _device;
@@ -37,8 +37,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
     private string? _connectingHost;
     /// <summary>最近一次读到的设备固件版本（内存）。</summary>
     private string? _lastFirmware;
-    private System.Threading.Timer? _deviceHeartbeat;
-    private int _devicePollFlying; // 1 = 上一轮心跳仍在飞，本轮跳过（防堆积）
+    private Timer? _deviceHeartbeat;
+    private int _devicePollInFlight; // 1 = 上一轮心跳仍在飞，本轮跳过（防堆积）
     /// <summary>上次 mDNS 槽位探测时间。</summary>
     private DateTime _lastSlotProbe = DateTime.MinValue;
 
@@ -46,7 +46,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     /// 订阅任务事件、设备连接变化与算法状态变化，统一转成 system.updated 推送；
     /// 启动仪器在线心跳（首轮 3s 后）。
     /// </summary>
-    public FenrevelBackend(IDatabaseService db, AppSession session, Security.LocalLoginLimiter limiter,
+    public FenrevelBackend(IDatabaseService db, AppSession session, LocalLoginLimiter limiter,
         ICloudService cloud, LicenseService license, IDeviceService device, AlgorithmProcessService algorithm,
         SyncService sync, ActivationService activation, AppPaths paths, OemProfileService oem,
         MdnsDiscoveryService mdns, FenrevelTaskRunner tasks, CalibrationService calibration,
@@ -74,7 +74,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             PublishSystem(new Dictionary<string, object?> { ["algorithm"] = AlgorithmStatus() });
         // The first tick is 3 s after construction. Later ticks are scheduled by
         // DeviceHeartbeatTickAsync itself, never by the timer's own period.
-        _deviceHeartbeat = new System.Threading.Timer(
+        _deviceHeartbeat = new Timer(
             _ => { _ = DeviceHeartbeatTickAsync(); }, null, 3000, Timeout.Infinite);
     }
 
@@ -87,17 +87,17 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // The timer is one-shot and only re-armed in the finally block below, so a tick that loses
         // this exchange returns without re-arming. The run that holds the flag still re-arms it,
         // and the 15s/3s cadence carries on from that run.
-        if (System.Threading.Interlocked.CompareExchange(ref _devicePollFlying, 1, 0) != 0) return; // 上一轮未完，跳过
+        if (Interlocked.CompareExchange(ref _devicePollInFlight, 1, 0) != 0) return; // 上一轮未完，跳过
         bool probeOk = false;
         try
         {
             // Returning here still runs finally with probeOk = true. While a detection task is
             // active, the reader gets no status polls from this heartbeat.
             if (_tasks.CurrentSnapshot() != null) { probeOk = true; return; } // 检测中：心跳让位
-            var st = await _device.GetStatusAsync();
-            probeOk = st != null;
+            var status = await _device.GetStatusAsync();
+            probeOk = status != null;
             // 槽位改派探测（USB IP 漂移/换设备）
-            if (st == null && (DateTime.UtcNow - _lastSlotProbe).TotalSeconds > 10)
+            if (status == null && (DateTime.UtcNow - _lastSlotProbe).TotalSeconds > 10)
             {
                 // The timestamp is taken before the scan, so a slow or throwing scan still counts
                 // toward the 10 s window and is not retried on the next 3 s tick.
@@ -111,8 +111,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
                     // This is the same device_host key that Bootstrap, DevicesSelect and
                     // SettingsSave use, so the new address survives a restart.
                     _db.SetConfig("device_host", found.IpAddress);
-                    var st2 = await _device.GetStatusAsync();
-                    probeOk = st2 != null;
+                    var newHostStatus = await _device.GetStatusAsync();
+                    probeOk = newHostStatus != null;
                 }
             }
         }
@@ -121,7 +121,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         {
             // The flag is cleared before the timer is re-armed, so the next tick can always enter,
             // even if Change were to fire it at once.
-            System.Threading.Interlocked.Exchange(ref _devicePollFlying, 0);
+            Interlocked.Exchange(ref _devicePollInFlight, 0);
             // The timer is re-armed with period Infinite each time, which gives a one-shot chain.
             // A reachable device is polled every 15 s and an unreachable one every 3 s. A skipped
             // tick during detection counts as reachable, so polling backs off to 15 s while a task
@@ -143,7 +143,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         ["device"] = deviceValue,
         ["connected"] = _device.IsConnected,
         ["supported"] = deviceValue.HasValue,
-        ["fwSupported"] = System.Version.TryParse(_lastFirmware, out var sv) && sv >= new System.Version(0, 8),
+        ["fwSupported"] = Version.TryParse(_lastFirmware, out var sv) && sv >= new Version(0, 8),
     };
 
     private async Task<object?> StripCheckGet()
@@ -504,7 +504,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             user == null ? 0 : _db.GetCachedProducts().Count, string.IsNullOrWhiteSpace(_device.Host) ? "(none)" : _device.Host);
         // Before sign-in, the list fields are empty arrays. Settings, lastUsername, stripCheck,
         // algorithm, cloud, quota, binding and network are still returned.
-        var result = new Dictionary<string, object?>
+        return new Dictionary<string, object?>
         {
             ["user"] = user == null ? null : ToContractUser(user),
             ["lastUsername"] = _db.GetConfig("last_username"),
@@ -522,7 +522,6 @@ public sealed class FenrevelBackend : IFenrevelBackend
             ["network"] = NetworkSnapshot(),
             ["appVersion"] = AppVersion.Current
         };
-        return result;
     }
 
     private Dictionary<string, object?> NetworkSnapshot()
@@ -543,7 +542,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         // The language is reported without its region and in lower case: "zh-CN" becomes "zh", and
         // "en-US" becomes "en".
-        var lang = _db.GetConfig("language") ?? "zh-CN";
+        var lang = _db.GetConfig("language") ?? CultureResolver.DefaultLanguage;
         return new Dictionary<string, object?>
         {
             ["revision"] = int.TryParse(_db.GetConfig("settings_revision"), out var rv) && rv > 0 ? rv : 1,
@@ -618,11 +617,11 @@ public sealed class FenrevelBackend : IFenrevelBackend
                 string full;
                 // A relative path is resolved against the process's current directory before it is
                 // stored.
-                try { full = System.IO.Path.GetFullPath(raw); }
+                try { full = Path.GetFullPath(raw); }
                 catch (Exception ex) { throw Fail("INVALID_INPUT", $"Invalid image directory: {raw} ({ex.Message})"); }
                 // The directory is created before it is persisted, so a path that cannot be
                 // created never reaches image_dir.
-                try { System.IO.Directory.CreateDirectory(full); }
+                try { Directory.CreateDirectory(full); }
                 catch (Exception ex) { throw Fail("INVALID_INPUT", $"Cannot create image directory: {full} ({ex.Message})"); }
                 _db.SetConfig("image_dir", full);
                 ImageRootChanged?.Invoke(ImageRootDirectory);
@@ -634,10 +633,10 @@ public sealed class FenrevelBackend : IFenrevelBackend
             foreach (var key in new[] { "pet_name", "clinic_contact", "clinic_name", "veterinarian_name", "pet_description" })
             {
                 if (!prof.TryGetProperty(key, out var v) || v.ValueKind != System.Text.Json.JsonValueKind.String) continue;
-                var vv = (v.GetString() ?? "").Trim();
+                var value = (v.GetString() ?? "").Trim();
                 // Values are trimmed and then cut to 1000 UTF-16 characters. A 1200-character
                 // entry keeps its first 1000.
-                _db.SetConfig("profile_" + key, vv.Length <= 1000 ? vv : vv[..1000]);
+                _db.SetConfig("profile_" + key, value.Length <= 1000 ? value : value[..1000]);
             }
         }
         // The revision is bumped on every successful save, even when no field changed. If an
@@ -921,8 +920,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
 
     private object? RecordGet(System.Text.Json.JsonElement p)
     {
-        var r = RecordOrThrow(GetRecordId(p));
-        return RecordDetailSnapshot(r);
+        return RecordDetailSnapshot(RecordOrThrow(GetRecordId(p)));
     }
 
     /// <summary>records.get 响应（= 列表项 ∪ revision/advice/revisions/result）。</summary>
@@ -992,11 +990,11 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // 报告页「填写结果单信息」档案字段：写入记录快照
         if (p.TryGetProperty("profile", out var prof) && prof.ValueKind == System.Text.Json.JsonValueKind.Object)
         {
-            string Sc(string k) => prof.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
+            string ProfileText(string k) => prof.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
             // All five profile fields are written; any field that is absent or not a string
             // becomes "". This differs from settings.save, which keeps unsent fields.
-            _db.UpdateReportSnapshot(recordId, r.Species, Sc("pet_name"), Sc("pet_description"),
-                Sc("clinic_name"), Sc("veterinarian_name"), Sc("clinic_contact"));
+            _db.UpdateReportSnapshot(recordId, r.Species, ProfileText("pet_name"), ProfileText("pet_description"),
+                ProfileText("clinic_name"), ProfileText("veterinarian_name"), ProfileText("clinic_contact"));
         }
         if (p.TryGetProperty("clinicalAdvice", out var adv) && adv.ValueKind == System.Text.Json.JsonValueKind.String)
         {
@@ -1012,9 +1010,9 @@ public sealed class FenrevelBackend : IFenrevelBackend
         List<(string Position, int OriginalGrade, int FinalGrade, string Reason)>? changes = null;
         // When both arrays are present and non-empty, revisions wins and finalGrades is ignored.
         // An empty array counts as absent.
-        bool hasGradesArr = p.TryGetProperty("revisions", out var rev) && rev.ValueKind == System.Text.Json.JsonValueKind.Array && rev.GetArrayLength() > 0;
-        bool hasFinalGrades = p.TryGetProperty("finalGrades", out var fgl) && fgl.ValueKind == System.Text.Json.JsonValueKind.Array && fgl.GetArrayLength() > 0;
-        if (hasGradesArr || hasFinalGrades)
+        bool hasRevisions = p.TryGetProperty("revisions", out var revisions) && revisions.ValueKind == System.Text.Json.JsonValueKind.Array && revisions.GetArrayLength() > 0;
+        bool hasFinalGrades = p.TryGetProperty("finalGrades", out var finalGrades) && finalGrades.ValueKind == System.Text.Json.JsonValueKind.Array && finalGrades.GetArrayLength() > 0;
+        if (hasRevisions || hasFinalGrades)
         {
             var analysis = _db.GetAnalysisResult(recordId)
                 ?? throw Fail("NOT_FOUND", "Analysis result not found");
@@ -1024,9 +1022,9 @@ public sealed class FenrevelBackend : IFenrevelBackend
             for (int i = 0; i < positions.Count; i++)
                 originalByPosition[positions[i]!["position"]!.GetValue<string>()] = original[i];
             changes = new List<(string, int, int, string)>();
-            if (hasGradesArr)
+            if (hasRevisions)
             {
-                foreach (var g in rev.EnumerateArray())
+                foreach (var g in revisions.EnumerateArray())
                 {
                     string StrOf(string k) => g.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
                     int IntOf(string k) => g.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out var n) ? n : -1;
@@ -1044,14 +1042,14 @@ public sealed class FenrevelBackend : IFenrevelBackend
             else
             {
                 // 核心主键作用域：报告页逐项修正最终值 → 与当前有效值不同才记复核条目
-                var review0 = A7ReviewStore.Load(_db, recordId);
-                var effective = A7ReviewStore.EffectiveGrades(positions, analysis, review0);
+                var currentReview = A7ReviewStore.Load(_db, recordId);
+                var effective = A7ReviewStore.EffectiveGrades(positions, analysis, currentReview);
                 // The loop stops at the shorter of the terminology list and the finalGrades array.
                 // Entries that are not 32-bit integers are skipped, so their positions keep their
                 // current value.
-                for (int i = 0; i < positions.Count && i < fgl.GetArrayLength(); i++)
+                for (int i = 0; i < positions.Count && i < finalGrades.GetArrayLength(); i++)
                 {
-                    var fEl = fgl[i];
+                    var fEl = finalGrades[i];
                     if (fEl.ValueKind != System.Text.Json.JsonValueKind.Number || !fEl.TryGetInt32(out var f)) continue;
                     var pos = positions[i]!["position"]!.GetValue<string>();
                     // The comparison is against the effective grade, which already includes
@@ -1071,7 +1069,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             // expectedRevision 容差一档（当前版本或 +1）；任务 id 作用域不校验
             if (p.TryGetProperty("expectedRevision", out var erv) && erv.ValueKind == System.Text.Json.JsonValueKind.Number
                 && erv.TryGetInt32(out var exp) && !taskScope && exp != review.Revision && exp != review.Revision + 1)
-                throw Fail("REVISION_CONFLICT", beldedor.Resources.Messages.A7Rev_Conflict);
+                throw Fail("REVISION_CONFLICT", Resources.Messages.A7Rev_Conflict);
             var ident = _session.CurrentUser?.Username ?? "";
             foreach (var c in changes)
             {
@@ -1143,14 +1141,14 @@ public sealed class FenrevelBackend : IFenrevelBackend
                 if (exportPath != null) RememberExportDir(exportPath);
                 if (exportPath == null) return ExportCancelled();
                 // The generic report is written as UTF-8 without a BOM.
-                System.IO.File.WriteAllText(exportPath, legacyHtml, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(exportPath, legacyHtml, new System.Text.UTF8Encoding(false));
                 OpenExported(exportPath);
                 return new Dictionary<string, object?> { ["path"] = exportPath };
             }
             return mode == "print" ? new Dictionary<string, object?> { ["html"] = legacyHtml, ["action"] = "print" } : new Dictionary<string, object?> { ["html"] = legacyHtml };
         }
         catch (A7ReportData.A7ReportException ex) { throw Fail("REPORT_FAILED", ex.Message); }
-        catch (System.IO.FileNotFoundException ex) { throw Fail("REPORT_FAILED", ex.Message); }
+        catch (FileNotFoundException ex) { throw Fail("REPORT_FAILED", ex.Message); }
     }
 
     /// <summary>
@@ -1164,10 +1162,10 @@ public sealed class FenrevelBackend : IFenrevelBackend
         if (!string.IsNullOrEmpty(auto)) return auto;
         var dlg = new Microsoft.Win32.SaveFileDialog
         {
-            Filter = pdf ? beldedor.Resources.Common.SaveDialog_PdfFilter : beldedor.Resources.Common.SaveDialog_HtmlFilter,
+            Filter = pdf ? Resources.Common.SaveDialog_PdfFilter : Resources.Common.SaveDialog_HtmlFilter,
             FileName = "report-" + SafeFileName(sampleId) + (pdf ? ".pdf" : ".html"),
             // 上次导出所在目录优先，无则默认 Reports 目录
-            InitialDirectory = !string.IsNullOrEmpty(initialDir) && System.IO.Directory.Exists(initialDir)
+            InitialDirectory = !string.IsNullOrEmpty(initialDir) && Directory.Exists(initialDir)
                 ? initialDir : ReportsDir()
         };
         // Null means the dialog was cancelled.
@@ -1178,7 +1176,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath));
+            var dir = Path.GetDirectoryName(Path.GetFullPath(filePath));
             if (!string.IsNullOrEmpty(dir)) _db.SetConfig("export_last_dir", dir);
         }
         catch { /* 记忆目录为增量体验，写失败不阻断导出 */ }
@@ -1200,8 +1198,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
     }
     private static string ReportsDir()
     {
-        var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BeldeDor Reports");
-        System.IO.Directory.CreateDirectory(dir);
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BeldeDor Reports");
+        Directory.CreateDirectory(dir);
         return dir;
     }
     private static string SafeFileName(string name)
@@ -1210,7 +1208,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         // A null sample id yields "record", as does a name made only of invalid characters.
         // "A/B:1" becomes "AB1".
         foreach (var c in name ?? "record")
-            if (!System.IO.Path.GetInvalidFileNameChars().Contains(c)) sb.Append(c);
+            if (!Path.GetInvalidFileNameChars().Contains(c)) sb.Append(c);
         return sb.Length > 0 ? sb.ToString() : "record";
     }
 
@@ -1219,11 +1217,11 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         System.Text.Json.JsonElement? filters = p.ValueKind == System.Text.Json.JsonValueKind.Object
             && p.TryGetProperty("filters", out var f) && f.ValueKind == System.Text.Json.JsonValueKind.Object ? f : null;
-        string F(string k) => filters.HasValue && filters.Value.TryGetProperty(k, out var v)
+        string Filter(string k) => filters.HasValue && filters.Value.TryGetProperty(k, out var v)
             && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
         // Every field is quoted and inner quotes are doubled: He said "x" becomes "He said ""x""".
-        static string Sf(object? v) => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
-        var status = F("status"); var species = F("species");
+        static string CsvField(object? v) => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"";
+        var status = Filter("status"); var species = Filter("species");
         // Only the 50 most recent records are exported. Status is compared with the mapped
         // contract status, while species is compared with the stored value ("cat" or "dog"), not
         // "feline" or "canine".
@@ -1234,7 +1232,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         var csv = new System.Text.StringBuilder("\uFEFF"); // BOM：Excel 正确识别 UTF-8 中文
         csv.AppendLine("Sample ID,Project,Species,Batch,Operator,Created,Completed,Status");
         foreach (var r in rows)
-            csv.AppendLine(string.Join(",", Sf(r.SampleId), Sf(r.ProductKey), Sf(r.Species), Sf(r.LotNo), Sf(r.OperatorName), Sf(r.CreatedAt), Sf(r.CompletedAt), Sf(MapStatus(r.CompletionStatus))));
+            csv.AppendLine(string.Join(",", CsvField(r.SampleId), CsvField(r.ProductKey), CsvField(r.Species), CsvField(r.LotNo), CsvField(r.OperatorName), CsvField(r.CreatedAt), CsvField(r.CompletedAt), CsvField(MapStatus(r.CompletionStatus))));
         var file = new Dictionary<string, object?>
         {
             ["name"] = $"records-{DateTime.Now:yyyyMMdd-HHmmss}.csv",
@@ -1289,8 +1287,8 @@ public sealed class FenrevelBackend : IFenrevelBackend
         catch (FormatException) { throw Fail("INVALID_INPUT", "base64 malformed"); }
         // The GUID keeps temp names unique; the supplied name is sanitised, and an empty name
         // becomes "record".
-        var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"ovcal-{Guid.NewGuid():N}-{SafeFileName(name)}");
-        System.IO.File.WriteAllBytes(tmp, bytes);
+        var tmp = Path.Combine(Path.GetTempPath(), $"ovcal-{Guid.NewGuid():N}-{SafeFileName(name)}");
+        File.WriteAllBytes(tmp, bytes);
         try
         {
             if (!_calibration.ImportOvcal(tmp)) throw Fail("CALIBRATION_FAILED", "Calibration import rejected (signature/format)");
@@ -1299,7 +1297,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
         finally
         {
             // The temp file is removed whether the import succeeds, is rejected or throws.
-            try { System.IO.File.Delete(tmp); } catch { /* 临时文件删除 best-effort */ }
+            try { File.Delete(tmp); } catch { /* 临时文件删除 best-effort */ }
         }
     }
 
@@ -1320,26 +1318,26 @@ public sealed class FenrevelBackend : IFenrevelBackend
     {
         if (GetString(p, "target") == "firmware")
         {
-            var fst = await _firmware.CheckFirmwareUpdateAsync();
+            var firmwareStatus = await _firmware.CheckFirmwareUpdateAsync();
             // The version reported by the firmware service is preferred, then the cached one; a
             // non-empty result refreshes the cache.
             var cur = _firmware.DeviceVersion ?? _lastFirmware;
             var latest = _firmware.LatestFirmwareVersion;
             if (!string.IsNullOrEmpty(cur)) _lastFirmware = cur; // 回填设备列表展示用版本
             // "reason" carries the FirmwareCheckStatus name.
-            if (fst != FirmwareCheckStatus.HasUpdate)
+            if (firmwareStatus != FirmwareCheckStatus.HasUpdate)
                 return new Dictionary<string, object?>
                 {
                     ["available"] = false,
-                    ["reason"] = fst.ToString(),
+                    ["reason"] = firmwareStatus.ToString(),
                     ["version"] = latest,
                     ["current"] = cur
                 };
             return new Dictionary<string, object?> { ["available"] = true, ["id"] = "firmware", ["version"] = latest, ["current"] = cur };
         }
         var info = await _cloud.GetLatestVersionAsync();
-        var cv = typeof(FenrevelBackend).Assembly.GetName().Version;
-        if (info == null || cv == null || !IsNewerVersion(info.Version, cv))
+        var currentVersion = typeof(FenrevelBackend).Assembly.GetName().Version;
+        if (info == null || currentVersion == null || !IsNewerVersion(info.Version, currentVersion))
             return new Dictionary<string, object?> { ["available"] = false };
         return new Dictionary<string, object?>
         {
@@ -1375,14 +1373,14 @@ public sealed class FenrevelBackend : IFenrevelBackend
     }
 
     /// <summary>"v1.2.3" 形式版本号（缺位补 0）是否新于当前版本。</summary>
-    private static bool IsNewerVersion(string latest, System.Version current)
+    private static bool IsNewerVersion(string latest, Version current)
     {
         if (string.IsNullOrWhiteSpace(latest)) return false;
         var parts = latest.Trim().TrimStart('v', 'V').Split('.');
         if (parts.Length < 1 || !int.TryParse(parts[0], out var major)) return false;
         var minor = parts.Length > 1 && int.TryParse(parts[1], out var mi) ? mi : 0;
         var build = parts.Length > 2 && int.TryParse(parts[2], out var bu) ? bu : 0;
-        return new System.Version(major, minor, build) > current;
+        return new Version(major, minor, build) > current;
     }
 
     // ---------- 云端产品同步 ----------
@@ -1398,7 +1396,7 @@ public sealed class FenrevelBackend : IFenrevelBackend
             throw new FrontendException("CLOUD_CONNECT_FAILED", "Cloud is not connected");
         var error = await SyncProductsCoreAsync();
         if (error != null)
-            throw new FrontendException("SYNC_FAILED", beldedor.ViewModels.MainViewModel.MapDeviceBindingErrorToMessage(error));
+            throw new FrontendException("SYNC_FAILED", ViewModels.MainViewModel.MapDeviceBindingErrorToMessage(error));
         PublishSystem(new Dictionary<string, object?>
         {
             ["cloud"] = CloudSnapshot(),

@@ -450,7 +450,7 @@ public sealed class FenrevelTaskRunner
           var wait = dupElapsed - (DateTime.UtcNow - localDecodeStart);
           if (wait > TimeSpan.Zero)
           {
-            AppendLog(string.Format(Resources.ExecutionLog.Local_Analyzing));
+            AppendLog(Resources.ExecutionLog.Local_Analyzing);
             await Task.Delay(wait);
           }
         }
@@ -519,11 +519,11 @@ public sealed class FenrevelTaskRunner
       }
     }
 
-    string lostStatusCode;
-    lock (_gate) lostStatusCode = state.Status;
+    string statusAfterAnalysis;
+    lock (_gate) statusAfterAnalysis = state.Status;
     // The cancel is only seen after the analysis (and any replay delay) returns. It comes before
     // any record is created, so nothing is stored or deducted.
-    if (lostStatusCode == "cancelling")
+    if (statusAfterAnalysis == "cancelling")
     {
       lock (_gate)
       {
@@ -558,14 +558,14 @@ public sealed class FenrevelTaskRunner
     // it.
     if (!AllergenMaps.IsStripValid(analysis))
     {
-      int markBad = AllergenMaps.MarkCount(analysis);
-      Log.Warning("Fenrevel 本地图片选型校验失败: mark={Mark}（应为 20/21），本次不建档", markBad);
+      int markCount = AllergenMaps.MarkCount(analysis);
+      Log.Warning("Fenrevel 本地图片选型校验失败: mark={Mark}（应为 20/21），本次不建档", markCount);
       lock (_gate)
       {
         state.Status = "failed";
         state.CanRetry = true;
         state.FailureStage = "analysis";
-        state.ErrorMessage = string.Format(Resources.Messages.Detection_StripMismatch, markBad);
+        state.ErrorMessage = string.Format(Resources.Messages.Detection_StripMismatch, markCount);
         state.CompletedAt = DateTime.Now;
         _current = null;
       }
@@ -581,8 +581,7 @@ public sealed class FenrevelTaskRunner
     }
     AppendLog(string.Format(Resources.ExecutionLog.Local_AnalysisDone, analysis.NumDotsDetected, analysis.ProcessingTimeMs));
 
-    int recordId;
-    recordId = _db.CreateTestRecord(userId, state.SampleId, recipe.ProductId,
+    int recordId = _db.CreateTestRecord(userId, state.SampleId, recipe.ProductId,
       recipe.ProductKey, recipe.ProducerTenantId, recipe.ProducerName,
       recipe.ProductVersionSeq, recipe.CalibrationVersion, recipe.RecipeId, state.Batch);
     if (!string.IsNullOrEmpty(barcode)) _db.SetRecordBarcode(recordId, barcode);
@@ -653,9 +652,9 @@ public sealed class FenrevelTaskRunner
       var overrides = recordId is int rid
         ? A7ReviewStore.Load(_db, rid).Overrides
         : new Dictionary<string, int>();
-      var values = new List<double>(100);
-      var originalGrades = new List<int>(100);
-      var finalGrades = new List<int>(100);
+      var values = new List<double>(A7ReportData.GradeCount);
+      var originalGrades = new List<int>(A7ReportData.GradeCount);
+      var finalGrades = new List<int>(A7ReportData.GradeCount);
       for (int row = 1; row <= 10; row++)
         for (int col = 1; col <= 10; col++)
         {
@@ -677,7 +676,7 @@ public sealed class FenrevelTaskRunner
         ["finalGrades"] = finalGrades,
         ["durationMs"] = analysis.ProcessingTimeMs,
         ["detectedPointCount"] = analysis.NumDotsDetected,
-        ["itemCount"] = 100,
+        ["itemCount"] = A7ReportData.GradeCount,
       };
     }
     var items = concentrations.Select((c, i) =>
