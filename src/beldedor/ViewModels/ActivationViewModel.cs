@@ -7,7 +7,7 @@ using beldedor.Services;
 namespace beldedor.ViewModels;
 
 /// <summary>
-/// アクティベーション画面の VM（ADR-007-R4c）。
+/// アクティベーション画面の VM。
 ///
 /// 責務: 入力検証（4 項目必須、ServerUrl 既定プリフィル、ActivationCode 32 字制限）→
 /// <see cref="ActivationService"/> 委譲 → 結果表示 / 起動継続。
@@ -49,7 +49,7 @@ public partial class ActivationViewModel : ObservableValidator
     /// </summary>
     public event Action<string>? ActivationCompleted;
 
-    /// <summary>クラウド連携を見送り、オフラインのまま起動する操作（R4c.1.15）</summary>
+    /// <summary>クラウド連携を見送り、オフラインのまま起動する操作</summary>
     public event Action? SkipRequested;
 
     public ActivationViewModel(ICloudService cloud, ActivationService activation)
@@ -59,7 +59,7 @@ public partial class ActivationViewModel : ObservableValidator
         // The field is assigned directly, which prefills the URL without raising a change
         // notification during construction.
         _serverUrl = cloud.ServerUrl;
-        // 既に端末識別情報がある場合は、その旨を案内する（R4c.1.14）
+        // 既に端末識別情報がある場合は、その旨を案内する
         if (activation.HasFactoryIdentity)
             InfoMessage = string.Format(Resources.Views.Activation_AlreadyBoundHint,
                 activation.CurrentSerial);

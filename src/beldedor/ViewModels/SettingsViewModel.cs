@@ -126,7 +126,7 @@ public partial class SettingsViewModel : ObservableObject
             DeviceHost = _device.Host;
         }
         CloudServerUrl = _cloud.ServerUrl;
-        // 云端登录账号(v6.4 保存优化8:记住账号密码)
+        // 云端登录账号(记住账号密码)
         CloudUsername = _database.GetConfig("cloud_username") ?? "";
         CloudPassword = _database.GetConfig("cloud_password") ?? "";
         UpdateActivationStatus();
@@ -135,7 +135,7 @@ public partial class SettingsViewModel : ObservableObject
 
         AppVersion = _appUpdate.BuildFingerprint;
 
-        // v6.2 算法服务配置 UI（§6.14）
+        // 算法服务配置 UI
         AlgorithmApiUrl = _analysis.ApiUrl;
         AlgorithmStatus = _algorithmProcess.ExeFound ? Resources.Common.Status_Starting : Resources.Common.Status_NotInstalled;
         _algorithmProcess.StatusChanged += (running, reason) =>
@@ -213,7 +213,7 @@ public partial class SettingsViewModel : ObservableObject
         FenrevelDialog.Show(Resources.Messages.Settings_Saved, Resources.Messages.Caption_Info, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
     }
 
-    /// v6.4 保存优化8:把云端登录账号/密码记住。
+    /// 把云端登录账号/密码记住。
     private void SaveCloudCredentials()
     {
         _database.SetConfig("cloud_username", CloudUsername?.Trim() ?? "");
@@ -237,7 +237,7 @@ public partial class SettingsViewModel : ObservableObject
         var result = await _cloud.LoginAsync(CloudUsername, CloudPassword);
         CloudStatus = result.IsSuccess ? Resources.Common.Status_Connected : Resources.Common.Status_ConnectFailed;
 
-        // v6.2 设备激活联动（§6.13.4）：登录成功后重试激活注册与算法包注册
+        // 设备激活联动：登录成功后重试激活注册与算法包注册
         if (result.IsSuccess)
         {
             try { await _activation.RetryRegisterAsync(); UpdateActivationStatus(); } catch { }
@@ -265,7 +265,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task TestAlgorithmAsync()
     {
-        // 保存后立刻探测(文档 §6.14.5)
+        // 保存后立刻探测
         _analysis.ApiUrl = AlgorithmApiUrl;
         AlgorithmStatus = Resources.Common.Status_Testing;
         var ok = await _analysis.CheckHealthAsync();
