@@ -52,7 +52,7 @@ public class CachedProduct
 
     /// <summary>UI 显示用：本地时区的同步时间，格式 yyyy-MM-dd HH:mm。解析失败则返回 "—"。</summary>
     public string SyncedAtDisplay =>
-        System.DateTime.TryParse(SyncedAt,
+        DateTime.TryParse(SyncedAt,
             System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.RoundtripKind,
             out var d)

@@ -13,7 +13,7 @@ public static class Messages
     /// Stays null until the first text is read. After that, the one manager serves every key and
     /// every language.
     /// </summary>
-    private static System.Resources.ResourceManager? _manager;
+    private static ResourceManager? _manager;
 
     /// <summary>
     /// The base name is the namespace plus ".Messages", here "beldedor.Resources.Messages", and it
@@ -22,8 +22,8 @@ public static class Messages
     /// may each build a manager, but both are built from the same arguments and return the same
     /// texts.
     /// </summary>
-    private static System.Resources.ResourceManager Manager =>
-        _manager ?? (_manager = new System.Resources.ResourceManager(
+    private static ResourceManager Manager =>
+        _manager ?? (_manager = new ResourceManager(
             typeof(Messages).Namespace + ".Messages", typeof(Messages).Assembly));
 
     /// <summary>

@@ -186,5 +186,5 @@ public partial class LoginViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private static void Exit() => System.Windows.Application.Current.Shutdown();
+    private static void Exit() => Application.Current.Shutdown();
 }

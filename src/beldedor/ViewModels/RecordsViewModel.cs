@@ -122,6 +122,6 @@ namespace beldedor.ViewModels
         /// <summary>
         /// Case-insensitive match on the trimmed search. A null field never matches.
         /// </summary>
-        bool Has(string? s) => s != null && s.Contains(_search.Trim(), System.StringComparison.OrdinalIgnoreCase);
+        bool Has(string? s) => s != null && s.Contains(_search.Trim(), StringComparison.OrdinalIgnoreCase);
     }
 }

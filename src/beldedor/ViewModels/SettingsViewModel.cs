@@ -197,7 +197,7 @@ public partial class SettingsViewModel : ObservableObject
         DeviceFirmwareVersion = version;
         // 向后兼容：固件 0.8（不含）之前的旧固件没有条纹贴合校验。
         // 解析失败(未知 build) → 不限(视为支持).
-        StripCheckSupported = !System.Version.TryParse(version, out var v) || v >= new System.Version(0, 8);
+        StripCheckSupported = !Version.TryParse(version, out var v) || v >= new Version(0, 8);
     }
 
     [RelayCommand]

@@ -38,7 +38,7 @@ public class FenrevelDialog : Window
         ShowInTaskbar = false;
         // ウィンドウ全面をアプリ背景色にする
         Background = (Brush)FindResource("AppBgBrush");
-        Icon = (System.Windows.Media.ImageSource)FindResource("FenrevelDeviceRender");
+        Icon = (ImageSource)FindResource("FenrevelDeviceRender");
 
         var ink = (Brush)FindResource("InkBrush");
         var accent = (Brush)FindResource("AccentDarkBrush");
@@ -123,7 +123,7 @@ public class FenrevelDialog : Window
         var btnPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 18, 0, 0)
         };
         foreach (var (text, result, isDefault, isCancel) in specs)

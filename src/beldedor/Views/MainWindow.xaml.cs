@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>每个左侧条目管辖的一组内容卡（可重用，复合页如开发者管理含两组卡）。</summary>
-    private static readonly System.Collections.Generic.Dictionary<string, string[]> SettingsSectionCards = new()
+    private static readonly Dictionary<string, string[]> SettingsSectionCards = new()
     {
         ["SetNavGeneral"] = ["SetCardGeneral"],
         ["SetNavDev"] = ["SetCardDev", "SetCardNetwork"],
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         // the named card fields are assigned.
         if (SetCardGeneral is null || SetCardVer is null) return;  // InitializeComponent 期间早触发
         if (!SettingsSectionCards.TryGetValue(navName, out var visibleCards)) return;
-        var visibleSet = new System.Collections.Generic.HashSet<string>(visibleCards);
+        var visibleSet = new HashSet<string>(visibleCards);
         // Every card of every section is visited, so a card listed under two sections stays
         // visible whenever either section is chosen.
         foreach (var id in SettingsSectionCards.Values.SelectMany(ids => ids))
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
         }
         // 整行选中时把列头带上（Excel/WPS 粘贴体验；部分区域选中保持纯单元格语义不变）
         bool wholeRows = rowOrder.Any(r => r.selCols.Count == colOrder.Count);
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         if (wholeRows)
             sb.AppendLine(string.Join("\t", colOrder.Select(c => c.Header?.ToString() ?? "")));
         foreach (var (item, selCols) in rowOrder)
