@@ -66,25 +66,25 @@ public static class AllergenMaps
                     return;
                 }
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));
-                foreach (var sp in doc.RootElement.EnumerateObject())
+                foreach (var species in doc.RootElement.EnumerateObject())
                 {
                     // Cell keys match case-insensitively, so "a1" finds "A1".
-                    var m = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    var mEn = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var a in sp.Value.EnumerateObject())
+                    var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var namesEn = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (var cell in species.Value.EnumerateObject())
                     {
                         // Entries lacking zh or en are skipped, so both maps of a species hold the
                         // same cells.
-                        if (a.Value.TryGetProperty("zh", out var zh) && a.Value.TryGetProperty("en", out var en))
+                        if (cell.Value.TryGetProperty("zh", out var zh) && cell.Value.TryGetProperty("en", out var en))
                         {
-                            m[a.Name] = $"{zh.GetString()} ({en.GetString()})";
-                            mEn[a.Name] = en.GetString() ?? "";
+                            names[cell.Name] = $"{zh.GetString()} ({en.GetString()})";
+                            namesEn[cell.Name] = en.GetString() ?? "";
                         }
                     }
                     // Only the cat and dog keys are kept; other top-level keys are parsed and
                     // dropped.
-                    if (sp.Name == "猫") { _cat = m; _catEn = mEn; }
-                    else if (sp.Name == "犬") { _dog = m; _dogEn = mEn; }
+                    if (species.Name == "猫") { _cat = names; _catEn = namesEn; }
+                    else if (species.Name == "犬") { _dog = names; _dogEn = namesEn; }
                 }
                 Log.Information("allergen_map.json 已加载：犬 {Dog} 项 / 猫 {Cat} 项（{Path}）",
                     _dog?.Count ?? 0, _cat?.Count ?? 0, path);

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
             }
         };
         ApplySettingsSection("SetNavGeneral");
-        InitLanguageRadios();
+        InitUiLanguageComboBox();
         // 检验页默认数值模式
         SegAllergenAu.IsChecked = true;
     }
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 
     private void ApplyUiLanguageChoice(string language)
     {
-        // Setting ItemsSource and SelectedIndex in InitLanguageRadios raises SelectionChanged.
+        // Setting ItemsSource and SelectedIndex in InitUiLanguageComboBox raises SelectionChanged.
         // This flag stops that startup selection from being saved or prompting for a restart.
         if (!_langInitialized) return;
         var db = App.Services.GetRequiredService<IDatabaseService>();
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void InitLanguageRadios()
+    private void InitUiLanguageComboBox()
     {
         var db = App.Services.GetRequiredService<IDatabaseService>();
         // With no stored "language", the OS UI culture name is used. If it matches no entry in

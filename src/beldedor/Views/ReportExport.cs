@@ -57,18 +57,18 @@ public static class ReportExport
     /// Returns false when the advice box or save dialog is cancelled, and true once the PDF has
     /// been written. Records without a valid grid strip take the HTML path instead.
     /// </summary>
-    public static async Task<bool> ExportToFileAsync(TestRecord record, ReportExportOptions o, System.Windows.Window owner)
+    public static async Task<bool> ExportToFileAsync(TestRecord record, ReportExportOptions options, System.Windows.Window owner)
     {
         var db = App.Services.GetRequiredService<IDatabaseService>();
         // Re-reads the record so later edits reach the snapshot. If the row is gone, the caller's
         // copy is used.
         var current = db.GetTestRecord(record.Id) ?? record;
-        o = ReportSnapshotResolver.Resolve(current, o);
+        options = ReportSnapshotResolver.Resolve(current, options);
         var analysis = db.GetAnalysisResult(record.Id);
 
         // 有有效条带数据走 PDF；否则降级即时 HTML
         if (analysis == null || !analysis.IsGridResult || !AllergenMaps.IsStripValid(analysis))
-            return ExportToFile(current, o); // 降级即时 HTML
+            return ExportToFile(current, options); // 降级即时 HTML
 
         // A7 医嘱（按受检记录分开缓存）：
         //  - 自动导出：沿用已录入的医嘱；没录过就用默认占位，绝不弹窗；
@@ -113,19 +113,19 @@ public static class ReportExport
             RememberExportDir(db, filePath); // 记住本次目录，下次导出直接沿用
         }
 
-        var parms = new A7ReportData.A7ReportInput
+        var reportInput = new A7ReportData.A7ReportInput
         {
-            PetName = o.PetName ?? "",
-            PetDescription = o.PetDescription ?? "",
-            ClinicName = o.HospitalName ?? "",
-            ClinicContact = o.PhoneNumber ?? "",
-            VeterinarianName = o.DoctorName ?? "",
+            PetName = options.PetName ?? "",
+            PetDescription = options.PetDescription ?? "",
+            ClinicName = options.HospitalName ?? "",
+            ClinicContact = options.PhoneNumber ?? "",
+            VeterinarianName = options.DoctorName ?? "",
             ClinicalAdvice = advice,
             ReportDate = A7ReportData.ReportDateOf(current),   // 检测日
         };
         var locale = A7ReportData.LocaleKey(db.GetConfig("language"));
         var overrides = A7ReviewStore.OverridesOrNull(A7ReviewStore.Load(db, record.Id));
-        var html = A7ReportData.BuildHtml(AppContext.BaseDirectory, o.IsCat, locale, parms, analysis, overrides);
+        var html = A7ReportData.BuildHtml(AppContext.BaseDirectory, options.IsCat, locale, reportInput, analysis, overrides);
 
         // PDF 渲染可能数秒 → 光标忙碌，避免「点了没反应」
         var prevCursor = Mouse.OverrideCursor;
@@ -142,7 +142,7 @@ public static class ReportExport
         }
         // Logged only after PrintAsync returns; a failed print propagates without this entry.
         Serilog.Log.Information("A7 报告导出成功 record={RecordId} species={Species} locale={Locale} path={Path}",
-            record.Id, A7ReportData.SpeciesKey(o.IsCat), locale, filePath);
+            record.Id, A7ReportData.SpeciesKey(options.IsCat), locale, filePath);
 
         // 非自动导出：落盘后打开文件
         if (string.IsNullOrEmpty(envPath))
@@ -151,9 +151,9 @@ public static class ReportExport
     }
 
     /// <summary>导出 HTML 报告到用户选择的文件；成功返回 true 并打开文件。</summary>
-    public static bool ExportToFile(TestRecord record, ReportExportOptions o)
+    public static bool ExportToFile(TestRecord record, ReportExportOptions options)
     {
-        o = ReportSnapshotResolver.Resolve(record, o);
+        options = ReportSnapshotResolver.Resolve(record, options);
         var db = App.Services.GetRequiredService<IDatabaseService>();
         var analysis = db.GetAnalysisResult(record.Id);
         var concentrations = db.GetConcentrationResults(record.Id);
@@ -166,9 +166,9 @@ public static class ReportExport
         // Same validity test as the PDF path. Cat and dog each use their own template; anything
         // else gets the generic table.
         if (analysis != null && analysis.IsGridResult && AllergenMaps.IsStripValid(analysis))
-            html = o.IsCat
+            html = options.IsCat
                 ? BuildAllergenReport(record, analysis, imgTag)
-                : BuildDogReportEn(record, analysis, o);
+                : BuildDogReportEn(record, analysis, options);
         else
             html = BuildGenericReport(record, analysis, concentrations, imgTag);
 
@@ -207,7 +207,7 @@ public static class ReportExport
     /// 值 = 强度(平均灰度)×2；无点位时强度全 0。
     /// </summary>
     private static string BuildDogReportEn(TestRecord record, AnalysisResult analysis,
-        ReportExportOptions o)
+        ReportExportOptions options)
     {
         var root = AppContext.BaseDirectory;
         var tpl = Path.Combine(root, "Reports", "report_dog_en.html");
@@ -229,9 +229,9 @@ public static class ReportExport
         if (date.Length > 10) date = date[..10];
         var data = JsonSerializer.Serialize(new
         {
-            petName = o.PetName ?? "", petType = o.PetDescription ?? "",
-            hospital = o.HospitalName ?? "", phone = o.PhoneNumber ?? "",
-            petDate = date, doctor = o.DoctorName ?? "",
+            petName = options.PetName ?? "", petType = options.PetDescription ?? "",
+            hospital = options.HospitalName ?? "", phone = options.PhoneNumber ?? "",
+            petDate = date, doctor = options.DoctorName ?? "",
             intensity,
         }, new JsonSerializerOptions { Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) });
 
@@ -378,13 +378,13 @@ footer{margin-top:32px;color:#999;font-size:11px;border-top:1px solid #eee;paddi
     {
         // When the analysis has a path, the record images are not consulted, even if that file is
         // missing. The data URI always claims JPEG.
-        var text = analysis?.ImageFilePath ?? (images.Count > 0 ? images[0].FilePath : null);
-        if (string.IsNullOrEmpty(text) || !File.Exists(text)) return "";
+        var imagePath = analysis?.ImageFilePath ?? (images.Count > 0 ? images[0].FilePath : null);
+        if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath)) return "";
         try
         {
             // A read failure yields an empty tag, so the report is still produced without a photo.
             return "<img class=\"photo\" src=\"data:image/jpeg;base64," +
-                   Convert.ToBase64String(File.ReadAllBytes(text)) +
+                   Convert.ToBase64String(File.ReadAllBytes(imagePath)) +
                    "\" style=\"max-width:100%;border:1px solid #ddd\">";
         }
         catch { return ""; }
