@@ -28,7 +28,7 @@ public class AppUpdateService
         var handler = new HttpClientHandler { UseProxy = false };
         if (options?.Value?.Cloud?.AllowUntrustedCertificate == true)
         {
-            // D3: dev 放行自签名 / 私有 CA，固定为宽松策略（生产由开关控制）
+            // dev 放行自签名 / 私有 CA，固定为宽松策略（生产由开关控制）
             handler.ServerCertificateCustomValidationCallback = (_, _, _, _) => true;
         }
         // The 10 s client timeout covers the whole buffered GET, so it ends a slow request before
@@ -40,7 +40,7 @@ public class AppUpdateService
 
     /// <summary>
     /// 构建指纹：CI 注入的 InformationalVersion（形如 1.26.0+211），跨 RID 同一值。
-    /// 用于同号跨机器识别升级（D20P13.3 D2）。无 InformationalVersion 时退回 <see cref="CurrentVersion"/>。
+    /// 用于同号跨机器识别升级。无 InformationalVersion 时退回 <see cref="CurrentVersion"/>。
     /// </summary>
     public string BuildFingerprint
     {

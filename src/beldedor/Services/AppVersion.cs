@@ -5,7 +5,7 @@ namespace beldedor.Services;
 
 /// <summary>
 /// 应用 SemVer（git tag）单一真相：CI 经 InformationalVersion 注入（如 1.26.0、1.27.0-rc.1）。
-/// 解析失败（开发构建无 tag）退回 "dev"（D20P13.3 D10 Round-3 H1）。
+/// 解析失败（开发构建无 tag）退回 "dev"。
 /// </summary>
 public static class AppVersion
 {

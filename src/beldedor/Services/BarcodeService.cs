@@ -10,7 +10,7 @@ using ZXing.Common;
 namespace beldedor.Services;
 
 /// <summary>
-/// 1D/2D 条码识别（UX D5.2）。图像经 WPF 解码并统一转成 Rgb24 后识别；
+/// 1D/2D 条码识别。图像经 WPF 解码并统一转成 Rgb24 后识别；
 /// 原图识别不到时取图像上部 35% 放大 2 倍重试。
 /// 识别不到/异常返回 null（按无条码正常处理）。
 /// </summary>

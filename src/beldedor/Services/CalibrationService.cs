@@ -13,7 +13,7 @@ using BeldeDor.Core.Calibration;
 
 namespace beldedor.Services;
 
-/// <summary>标定服务：.ovcal 导入验签 + 浓度计算（5PL/4PL/指数）。宿主薄适配（C3 POC 版）。</summary>
+/// <summary>标定服务：.ovcal 导入验签 + 浓度计算（5PL/4PL/指数）。宿主薄适配（POC 版）。</summary>
 public class CalibrationService
 {
     private readonly IDatabaseService _database;
@@ -24,7 +24,7 @@ public class CalibrationService
     /// </summary>
     private readonly ConcurrentDictionary<string, LoadedCalibration> _loadedProfiles = new();
     private readonly ILogger _log = Log.ForContext<CalibrationService>();
-    // v1.24 安全（D2）：多 producer keyring（链根 v=4 manifest）。已配置时，按导入标定
+    // 多 producer keyring（链根 v=4 manifest）。已配置时，按导入标定
     // payload.header.producer_id 选对应 producer 公钥验签；未配置保留 pinned producer.pub（向后兼容）。
     private readonly ProducerKeyRing? _keyRing;
 
@@ -35,7 +35,7 @@ public class CalibrationService
         _keyRing = keyRing;
     }
 
-    /// <summary>读导入标定 payload.header.producer_id（验签前预读，仅用于从 keyring 选公钥）。P21：ovcal 经 SignedEnvelope，payload 是字符串化 JSON。</summary>
+    /// <summary>读导入标定 payload.header.producer_id（验签前预读，仅用于从 keyring 选公钥）。ovcal 经 SignedEnvelope，payload 是字符串化 JSON。</summary>
     private static int? ExtractProducerId(string signedJson)
     {
         try
@@ -60,7 +60,7 @@ public class CalibrationService
     /// <summary>
     /// 加载 pinned RSA 公钥（mac/win 共用，无底层 API 差异）。
     ///
-    /// v1.24 安全（fail-closed）：公钥必须来自客户端 OEM profile 的 Security.RsaPublicKeyPath
+    /// fail-closed：公钥必须来自客户端 OEM profile 的 Security.RsaPublicKeyPath
     /// pinning，绝不信任 .ovcal 文件内嵌的 public_key_pem（攻击者可换掉内嵌公钥自洽通过校验）。
     /// 客户端缺 pinned 路径或文件时返回 null，调用方据此拒绝导入——不再回退到内嵌公钥
     /// （那会让"改算法 / 篡改有效期"等中间人攻击重新可通过伪造公钥验签）。
@@ -94,15 +94,15 @@ public class CalibrationService
         try
         {
             var json = File.ReadAllText(filePath);
-            // v1.24 安全（fail-closed）：必须含签名字段。无签名即拒绝，绝不再
+            // fail-closed：必须含签名字段。无签名即拒绝，绝不再
             // IsSigned==false 放行（那会让"删签名 + 改 public_key_pem + 篡改有效期"的
-            // 中间人攻击通过，兼之绕过有效期检查——见 Codex P1）。
+            // 中间人攻击通过，兼之绕过有效期检查）。
             if (!json.Contains("\"payload\"") || !json.Contains("\"signature\""))
             {
                 _log.Warning("标定缺少签名，拒绝导入（fail-closed）: {Path}", filePath);
                 return false;
             }
-            // v1.24 安全（D2）：keyring 已配置 → 按 payload.header.producer_id 选对应 producer
+            // keyring 已配置 → 按 payload.header.producer_id 选对应 producer
             // 公钥（OEM 客户用 producer 自己的；reseller 用 rw001.pub）；producer_id 缺失/不在
             // keyring/公钥缺失 → fail-closed。CNAS POC 无 keyring（ProducerKeyRing null / 未配置）
             // 回退 pinned producer.pub（向后兼容）。
@@ -126,7 +126,7 @@ public class CalibrationService
             }
             else
             {
-                // Codex 二轮 P2：keyring 已注入但 manifest 未配置 producer_key_ring_path 时
+                // keyring 已注入但 manifest 未配置 producer_key_ring_path 时
                 // 回退 pinned 等价于 header.KeyRingPath=null——记一次醒目警告，避免双 producer
                 // 部署里 reseller 标定被继续当 strict-CNAS 放行（pinned 单 key → WrongKey）。
                 if (_keyRing != null && !_keyRing.IsConfigured)
@@ -165,14 +165,14 @@ public class CalibrationService
     {
         try
         {
-            // v1.24 安全（fail-closed）：同 ImportOvcal——必须含签名字段，否则拒绝。
-            // HTTP 下载即使服务端漏签也不能当作已验签放行（Codex P1）。
+            // fail-closed：同 ImportOvcal——必须含签名字段，否则拒绝。
+            // HTTP 下载即使服务端漏签也不能当作已验签放行。
             if (!signedJson.Contains("\"payload\"") || !signedJson.Contains("\"signature\""))
             {
                 _log.Warning("标定缺少签名，拒绝导入（fail-closed）");
                 return false;
             }
-            // v1.24 安全（D2）：见 ImportOvcal——keyring 路径 / pinned producer.pub 回退。
+            // 见 ImportOvcal——keyring 路径 / pinned producer.pub 回退。
             RSA? verifyKey;
             if (_keyRing != null && _keyRing.IsConfigured)
             {
@@ -354,7 +354,7 @@ public class CalibrationService
     }
 
     /// <summary>
-    /// Stage 5 浓度换算（POC 占位）：对行、列均非 0 的点，以 GrayMean 为信号值，
+    /// 浓度换算（POC 占位）：对行、列均非 0 的点，以 GrayMean 为信号值，
     /// 浓度 = 信号 × 2（au_x2，单位 AU）。analysis/Dots 为空或 productKey 为空时返回空列表。
     /// </summary>
     public List<ConcentrationResult> ComputeForAnalysis(AnalysisResult? analysis, string productKey)
@@ -475,6 +475,6 @@ internal class LoadedCalibration
     /// <summary>主曲线 fitter（来自 curve_parameters；有 standards 则重拟合）。</summary>
     public ICurveFitter Fitter { get; set; } = null!;
 
-    /// <summary>多曲线：mapping.curve_params_index → fitter（v1.24 多曲线系数即用型）。</summary>
+    /// <summary>多曲线：mapping.curve_params_index → fitter（多曲线系数即用型）。</summary>
     public Dictionary<int, ICurveFitter> CurveFitters { get; } = new();
 }
