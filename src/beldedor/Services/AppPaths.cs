@@ -19,7 +19,7 @@ namespace beldedor.Services
             var ov = Environment.GetEnvironmentVariable("OV_DATA_DIR");
             if (!string.IsNullOrWhiteSpace(ov))
                 return ov.Trim();
-            return System.IO.Path.Combine(
+            return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "BeldeDor", "app_data");
         }
@@ -31,7 +31,7 @@ namespace beldedor.Services
         {
             try
             {
-                var legacy = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app_data");
+                var legacy = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app_data");
                 MigrateDirectory(legacy, GetBaseDataPath());
             }
             catch (Exception) { /* best-effort：不擋啟動 */ }
@@ -39,29 +39,29 @@ namespace beldedor.Services
 
         internal static void MigrateDirectory(string legacyPath, string targetPath)
         {
-            if (!System.IO.Directory.Exists(legacyPath)) return;      // 無舊資料
+            if (!Directory.Exists(legacyPath)) return;      // 無舊資料
             // The target existing is taken to mean migration is done, so a copy that fails midway
             // removes the partial target and the next start copies again.
-            if (System.IO.Directory.Exists(targetPath)) return;       // 已遷過（冪等）
+            if (Directory.Exists(targetPath)) return;       // 已遷過（冪等）
             try
             {
-                CopyRecursive(new System.IO.DirectoryInfo(legacyPath),
-                              new System.IO.DirectoryInfo(targetPath));
+                CopyRecursive(new DirectoryInfo(legacyPath),
+                              new DirectoryInfo(targetPath));
             }
             catch
             {
-                if (System.IO.Directory.Exists(targetPath)) System.IO.Directory.Delete(targetPath, recursive: true);
+                if (Directory.Exists(targetPath)) Directory.Delete(targetPath, recursive: true);
                 throw;
             }
         }
 
-        private static void CopyRecursive(System.IO.DirectoryInfo src, System.IO.DirectoryInfo dst)
+        private static void CopyRecursive(DirectoryInfo src, DirectoryInfo dst)
         {
             dst.Create();
             foreach (var f in src.GetFiles())
-                f.CopyTo(System.IO.Path.Combine(dst.FullName, f.Name), overwrite: false);
+                f.CopyTo(Path.Combine(dst.FullName, f.Name), overwrite: false);
             foreach (var d in src.GetDirectories())
-                CopyRecursive(d, new System.IO.DirectoryInfo(System.IO.Path.Combine(dst.FullName, d.Name)));
+                CopyRecursive(d, new DirectoryInfo(Path.Combine(dst.FullName, d.Name)));
         }
 
         public AppPaths()
