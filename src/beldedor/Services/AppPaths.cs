@@ -16,9 +16,9 @@ namespace beldedor.Services
         {
             // A blank or whitespace-only OV_DATA_DIR counts as unset. A set value is trimmed, so "
             // D:\ov " becomes "D:\ov".
-            var ov = Environment.GetEnvironmentVariable("OV_DATA_DIR");
-            if (!string.IsNullOrWhiteSpace(ov))
-                return ov.Trim();
+            var envDir = Environment.GetEnvironmentVariable("OV_DATA_DIR");
+            if (!string.IsNullOrWhiteSpace(envDir))
+                return envDir.Trim();
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "BeldeDor", "app_data");
