@@ -11,7 +11,7 @@ namespace beldedor.Services;
 internal static class DetectionRecipes
 {
     /// <summary>
-    /// 1.3.5：从云端商品契约构建检测配方
+    /// 从云端商品契约构建检测配方
     /// </summary>
     public static Recipe BuildFromProduct(CachedProduct p)
     {

@@ -75,7 +75,7 @@ public class DeviceService : IDeviceService
 
     private string GetApiPrefix()
     {
-        // 1.3.13b: 直接读取缓存的 ApiVersion，不再重复探测
+        // 直接读取缓存的 ApiVersion，不再重复探测
         var detectedVersion = _oemProfile?.Current.DeviceIdentity.ApiVersion ?? "v0";
         return detectedVersion == "v1" ? "v1/" : "";
     }
@@ -209,7 +209,7 @@ public class DeviceService : IDeviceService
         try
         {
             var imageData = await resp.Content.ReadAsByteArrayAsync();
-            // 1.7.2：读取 Lot 标记头（缺省=非 Lot 拍照；任一字段异常不影响图像，按缺失处理）
+            // 读取 Lot 标记头（缺省=非 Lot 拍照；任一字段异常不影响图像，按缺失处理）
             var deviceIdHeader = ReadHdr(resp, "X-Device-ID");
             long? readerCounter = long.TryParse(ReadHdr(resp, "X-Reader-Counter"), out var rc) ? rc : (long?)null;
             var imageHashHeader = ReadHdr(resp, "X-Image-Hash");
@@ -217,7 +217,7 @@ public class DeviceService : IDeviceService
             var sigHeader = ReadHdr(resp, "X-Reader-Sig");
             var detectionId = ReadHdr(resp, "X-Detection-Id");
             var newDetection = ParseBoolHdr(resp, "X-New-Detection");
-            // 1.7.3：批次内序号（X-Shot-Index）
+            // 批次内序号（X-Shot-Index）
             int? shotIndex = int.TryParse(ReadHdr(resp, "X-Shot-Index"), out var si) ? si : (int?)null;
             result = new CaptureResult(imageData, deviceIdHeader, readerCounter, imageHashHeader, seqNonce, sigHeader,
                 detectionId, newDetection, shotIndex);

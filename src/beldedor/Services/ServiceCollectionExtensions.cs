@@ -24,7 +24,7 @@ namespace beldedor.Services
             services.AddSingleton<AppPaths>();
             services.AddSingleton<IClock>(SystemClock.Instance);
             services.AddSingleton<AppSession>();
-            // v1.0.34：OEM profile（首個 DPAPI secret reader：取 key_provider_mode）
+            // OEM profile（首個 DPAPI secret reader：取 key_provider_mode）
             services.AddSingleton<OemProfileService>();
 
             services.AddSingleton<beldedor.Security.LocalLoginLimiter>();
@@ -67,9 +67,9 @@ namespace beldedor.Services
             });
             services.AddSingleton<ImageCleanupService>();
             services.AddSingleton<AppUpdateService>();
-            // v1.16：firmware 升級 service（WebView2 體驗層 — apply/poll/log；ota_entry 自 GET /api/config/app_info）
+            // firmware 升級 service（WebView2 體驗層 — apply/poll/log；ota_entry 自 GET /api/config/app_info）
             services.AddSingleton<FirmwareUpdateService>();
-            // v1.0.4：launch token（spawn 兩步 launch — Fenrevel 端發 + 本機算法端驗 + 一次性 + TTL）/ spawn 閘門（token > 開發 flag > exe+manifest+opt-out）
+            // launch token（spawn 兩步 launch — Fenrevel 端發 + 本機算法端驗 + 一次性 + TTL）/ spawn 閘門（token > 開發 flag > exe+manifest+opt-out）
             services.AddSingleton<LaunchTokenService>();
             services.AddSingleton(sp =>
             {
@@ -96,15 +96,15 @@ namespace beldedor.Services
                 return new AlgorithmProcessService(opt, gate, telemetry);
             });
             services.AddSingleton<MdnsDiscoveryService>();
-            // T12 §2.4 / T15：Ed25519 producer 公鑰信任根（內嵌 v1 + AdministratorData 迭代區 ra2.1）；
+            // Ed25519 producer 公鑰信任根（內嵌 v1 + AdministratorData 迭代區 ra2.1）；
             // LicenseService / LotGateService 共用此單例，verify 對它做 TryVerify（key_id 不匹才拒）。
             services.AddSingleton<beldedor.Security.ProducerKeyRing>();
             // 與算法端同構的「最近一次手動 AI 校準」（Fenrevel meta + last_state.json 快照），AI 頁/授權頁必生 DAT。
             services.AddSingleton<CalibrationService>();
             services.AddSingleton<LicenseService>();
-            // v1.0.4：遙測服務（LicenseService 的 OnFailClosed 掛鉤共用同一 QUEUE；離線時存列、上線由 SyncService 批次補送）
+            // 遙測服務（LicenseService 的 OnFailClosed 掛鉤共用同一 QUEUE；離線時存列、上線由 SyncService 批次補送）
             services.AddSingleton<TelemetryService>();
-            // v1.0.8：key provider 注入與生產對稱（依 OEM 的 key_provider_mode 選 TPM/軟體）；Fenrevel 作為唯一
+            // key provider 注入與生產對稱（依 OEM 的 key_provider_mode 選 TPM/軟體）；Fenrevel 作為唯一
             // 擁有者建好同一份 IKeyProvider，AdminLauncher（FENREVEL_LAUNCH）共用之，削掉算法 fallback 與生產
             // 語義分叉的繞過路。生產 key 只來自 TPM 不落字串（§6.3）。
             //   mode tpm      → TpmKeyProvider（Platform Crypto Device / KSP `Microsoft Platform Crypto Provider`）
@@ -129,7 +129,7 @@ namespace beldedor.Services
             // This reads the data path straight from the environment, so it may run before
             // AppPaths has created the folder.
             services.AddSingleton<IDeviceSerialProvider>(_ => new DeviceSerialProvider(AppPaths.GetBaseDataPath()));
-            // WebView2-2 (v1.4)：/api/algorithm/trial-write 複用算法包 ECDSA 驗證邏輯。
+            // /api/algorithm/trial-write 複用算法包 ECDSA 驗證邏輯。
             services.AddSingleton<AlgorithmPackageService>();
             services.AddSingleton<ActivationService>();
             services.AddSingleton(sp =>
@@ -140,13 +140,13 @@ namespace beldedor.Services
                     sp.GetService<ProducerKeyRing>());
             });
 
-            // VM + 服務。v1.11：WPF Page 殼 DataContext 用 transient ViewModel（§5 方案 B）。
+            // VM + 服務。WPF Page 殼 DataContext 用 transient ViewModel。
             services.AddTransient<LoginViewModel>();
             // These view models are transient: each resolution gets a new instance.
             services.AddTransient<ChangePasswordViewModel>();
             services.AddTransient<ActivationViewModel>();
             services.AddTransient<MainViewModel>();
-            // v1.11.2：WebView2 SPA 後端（單例 — 見 FENREVEL_WEBVIEW2_MIGRATION_PLAN §13.2 / §17.4）
+            // WebView2 SPA 後端（單例）
             services.AddSingleton(sp =>
             {
                 var appPaths = sp.GetRequiredService<AppPaths>();
@@ -191,7 +191,7 @@ namespace beldedor.Services
         }
 
         /// <summary>
-        /// v1.0.4 起裝置序號是「寫入時凍結」權威材料 <c>device_serial.txt</c>（DeviceSerialProvider；
+        /// 裝置序號是「寫入時凍結」權威材料 <c>device_serial.txt</c>（DeviceSerialProvider；
         /// v3：TPMP-{md5(TPM 公鑰)}）。DeviceAuthService 只用它綁金鑰/註冊（讀即凍結）；DataSyncService
         /// 解析雙源（frozen 優先、機碼序號回退）。解析須與算法端 hash 對齊（whitelist_fingerprint /
         /// manifest_sha256 相容）。缺失/pending（OEM 序號未發行）誠實，不拚裝動態 key 名。

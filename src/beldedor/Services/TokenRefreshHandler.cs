@@ -7,7 +7,7 @@ using Serilog;
 namespace beldedor.Services;
 
 /// <summary>
-/// Opt-C-17：HttpClient 共享的 token 刷新包裹 handler ——
+/// HttpClient 共享的 token 刷新包裹 handler ——
 /// 业务调用任一接口遇 401 时自动 POST /api/v1/auth/refresh 静默换新 token 并重试一次；
 /// 换不到（refresh 也 401）则清空 token 并通知调用方退回登录页。
 /// </summary>
