@@ -767,7 +767,7 @@ private static te.CachedProduct MapProductEntity(CachedProduct p) => new te.Cach
 /// UpdatedAt is stamped with the current UTC time in round-trip "o" format when mapped. The caller
 /// cannot supply it.
 /// </summary>
-private static te.DeviceBindingCacheEntity MapDeviceBindingEntity(beldedor.Models.DeviceBindingInfo b) => new te.DeviceBindingCacheEntity
+private static te.DeviceBindingCacheEntity MapDeviceBindingEntity(DeviceBindingInfo b) => new te.DeviceBindingCacheEntity
 {
     MainProductId = b.MainProductId,
     ProducerTenantId = b.ProducerTenantId,
@@ -776,7 +776,7 @@ private static te.DeviceBindingCacheEntity MapDeviceBindingEntity(beldedor.Model
     UpdatedAt = DateTimeOffset.UtcNow.ToString("o"),
 };
 
-private static beldedor.Models.DeviceBindingInfo MapDeviceBinding(te.DeviceBindingCacheEntity e) => new beldedor.Models.DeviceBindingInfo
+private static DeviceBindingInfo MapDeviceBinding(te.DeviceBindingCacheEntity e) => new DeviceBindingInfo
 {
     MainProductId = e.MainProductId,
     ProducerTenantId = e.ProducerTenantId,
@@ -788,7 +788,7 @@ private static beldedor.Models.DeviceBindingInfo MapDeviceBinding(te.DeviceBindi
 /// Online state is not stored, so every cached device comes back offline. A missing name falls back
 /// to "BeldeDor".
 /// </summary>
-private static Models.DiscoveredDevice MapDevice(te.Device d) => new Models.DiscoveredDevice
+private static DiscoveredDevice MapDevice(te.Device d) => new DiscoveredDevice
 {
     Id = d.Id,
     DeviceName = string.IsNullOrEmpty(d.DeviceName) ? "BeldeDor" : d.DeviceName,

@@ -242,7 +242,7 @@ public class DeviceService : IDeviceService
         long seq = 0; int maxUses = 0;
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(leaseJson);
+            using var doc = JsonDocument.Parse(leaseJson);
             if (doc.RootElement.TryGetProperty("seq", out var s) && s.TryGetInt64(out var sv)) seq = sv;
             if (doc.RootElement.TryGetProperty("maxUses", out var m) && m.TryGetInt32(out var mv)) maxUses = mv;
         }

@@ -179,7 +179,7 @@ public class FirmwareUpdateService
                 string hex;
                 await using (var fs = File.OpenRead(localPath))
                 {
-                    var hash = await System.Security.Cryptography.MD5.HashDataAsync(fs, ct);
+                    var hash = await MD5.HashDataAsync(fs, ct);
                     hex = Convert.ToHexString(hash).ToLowerInvariant();
                 }
                 if (hex != FirmwareMd5.ToLowerInvariant())
@@ -198,7 +198,7 @@ public class FirmwareUpdateService
                 string hexSig;
                 await using (var fsSig = File.OpenRead(localPath))
                 {
-                    var hashSig = await System.Security.Cryptography.SHA256.HashDataAsync(fsSig, ct);
+                    var hashSig = await SHA256.HashDataAsync(fsSig, ct);
                     hexSig = Convert.ToHexString(hashSig).ToLowerInvariant();
                 }
                 using var pub = LoadOemPublicKey();

@@ -42,7 +42,7 @@ public class MdnsDiscoveryService
         // Windows 代理设置（代理脚本 / 系统代理）会让 .NET HttpClient 把 192.168.42.x 也
         // 路由到代理而 timeout，导致在线的 reader 被搜索漏掉
         // 用 new HttpClientHandler{ Proxy = null, UseProxy = false } 强制直连
-        var handler = new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false };
+        var handler = new HttpClientHandler { Proxy = null, UseProxy = false };
         // This 1 s limit applies to every single probe. timeoutMs only bounds the wait in step 2.
         var http = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(1000) };
 
@@ -164,7 +164,7 @@ public class MdnsDiscoveryService
         bool owned = http == null;
         if (http == null)
         {
-            http = new HttpClient(new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false })
+            http = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false })
             { Timeout = TimeSpan.FromMilliseconds(1000) };
         }
         var semaphore = new SemaphoreSlim(20);

@@ -27,7 +27,7 @@ namespace beldedor.Services
             // OEM profile（首個 DPAPI secret reader：取 key_provider_mode）
             services.AddSingleton<OemProfileService>();
 
-            services.AddSingleton<beldedor.Security.LocalLoginLimiter>();
+            services.AddSingleton<LocalLoginLimiter>();
             services.AddSingleton<DeviceAuthService>();
             services.AddSingleton<IDeviceService>(sp =>
             {

@@ -27,7 +27,7 @@ namespace beldedor.Services
     {
         private readonly LicenseService _license;
         private readonly IDatabaseService _db;
-        private static readonly Serilog.ILogger _log = Serilog.Log.ForContext<TelemetryService>();
+        private static readonly ILogger _log = Log.ForContext<TelemetryService>();
 
         // 本地队列硬上限（防无上限膨胀）
         private const int OverflowCap = 10000;

@@ -10,7 +10,7 @@ public class HttpTransport : IDeviceTransport, IDisposable
 {
     private readonly HttpClient _httpClient;
     private string _host;
-    private readonly ILogger _log = Serilog.Log.ForContext<HttpTransport>();
+    private readonly ILogger _log = Log.ForContext<HttpTransport>();
 
     /// <summary>
     /// This transport always reports itself as available and never probes the device.

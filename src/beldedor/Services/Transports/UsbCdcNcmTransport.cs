@@ -21,7 +21,7 @@ public class UsbCdcNcmTransport : IDeviceTransport, IDisposable
     /// </summary>
     public bool IsAvailable => DetectUsbInterface() != null;
 
-    private readonly ILogger _log = Serilog.Log.ForContext<UsbCdcNcmTransport>();
+    private readonly ILogger _log = Log.ForContext<UsbCdcNcmTransport>();
 
     public UsbCdcNcmTransport(string deviceIp = "192.168.5.1")
     {
