@@ -231,8 +231,8 @@ public class FirmwareUpdateService
 
             LogMessage?.Invoke(beldedor.Resources.ExecutionLog.Firmware_DownloadDone);
 
-            var pushProgress = new Progress<(int Progress, int TotalSeconds)>(p =>
-                ProgressChanged?.Invoke(50 + p.Progress / 2));
+            var pushProgress = new Progress<(int percent, int speedKBps)>(p =>
+                ProgressChanged?.Invoke(50 + p.percent / 2));
             var pushOk = await _device.PushFirmwareUpdateAsync(localPath, pushProgress, ct);
 
             try { File.Delete(localPath); } catch { }

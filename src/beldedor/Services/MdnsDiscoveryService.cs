@@ -99,14 +99,14 @@ public class MdnsDiscoveryService
             foreach (var baseIp in scanIps)
             {
                 var parts = baseIp.Split('.');
-                string ip = $"{parts[0]}.{parts[1]}.{parts[2]}";
+                string subnetPrefix = $"{parts[0]}.{parts[1]}.{parts[2]}";
                 // 统一扫完整的 /24 网段（1-254），只支持 IPv4 子网扫描
                 for (int host = 1; host <= 254; host++)
                 {
                     // This break only leaves the inner loop. The outer loop still runs, but each
                     // later inner loop breaks at once.
                     if (ct.IsCancellationRequested) break;
-                    string targetIp = $"{ip}.{host}";
+                    string targetIp = $"{subnetPrefix}.{host}";
                     // The timeout below only starts once every probe has been queued. With 20
                     // slots and 1 s probes, queueing 254 silent hosts can already take about 12 s
                     // per subnet.

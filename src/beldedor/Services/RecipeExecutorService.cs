@@ -499,12 +499,12 @@ public class RecipeExecutorService
                 {
                     // 灯带通道/开关/PWM/档位；pwm 缺省为 null，由设备取默认值
                     var ch = GetStr(step, "ch", "white");
-                    var on = GetStr(step, "state", "on");
+                    var state = GetStr(step, "state", "on");
                     // pwm stays null when it is absent or not an integer, so the device picks its
                     // own value.
                     int? pwm = TryGetInt(step, "pwm", out var p) ? p : (int?)null;
                     var level = GetInt(step, "level", 0);
-                    var ok = await _device.CmdLightAsync(ch, on, pwm, level);
+                    var ok = await _device.CmdLightAsync(ch, state, pwm, level);
                     result.IsSuccess = ok;
                     if (!ok) { result.Error = beldedor.Resources.Errors.Recipe_LightFailed; result.ErrorKey = "Recipe_LightFailed"; }
                     break;

@@ -31,8 +31,8 @@ namespace beldedor.Services
             services.AddSingleton<DeviceAuthService>();
             services.AddSingleton<IDeviceService>(sp =>
             {
-                var paths = sp.GetRequiredService<OemProfileService>();
-                return new DeviceService(paths, sp.GetRequiredService<DeviceAuthService>(), sp.GetRequiredService<TelemetryService>());
+                var oemProfile = sp.GetRequiredService<OemProfileService>();
+                return new DeviceService(oemProfile, sp.GetRequiredService<DeviceAuthService>(), sp.GetRequiredService<TelemetryService>());
             });
 
             // This path is fixed at registration from the environment and the per-user folder, not
