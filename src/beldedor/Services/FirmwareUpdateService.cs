@@ -145,8 +145,7 @@ public class FirmwareUpdateService
     {
         if (FirmwareDownloadUrl == null) return false;
 
-        var tmpDir = Path.GetTempPath();
-        var localPath = Path.Combine(tmpDir, $"beldedor_fw_{Guid.NewGuid():N}.bin");
+        var localPath = Path.Combine(Path.GetTempPath(), $"beldedor_fw_{Guid.NewGuid():N}.bin");
 
         try
         {

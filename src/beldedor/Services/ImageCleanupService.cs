@@ -34,8 +34,7 @@ public class ImageCleanupService
                     _thumbnail.EnsureThumbnail(imgInfo.FilePath);
                 if (File.Exists(imgInfo.FilePath))
                 {
-                    var fi = new FileInfo(imgInfo.FilePath);
-                    freedBytes += fi.Length;
+                    freedBytes += new FileInfo(imgInfo.FilePath).Length;
                     File.Delete(imgInfo.FilePath);
                 }
             }
