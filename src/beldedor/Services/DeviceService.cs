@@ -255,7 +255,7 @@ public class DeviceService : IDeviceService
     private static string? ReadHdr(HttpResponseMessage r, string name)
     {
         if (!r.Headers.TryGetValues(name, out var vals)) return null;
-        return System.Linq.Enumerable.FirstOrDefault(vals);
+        return Enumerable.FirstOrDefault(vals);
     }
 
     /// <summary>解析布尔头：1/true/TRUE → true，其余 → false（缺失返回 null）</summary>
