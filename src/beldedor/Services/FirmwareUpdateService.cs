@@ -145,8 +145,7 @@ public class FirmwareUpdateService
     {
         if (FirmwareDownloadUrl == null) return false;
 
-        var tmpDir = Path.GetTempPath();
-        var localPath = Path.Combine(tmpDir, $"beldedor_fw_{Guid.NewGuid():N}.bin");
+        var localPath = Path.Combine(Path.GetTempPath(), $"beldedor_fw_{Guid.NewGuid():N}.bin");
 
         try
         {
@@ -179,7 +178,7 @@ public class FirmwareUpdateService
                 string hex;
                 await using (var fs = File.OpenRead(localPath))
                 {
-                    var hash = await System.Security.Cryptography.MD5.HashDataAsync(fs, ct);
+                    var hash = await MD5.HashDataAsync(fs, ct);
                     hex = Convert.ToHexString(hash).ToLowerInvariant();
                 }
                 if (hex != FirmwareMd5.ToLowerInvariant())
@@ -198,7 +197,7 @@ public class FirmwareUpdateService
                 string hexSig;
                 await using (var fsSig = File.OpenRead(localPath))
                 {
-                    var hashSig = await System.Security.Cryptography.SHA256.HashDataAsync(fsSig, ct);
+                    var hashSig = await SHA256.HashDataAsync(fsSig, ct);
                     hexSig = Convert.ToHexString(hashSig).ToLowerInvariant();
                 }
                 using var pub = LoadOemPublicKey();
@@ -231,8 +230,8 @@ public class FirmwareUpdateService
 
             LogMessage?.Invoke(beldedor.Resources.ExecutionLog.Firmware_DownloadDone);
 
-            var pushProgress = new Progress<(int Progress, int TotalSeconds)>(p =>
-                ProgressChanged?.Invoke(50 + p.Progress / 2));
+            var pushProgress = new Progress<(int percent, int speedKBps)>(p =>
+                ProgressChanged?.Invoke(50 + p.percent / 2));
             var pushOk = await _device.PushFirmwareUpdateAsync(localPath, pushProgress, ct);
 
             try { File.Delete(localPath); } catch { }

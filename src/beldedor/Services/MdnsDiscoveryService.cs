@@ -42,7 +42,7 @@ public class MdnsDiscoveryService
         // Windows 代理设置（代理脚本 / 系统代理）会让 .NET HttpClient 把 192.168.42.x 也
         // 路由到代理而 timeout，导致在线的 reader 被搜索漏掉
         // 用 new HttpClientHandler{ Proxy = null, UseProxy = false } 强制直连
-        var handler = new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false };
+        var handler = new HttpClientHandler { Proxy = null, UseProxy = false };
         // This 1 s limit applies to every single probe. timeoutMs only bounds the wait in step 2.
         var http = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(1000) };
 
@@ -99,14 +99,14 @@ public class MdnsDiscoveryService
             foreach (var baseIp in scanIps)
             {
                 var parts = baseIp.Split('.');
-                string ip = $"{parts[0]}.{parts[1]}.{parts[2]}";
+                string subnetPrefix = $"{parts[0]}.{parts[1]}.{parts[2]}";
                 // 统一扫完整的 /24 网段（1-254），只支持 IPv4 子网扫描
                 for (int host = 1; host <= 254; host++)
                 {
                     // This break only leaves the inner loop. The outer loop still runs, but each
                     // later inner loop breaks at once.
                     if (ct.IsCancellationRequested) break;
-                    string targetIp = $"{ip}.{host}";
+                    string targetIp = $"{subnetPrefix}.{host}";
                     // The timeout below only starts once every probe has been queued. With 20
                     // slots and 1 s probes, queueing 254 silent hosts can already take about 12 s
                     // per subnet.
@@ -164,7 +164,7 @@ public class MdnsDiscoveryService
         bool owned = http == null;
         if (http == null)
         {
-            http = new HttpClient(new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false })
+            http = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false })
             { Timeout = TimeSpan.FromMilliseconds(1000) };
         }
         var semaphore = new SemaphoreSlim(20);
